@@ -13,6 +13,8 @@ using UnityEngine;
 
 namespace FriendsFixes
 {
+    using Player = Photon.Realtime.Player;
+
     // Rounds With Friends notices a character half-way through joining and rebuilds that character's
     // card - but sometimes the character simply never appears, and then only leaving and rejoining is
     // left...

@@ -47,7 +47,7 @@ namespace FriendsFixes
     [BepInDependency("pykess.rounds.plugins.facesplus", BepInDependency.DependencyFlags.SoftDependency)] // Faces+
     [BepInDependency("pykess.rounds.plugins.playercustomizationutils", BepInDependency.DependencyFlags.SoftDependency)] // Restore Custom Designs
     [BepInPlugin(Guid, "Friends Fixes", "1.19.4")]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         public const string Guid = "zalletor.rounds.friendsfixes";
 

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Logging;
+using UnityEngine.StandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FriendsFixes.Tests
+{
+    /// Does what the start does, once per run: the Main scene, the chainloader with the plugin and
+    /// the mod stand-ins, and the first frame.
+    public sealed class GameFixture
+    {
+        readonly List<string> log = new List<string>();
+
+        public List<BaseUnityPlugin> Plugins { get; }
+
+        public GameFixture()
+        {
+            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "ff-tests-" + Guid.NewGuid().ToString("N"), "config");
+            ManualLogSource.MessageLogged += (level, source, text) => { lock (log) log.Add($"[{level}:{source}] {text}"); };
+            Plugins = Host.Game.Boot(AppContext.BaseDirectory);
+            Engine.Frame(0.02f);
+        }
+
+        /// Where the log stands now; LogSince(mark) gives what came after.
+        public int Mark() { lock (log) return log.Count; }
+        public List<string> LogSince(int mark) { lock (log) return log.Skip(mark).ToList(); }
+        public List<string> FixLog(int mark = 0) => LogSince(mark).Where(l => l.Contains(":Friends Fixes] ")).ToList();
+
+        public void Run(float seconds, float step = 0.02f) => Engine.Run(seconds, step);
+    }
+
+    [CollectionDefinition("game")]
+    public class GameCollection : ICollectionFixture<GameFixture> { }
+}
