@@ -59,7 +59,7 @@ public class NetworkPhysicsObject : MonoBehaviourPun
 
     // Whoever owns the crate pushes it a little on each collision.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollisionEnter2D()
+    public void OnCollisionEnter2D(Collision2D collision)
     {
         if (!photonView.IsMine) return;
         pushes++;

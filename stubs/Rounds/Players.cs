@@ -55,14 +55,15 @@ public class HealthBar : MonoBehaviour
 {
     public Image hp, white;
 
-    // hp shows the player's health as its width; white follows it down slowly.
+    // hp shows the player's health, white follows it down slowly; a dead player's bar is empty.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         var d = GetComponentInParent<CharacterData>();
-        float f = d.health / d.maxHealth;
-        hp.transform.localScale = new Vector3(f, 1f, 1f);
-        white.transform.localScale = new Vector3(Mathf.Max(f, Mathf.Lerp(white.transform.localScale.x, f, 0.1f)), 1f, 1f);
+        hp.fillAmount = d.health / d.maxHealth;
+        white.fillAmount = Mathf.Max(hp.fillAmount, Mathf.Lerp(white.fillAmount, hp.fillAmount, 0.1f));
+        hp.gameObject.SetActive(!d.dead);
+        white.gameObject.SetActive(!d.dead);
     }
 }
 
@@ -190,7 +191,7 @@ public class Explosion : MonoBehaviour
         {
             if (p == null || p == attack.spawner) continue;
             Vector2 d = p.transform.position - transform.position;
-            if (d.magnitude <= range) p.GetComponent<HealthHandler>().TakeDamage(d * (damage / Mathf.Max(d.magnitude, 0.01f)), transform.position);
+            if (d.magnitude <= range) p.GetComponent<HealthHandler>().TakeDamage((d.magnitude > 0.01f ? d.normalized : Vector2.up) * damage, transform.position);
         }
     }
 }

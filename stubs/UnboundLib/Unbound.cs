@@ -64,7 +64,7 @@ namespace UnboundLib
         static readonly Dictionary<MonoBehaviour, HashSet<Tuple<int, string>>> pending = new Dictionary<MonoBehaviour, HashSet<Tuple<int, string>>>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static HashSet<Tuple<int, string>> GetPendingRequests(MonoBehaviour instance)
+        public static HashSet<Tuple<int, string>> GetPendingRequests(this MonoBehaviour instance)
         {
             if (!pending.TryGetValue(instance, out var set)) pending[instance] = set = new HashSet<Tuple<int, string>>();
             return set;

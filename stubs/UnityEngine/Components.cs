@@ -8,284 +8,246 @@ using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using UnityEngine.StandIn;
 
-namespace UnityEngine
+namespace UnityEngine;
+
+public class Collider2D : Behaviour
 {
-    public class Collider2D : Behaviour
+    public Vector2 offset { get; set; }
+    public bool isTrigger { get; set; }
+    internal virtual Vector2 LocalSize => Vector2.one;
+    public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>(true);
+    public Bounds bounds
     {
-        public Vector2 offset { get; set; }
-        public bool isTrigger { get; set; }
-        internal virtual Vector2 LocalSize => Vector2.one;
-        public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>(true);
-        public Bounds bounds
-        {
-            get
-            {
-                var p = transform.position;
-                return new Bounds(new Vector3(p.x + offset.x, p.y + offset.y, p.z), Vector3.Scale(LocalSize, transform.lossyScale));
-            }
-        }
-        public bool OverlapPoint(Vector2 point) { var b = bounds; return point.x >= b.min.x && point.x <= b.max.x && point.y >= b.min.y && point.y <= b.max.y; }
-    }
-    public class BoxCollider2D : Collider2D
-    {
-        public Vector2 size { get; set; } = Vector2.one;
-        internal override Vector2 LocalSize => size;
-    }
-    public class CircleCollider2D : Collider2D
-    {
-        public float radius { get; set; } = 0.5f;
-        internal override Vector2 LocalSize => Vector2.one * (radius * 2);
-    }
-
-    public enum ForceMode2D { Force = 0, Impulse = 1 }
-    public class Rigidbody2D : Component
-    {
-        public Vector2 velocity { get; set; }
-        public float angularVelocity { get; set; }
-        public float mass { get; set; } = 1;
-        public float gravityScale { get; set; } = 1;
-        public bool isKinematic { get; set; }
-        public bool simulated { get; set; } = true;
-        public Vector2 position { get => transform.position; set => transform.position = value; }
-        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) => velocity += force / mass * (mode == ForceMode2D.Impulse ? 1 : Time.fixedDeltaTime);
-        public void MovePosition(Vector2 position) => this.position = position;
-    }
-
-    public class Collision2D
-    {
-        public Collider2D collider { get; set; }
-        public Collider2D otherCollider { get; set; }
-        public Rigidbody2D rigidbody { get; set; }
-        public Rigidbody2D otherRigidbody { get; set; }
-        public Vector2 relativeVelocity { get; set; }
-        public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider?.gameObject;
-        public Transform transform => gameObject?.transform;
-    }
-
-    public struct RaycastHit2D
-    {
-        public Collider2D collider { get; internal set; }
-        public Vector2 point { get; internal set; }
-        public float distance { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
-    }
-
-    public static class Physics2D
-    {
-        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = Mathf.Infinity)
-        {
-            var d = direction.normalized;
-            var hits = new List<RaycastHit2D>();
-            foreach (Collider2D c in Engine.Find(typeof(Collider2D), false))
-            {
-                if (!c.enabled) continue;
-                var b = c.bounds;
-                float t0 = float.NegativeInfinity, t1 = float.PositiveInfinity;
-                bool miss = false;
-                for (int ax = 0; ax < 2; ax++)
-                {
-                    float o = ax == 0 ? origin.x : origin.y, v = ax == 0 ? d.x : d.y, lo = ax == 0 ? b.min.x : b.min.y, hi = ax == 0 ? b.max.x : b.max.y;
-                    if (Math.Abs(v) < 1e-9f) { miss |= o < lo || o > hi; continue; }
-                    float a = (lo - o) / v, e = (hi - o) / v;
-                    t0 = Math.Max(t0, Math.Min(a, e)); t1 = Math.Min(t1, Math.Max(a, e));
-                }
-                float t = Math.Max(t0, 0);
-                if (miss || t1 < t || t > distance) continue;
-                hits.Add(new RaycastHit2D { collider = c, distance = t, point = origin + d * t });
-            }
-            return hits.OrderBy(h => h.distance).ToArray();
-        }
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = Mathf.Infinity) => RaycastAll(origin, direction, distance).FirstOrDefault();
-    }
-
-    public class Renderer : Component
-    {
-        public bool enabled { get; set; } = true;
-        public Material material { get; set; }
-        public Material sharedMaterial { get => material; set => material = value; }
-        public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int sortingLayerID { get; set; }
-    }
-    public class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-    }
-    public class ParticleSystemRenderer : Renderer { }
-
-    public class Camera : Behaviour
-    {
-        float? asp;
-        public bool orthographic { get; set; } = true;
-        public float orthographicSize { get; set; } = 20;
-        public float aspect { get => asp ?? (float)Screen.width / Screen.height; set => asp = value; }
-        public static Camera main => Engine.Find(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-        public Vector3 ViewportToWorldPoint(Vector3 v)
+        get
         {
             var p = transform.position;
-            return new Vector3(p.x + (v.x * 2 - 1) * orthographicSize * aspect, p.y + (v.y * 2 - 1) * orthographicSize, p.z + v.z);
+            return new Bounds(new Vector3(p.x + offset.x, p.y + offset.y, p.z), Vector3.Scale(LocalSize, transform.lossyScale));
         }
-        public Vector3 WorldToViewportPoint(Vector3 w)
-        {
-            var p = transform.position;
-            return new Vector3(((w.x - p.x) / (orthographicSize * aspect) + 1) / 2, ((w.y - p.y) / orthographicSize + 1) / 2, w.z - p.z);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / Screen.width, s.y / Screen.height, s.z));
-        public Vector3 WorldToScreenPoint(Vector3 w) { var v = WorldToViewportPoint(w); return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z); }
     }
+}
+public class BoxCollider2D : Collider2D
+{
+    public Vector2 size { get; set; } = Vector2.one;
+    internal override Vector2 LocalSize => size;
+}
 
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-    public sealed class Canvas : Behaviour
-    {
-        public RenderMode renderMode { get; set; }
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public Camera worldCamera { get; set; }
-        public float scaleFactor { get; set; } = 1;
-    }
-    public sealed class CanvasGroup : Behaviour
-    {
-        public float alpha { get; set; } = 1;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-    }
+public enum ForceMode2D { Force = 0, Impulse = 1 }
+public class Rigidbody2D : Component
+{
+    public Vector2 velocity { get; set; }
+    public Vector2 position { get => transform.position; set => transform.position = value; }
+    public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) => velocity += force * (mode == ForceMode2D.Impulse ? 1 : Time.fixedDeltaTime);
+}
 
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public sealed class ParticleSystem : Component
-    {
-        MinMaxGradient color = Color.white;
-        MinMaxCurve size = 1, lifetime = 5, speed = 5, rate = 10, rateDist;
-        ParticleSystemSimulationSpace space;
-        bool emit = true, shapeOn = true, playing, loop = true;
-        float duration = 5;
-        public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
-        public ShapeModule shape => new ShapeModule(this);
-        public bool isPlaying => playing;
-        public void Play() => playing = true;
-        public void Stop() => playing = false;
+public class Collision2D
+{
+    public Collider2D collider { get; set; }
+    public Rigidbody2D rigidbody { get; set; }
+    public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider?.gameObject;
+    public Transform transform => gameObject?.transform;
+}
 
-        public struct MinMaxCurve
-        {
-            public float constant { get; set; }
-            public MinMaxCurve(float constant) { this.constant = constant; }
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-        }
-        public struct MinMaxGradient
-        {
-            public Color color { get; set; }
-            public MinMaxGradient(Color color) { this.color = color; }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-        }
-        public struct MainModule
-        {
-            readonly ParticleSystem p;
-            internal MainModule(ParticleSystem p) { this.p = p; }
-            public MinMaxGradient startColor { get => p.color; set => p.color = value; }
-            public MinMaxCurve startSize { get => p.size; set => p.size = value; }
-            public MinMaxCurve startLifetime { get => p.lifetime; set => p.lifetime = value; }
-            public MinMaxCurve startSpeed { get => p.speed; set => p.speed = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => p.space; set => p.space = value; }
-            public float duration { get => p.duration; set => p.duration = value; }
-            public bool loop { get => p.loop; set => p.loop = value; }
-        }
-        public struct EmissionModule
-        {
-            readonly ParticleSystem p;
-            internal EmissionModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get => p.emit; set => p.emit = value; }
-            public MinMaxCurve rateOverTime { get => p.rate; set => p.rate = value; }
-            public MinMaxCurve rateOverDistance { get => p.rateDist; set => p.rateDist = value; }
-        }
-        public struct ShapeModule
-        {
-            readonly ParticleSystem p;
-            internal ShapeModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get => p.shapeOn; set => p.shapeOn = value; }
-        }
-    }
+public struct RaycastHit2D
+{
+    public Collider2D collider { get; internal set; }
+    public Vector2 point { get; internal set; }
+    public float distance { get; internal set; }
+    public Transform transform => collider != null ? collider.transform : null;
+    public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
+    public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
+}
 
-    public class Shader : Object
+public static class Physics2D
+{
+    public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = Mathf.Infinity)
     {
-        static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
-        Shader() { }
-        public static Shader Find(string name)
+        var d = direction.normalized;
+        var hits = new List<RaycastHit2D>();
+        foreach (Collider2D c in Engine.Find(typeof(Collider2D), false))
         {
-            if (!found.TryGetValue(name, out var s) || s == null) found[name] = s = new Shader { nm = name };
-            return s;
-        }
-    }
-    public class Material : Object
-    {
-        public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
-        public Material(Shader shader)
-        {
-            if (shader == null) throw new ArgumentNullException(nameof(shader));
-            this.shader = shader; nm = shader.nm;
-        }
-        public Material(Material source) { shader = source.shader; color = source.color; nm = source.nm; }
-    }
-    public class Texture : Object
-    {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
-    }
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-    }
-    public sealed class Sprite : Object
-    {
-        public Texture2D texture { get; set; }
-    }
-
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var o = (ScriptableObject)Activator.CreateInstance(type, true);
-            Engine.Awake(o);
-            return o;
-        }
-    }
-
-    public sealed class AssetBundle : Object
-    {
-        byte[] data;
-        public static AssetBundle LoadFromMemory(byte[] binary) => binary == null || binary.Length == 0 ? null : new AssetBundle { data = binary };
-        public Object[] LoadAllAssets() => new Object[0];
-        public T[] LoadAllAssets<T>() where T : Object => new T[0];
-        public T LoadAsset<T>(string name) where T : Object => null;
-        public Object LoadAsset(string name) => null;
-        public string[] GetAllAssetNames() => new string[0];
-        public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
-    }
-
-    public static class Resources
-    {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.Find(typeof(T), true).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Engine.Find(type, true).ToArray();
-    }
-
-    public static class JsonUtility
-    {
-        static JsonSerializerOptions Options(bool indent) => new JsonSerializerOptions
-        {
-            IncludeFields = true, WriteIndented = indent, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
-            TypeInfoResolver = new DefaultJsonTypeInfoResolver
+            if (!c.enabled) continue;
+            var b = c.bounds;
+            float t0 = float.NegativeInfinity, t1 = float.PositiveInfinity;
+            bool miss = false;
+            for (int ax = 0; ax < 2; ax++)
             {
-                Modifiers = { ti => { if (ti.Kind == JsonTypeInfoKind.Object) foreach (var p in ti.Properties.Where(p => !(p.AttributeProvider is FieldInfo)).ToList()) ti.Properties.Remove(p); } }
+                float o = ax == 0 ? origin.x : origin.y, v = ax == 0 ? d.x : d.y, lo = ax == 0 ? b.min.x : b.min.y, hi = ax == 0 ? b.max.x : b.max.y;
+                if (Math.Abs(v) < 1e-9f) { miss |= o < lo || o > hi; continue; }
+                float a = (lo - o) / v, e = (hi - o) / v;
+                t0 = Math.Max(t0, Math.Min(a, e)); t1 = Math.Min(t1, Math.Max(a, e));
             }
-        };
-        static readonly JsonSerializerOptions plain = Options(false), pretty = Options(true);
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : plain);
-        public static object FromJson(string json, Type type) => string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize(json, type, plain);
-        public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, plain);
+            float t = Math.Max(t0, 0);
+            if (miss || t1 < t || t > distance) continue;
+            hits.Add(new RaycastHit2D { collider = c, distance = t, point = origin + d * t });
+        }
+        return hits.OrderBy(h => h.distance).ToArray();
     }
+}
+
+public class Renderer : Component
+{
+    public bool enabled { get; set; } = true;
+    public Material material { get; set; }
+    public Material sharedMaterial { get => material; set => material = value; }
+    public int sortingOrder { get; set; }
+    public string sortingLayerName { get; set; } = "Default";
+}
+public class SpriteRenderer : Renderer
+{
+    public Sprite sprite { get; set; }
+    public Color color { get; set; } = Color.white;
+}
+public class ParticleSystemRenderer : Renderer { }
+
+public class Camera : Behaviour
+{
+    float? asp;
+    public bool orthographic { get; set; } = true;
+    public float orthographicSize { get; set; } = 20;
+    public float aspect { get => asp ?? (float)Screen.width / Screen.height; set => asp = value; }
+    public Vector3 ViewportToWorldPoint(Vector3 v)
+    {
+        var p = transform.position;
+        return new Vector3(p.x + (v.x * 2 - 1) * orthographicSize * aspect, p.y + (v.y * 2 - 1) * orthographicSize, p.z + v.z);
+    }
+}
+
+public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+public sealed class Canvas : Behaviour
+{
+    public RenderMode renderMode { get; set; }
+    public int sortingOrder { get; set; }
+    public Camera worldCamera { get; set; }
+}
+public sealed class CanvasGroup : Behaviour
+{
+    public float alpha { get; set; } = 1;
+    public bool interactable { get; set; } = true;
+    public bool blocksRaycasts { get; set; } = true;
+}
+
+public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+public sealed class ParticleSystem : Component
+{
+    MinMaxGradient color = Color.white;
+    MinMaxCurve size = 1, lifetime = 5, rate = 10, rateDist;
+    ParticleSystemSimulationSpace space;
+    bool emit = true, shapeOn = true, playing;
+    public MainModule main => new MainModule(this);
+    public EmissionModule emission => new EmissionModule(this);
+    public ShapeModule shape => new ShapeModule(this);
+    public bool isPlaying => playing;
+    public void Play() => playing = true;
+    public void Stop() => playing = false;
+
+    public struct MinMaxCurve
+    {
+        public float constant { get; set; }
+        public MinMaxCurve(float constant) { this.constant = constant; }
+        public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+    }
+    public struct MinMaxGradient
+    {
+        public Color color { get; set; }
+        public MinMaxGradient(Color color) { this.color = color; }
+        public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+    }
+    public struct MainModule
+    {
+        readonly ParticleSystem p;
+        internal MainModule(ParticleSystem p) { this.p = p; }
+        public MinMaxGradient startColor { get => p.color; set => p.color = value; }
+        public MinMaxCurve startSize { get => p.size; set => p.size = value; }
+        public MinMaxCurve startLifetime { get => p.lifetime; set => p.lifetime = value; }
+        public ParticleSystemSimulationSpace simulationSpace { get => p.space; set => p.space = value; }
+    }
+    public struct EmissionModule
+    {
+        readonly ParticleSystem p;
+        internal EmissionModule(ParticleSystem p) { this.p = p; }
+        public bool enabled { get => p.emit; set => p.emit = value; }
+        public MinMaxCurve rateOverTime { get => p.rate; set => p.rate = value; }
+        public MinMaxCurve rateOverDistance { get => p.rateDist; set => p.rateDist = value; }
+    }
+    public struct ShapeModule
+    {
+        readonly ParticleSystem p;
+        internal ShapeModule(ParticleSystem p) { this.p = p; }
+        public bool enabled { get => p.shapeOn; set => p.shapeOn = value; }
+    }
+}
+
+public class Shader : Object
+{
+    static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
+    Shader() { }
+    public static Shader Find(string name)
+    {
+        if (!found.TryGetValue(name, out var s) || s == null) found[name] = s = new Shader { nm = name };
+        return s;
+    }
+}
+public class Material : Object
+{
+    public Shader shader { get; set; }
+    public Color color { get; set; } = Color.white;
+    public Material(Shader shader)
+    {
+        if (shader == null) throw new ArgumentNullException(nameof(shader));
+        this.shader = shader; nm = shader.nm;
+    }
+    public Material(Material source) { shader = source.shader; color = source.color; nm = source.nm; }
+}
+public class Texture2D : Object
+{
+    public int width { get; set; }
+    public int height { get; set; }
+    public Texture2D(int width, int height) { this.width = width; this.height = height; }
+}
+public sealed class Sprite : Object
+{
+    public Texture2D texture { get; set; }
+}
+
+public class ScriptableObject : Object
+{
+    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+    public static ScriptableObject CreateInstance(Type type)
+    {
+        var o = (ScriptableObject)Activator.CreateInstance(type, true);
+        Engine.Awake(o);
+        return o;
+    }
+}
+
+public sealed class AssetBundle : Object
+{
+    byte[] data;
+    public static AssetBundle LoadFromMemory(byte[] binary) => binary == null || binary.Length == 0 ? null : new AssetBundle { data = binary };
+    public Object[] LoadAllAssets() => new Object[0];
+    public T LoadAsset<T>(string name) where T : Object => null;
+    public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
+}
+
+public static class Resources
+{
+    public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.Find(typeof(T), true).Cast<T>().ToArray();
+    public static Object[] FindObjectsOfTypeAll(Type type) => Engine.Find(type, true).ToArray();
+}
+
+public static class JsonUtility
+{
+    static JsonSerializerOptions Options(bool indent) => new JsonSerializerOptions
+    {
+        IncludeFields = true, WriteIndented = indent, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
+        TypeInfoResolver = new DefaultJsonTypeInfoResolver
+        {
+            Modifiers = { ti => { if (ti.Kind == JsonTypeInfoKind.Object) foreach (var p in ti.Properties.Where(p => !(p.AttributeProvider is FieldInfo)).ToList()) ti.Properties.Remove(p); } }
+        }
+    };
+    static readonly JsonSerializerOptions plain = Options(false), pretty = Options(true);
+    public static string ToJson(object obj) => ToJson(obj, false);
+    public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : plain);
+    public static object FromJson(string json, Type type) => string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize(json, type, plain);
+    public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, plain);
 }

@@ -7,584 +7,381 @@ using System.Reflection;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
-namespace UnityEngine.StandIn
+namespace UnityEngine.StandIn;
+
+public static class Engine
 {
-    public static class Engine
+    internal static readonly List<Object> objects = new List<Object>();
+    internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+    internal static readonly List<Coroutine> routines = new List<Coroutine>();
+    static readonly List<(Object o, double due)> pending = new List<(Object, double)>();
+    internal static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>(), nextKeys = new HashSet<KeyCode>();
+    static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
+    internal static double time, dt, unscaledTime, unscaledDt, fixedTime;
+    internal static float timeScale, fixedDt;
+    internal static int frameCount, width, height, sceneIds;
+    internal static bool inFrame, inFixed;
+    internal static Scene active, ddol = new Scene(-1, "DontDestroyOnLoad");
+    static Scene? loading;
+
+    static Engine() { Init(); }
+    static void Init()
     {
-        internal static readonly List<Object> objects = new List<Object>();
-        internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
-        internal static readonly List<Coroutine> routines = new List<Coroutine>();
-        static readonly List<(Object o, double due)> pending = new List<(Object, double)>();
-        internal static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>(), nextKeys = new HashSet<KeyCode>();
-        static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
-        internal static double time, dt, unscaledTime, unscaledDt, fixedTime;
-        internal static float timeScale, fixedDt;
-        internal static int frameCount, width, height, sceneIds;
-        internal static bool inFrame, inFixed;
-        internal static Scene active, ddol = new Scene(-1, "DontDestroyOnLoad");
-        static Scene? loading;
+        time = dt = unscaledTime = unscaledDt = fixedTime = 0; timeScale = 1; fixedDt = 0.02f; frameCount = 0;
+        width = 1920; height = 1080;
+        active = new Scene(++sceneIds, "Init");
+        Scripting.GarbageCollector.mode = Scripting.GarbageCollector.Mode.Enabled;
+    }
 
-        static Engine() { Init(); }
-        static void Init()
-        {
-            time = dt = unscaledTime = unscaledDt = fixedTime = 0; timeScale = 1; fixedDt = 0.02f; frameCount = 0;
-            width = 1920; height = 1080;
-            active = new Scene(++sceneIds, "Init");
-            Scripting.GarbageCollector.mode = Scripting.GarbageCollector.Mode.Enabled;
-        }
+    internal static Scene NewObjectScene => loading ?? active;
 
-        internal static Scene NewObjectScene => loading ?? active;
-
-        /// <summary>Runs one frame: Start, FixedUpdate steps, Update, coroutines, LateUpdate, deferred destroys.</summary>
-        public static void Frame(float dt)
+    public static void Frame(float dt)
+    {
+        if (inFrame) throw new InvalidOperationException("Engine.Frame is already running");
+        inFrame = true;
+        try
         {
-            if (inFrame) throw new InvalidOperationException("Engine.Frame is already running");
-            inFrame = true;
-            try
-            {
-                frameCount++;
-                keys.Clear(); keys.UnionWith(nextKeys); nextKeys.Clear();
-                unscaledDt = dt; unscaledTime += dt;
-                Engine.dt = dt * timeScale; time += Engine.dt;
-                foreach (var b in behaviours.ToArray())
-                    if (b.live && !b.started && b.state == 0) { b.started = true; Send(b, "Start"); }
-                while (fixedTime + fixedDt <= time + 1e-6)
-                {
-                    fixedTime += fixedDt;
-                    inFixed = true; Phase("FixedUpdate"); inFixed = false;
-                }
-                Phase("Update");
-                foreach (var c in routines.ToArray()) Tick(c);
-                Phase("LateUpdate");
-                for (int i = 0; i < pending.Count; i++)
-                    if (pending[i].due <= time + 1e-6) { var o = pending[i].o; pending.RemoveAt(i--); DestroyNow(o); }
-                objects.RemoveAll(o => o.state == 2);
-                behaviours.RemoveAll(o => o.state == 2);
-                routines.RemoveAll(c => c.done);
-                keys.Clear();
-            }
-            finally { inFrame = inFixed = false; }
-        }
-
-        /// <summary>Runs frames of dt until that much (unscaled) time has passed.</summary>
-        public static void Run(float seconds, float dt = 0.02f)
-        {
-            for (double t = 0; t < seconds - 1e-6; t += dt) Frame(dt);
-        }
-
-        /// <summary>Destroys every object, forgets registered scenes and keys, time back to 0, timeScale 1, screen 1920x1080.</summary>
-        public static void Reset()
-        {
-            if (inFrame) throw new InvalidOperationException("Engine.Reset inside a frame");
-            foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null).ToList()) DestroyNow(g);
-            foreach (var o in objects) o.state = 2;
-            objects.Clear(); behaviours.Clear(); routines.Clear(); pending.Clear(); keys.Clear(); nextKeys.Clear(); scenes.Clear();
-            loading = null;
-            Init();
-        }
-
-        /// <summary>Input.GetKeyDown(key) is true during the next frame.</summary>
-        public static void PressKey(KeyCode key) => nextKeys.Add(key);
-        public static void SetScreen(int w, int h) { width = w; height = h; }
-        /// <summary>SceneManager.LoadScene(name) runs build after clearing the old scene, then fires sceneLoaded.</summary>
-        public static void RegisterScene(string name, Action build) => scenes[name] = build;
-        /// <summary>Takes a root object out of every scene, as a prefab or loaded asset is: no messages, not found by Find*, scene invalid.</summary>
-        public static GameObject MakeAsset(GameObject go) { SetScene(go, default); Sync(go); return go; }
-
-        // ---- messages ----
-        static readonly Dictionary<(Type, string), MethodInfo> msgs = new Dictionary<(Type, string), MethodInfo>();
-        static MethodInfo Msg(Type t, string name, int args)
-        {
-            if (msgs.TryGetValue((t, name), out var m)) return m;
-            for (var b = t; b != null && b.Assembly != typeof(Object).Assembly && m == null; b = b.BaseType)
-                m = b.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .FirstOrDefault(x => x.Name == name && !x.IsAbstract && x.GetParameters().Length == args);
-            return msgs[(t, name)] = m;
-        }
-        internal static void Send(MonoBehaviour b, string name) => Invoke(b, Msg(b.GetType(), name, 0), null, name == "Start");
-        internal static void Send(MonoBehaviour b, string name, object arg)
-        {
-            var m = b.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(x => x.Name == name && x.GetParameters().Length <= 1);
-            if (m != null) Invoke(b, m, m.GetParameters().Length == 0 ? null : new[] { arg }, false);
-        }
-        static void Invoke(object target, MethodInfo m, object[] args, bool routine)
-        {
-            if (m == null) return;
-            try
-            {
-                var r = m.Invoke(target, args);
-                if (routine && r is IEnumerator e && target is MonoBehaviour mb) mb.StartCoroutine(e);
-            }
-            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
-            catch (Exception ex) { Debug.LogException(ex); }
-        }
-        internal static void Awake(Object o) => Invoke(o, Msg(o.GetType(), "Awake", 0), null, false);
-        static void Phase(string name)
-        {
+            frameCount++;
+            keys.Clear(); keys.UnionWith(nextKeys); nextKeys.Clear();
+            unscaledDt = dt; unscaledTime += dt;
+            Engine.dt = dt * timeScale; time += Engine.dt;
             foreach (var b in behaviours.ToArray())
-                if (b.state == 0 && b.started && b.live && b.isActiveAndEnabled) Send(b, name);
+                if (b.live && !b.started && b.state == 0) { b.started = true; Send(b, "Start"); }
+            while (fixedTime + fixedDt <= time + 1e-6)
+            {
+                fixedTime += fixedDt;
+                inFixed = true; Phase("FixedUpdate"); inFixed = false;
+            }
+            Phase("Update");
+            foreach (var c in routines.ToArray()) Tick(c);
+            Phase("LateUpdate");
+            for (int i = 0; i < pending.Count; i++)
+                if (pending[i].due <= time + 1e-6) { var o = pending[i].o; pending.RemoveAt(i--); DestroyNow(o); }
+            objects.RemoveAll(o => o.state == 2);
+            behaviours.RemoveAll(o => o.state == 2);
+            routines.RemoveAll(c => c.done);
+            keys.Clear();
         }
+        finally { inFrame = inFixed = false; }
+    }
 
-        // ---- activation ----
-        internal static Component Add(GameObject g, Type t)
-        {
-            if (typeof(RectTransform).IsAssignableFrom(t) || typeof(UnityEngine.EventSystems.UIBehaviour).IsAssignableFrom(t) || t == typeof(Canvas)) MakeRect(g);
-            if (typeof(Transform).IsAssignableFrom(t)) return g.tf;
-            foreach (RequireComponent r in t.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var rt in new[] { r.m_Type0, r.m_Type1 })
-                    if (rt != null && g.GetComponent(rt) == null) Add(g, rt);
-            var c = (Component)Activator.CreateInstance(t, true);
-            c.go = g; g.comps.Add(c);
-            if (c is MonoBehaviour m) behaviours.Add(m);
-            Sync(g);
-            return c;
-        }
-        static void MakeRect(GameObject g)
-        {
-            var o = g.tf;
-            if (o is RectTransform) return;
-            var r = new RectTransform { go = g, par = o.par, lp = o.lp, ls = o.ls, lr = o.lr };
-            r.kids.AddRange(o.kids);
-            foreach (var k in r.kids) k.par = r;
-            if (o.par is not null) o.par.kids[o.GetSiblingIndex()] = r;
-            g.comps[0] = r; o.state = 2;
-        }
-        internal static void Sync(GameObject root)
-        {
-            foreach (var g in root.Tree(true))
-            {
-                bool act = g.state == 0 && g.activeInHierarchy && g.sc.IsValid();
-                foreach (var c in g.comps.ToArray())
-                    if (c is MonoBehaviour m && m.state == 0)
-                    {
-                        if (act && !m.awoken) { m.awoken = true; Send(m, "Awake"); }
-                        Refresh(m);
-                        if (!m.go.activeInHierarchy) m.StopAllCoroutines();
-                    }
-            }
-        }
-        internal static void Refresh(MonoBehaviour m)
-        {
-            bool want = m.state != 2 && m.awoken && m.on_ && m.go.activeInHierarchy && m.go.sc.IsValid();
-            if (want == m.live) return;
-            m.live = want;
-            Send(m, want ? "OnEnable" : "OnDisable");
-        }
-        static void SetScene(GameObject g, Scene s) { foreach (var x in g.Tree(true)) x.sc = s; }
-        internal static void Reparent(Transform t, Transform p, bool stays)
-        {
-            if (p is not null && p.IsChildOf(t)) { Debug.LogError($"Cannot make '{t.go.nm}' a child of its own descendant"); return; }
-            Vector3 wp = t.position, ws = t.lossyScale;
-            if (t.par is not null) t.par.kids.RemoveAt(t.GetSiblingIndex());
-            t.par = p;
-            if (p is not null) { p.kids.Add(t); SetScene(t.go, p.go.sc); }
-            if (stays)
-            {
-                t.lp = p is null ? wp : wp - p.position;
-                var s = p is null ? Vector3.one : p.lossyScale;
-                t.ls = new Vector3(s.x == 0 ? 0 : ws.x / s.x, s.y == 0 ? 0 : ws.y / s.y, s.z == 0 ? 0 : ws.z / s.z);
-            }
-            Sync(t.go);
-        }
-        internal static void KeepOnLoad(Object o)
-        {
-            var g = o as GameObject ?? (o as Component)?.go;
-            if (g is null) return;
-            if (g.tf.par is not null) { Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects."); return; }
-            SetScene(g, ddol);
-        }
+    public static void Run(float seconds, float dt = 0.02f)
+    {
+        for (double t = 0; t < seconds - 1e-6; t += dt) Frame(dt);
+    }
 
-        // ---- destruction ----
-        internal static void DestroyLater(Object o, float t)
-        {
-            if (o is null || o.state != 0 || pending.Any(p => ReferenceEquals(p.o, o))) return;
-            pending.Add((o, time + t));
-        }
-        internal static void DestroyNow(Object o)
-        {
-            if (o is null || o.state != 0) return;
-            if (o is Transform tr && tr.go is not null) { Debug.LogError("Destroying the transform component is not permitted. Cause: The transform of GameObject '" + tr.go.nm + "'."); return; }
-            if (o is GameObject g)
-            {
-                var all = g.Tree(true);
-                foreach (var x in all) x.state = 1;
-                var ms = all.SelectMany(x => x.comps.OfType<MonoBehaviour>()).ToList();
-                foreach (var m in ms) if (m.live) { m.live = false; Send(m, "OnDisable"); }
-                foreach (var m in ms) if (m.awoken) Send(m, "OnDestroy");
-                if (g.tf.par is not null) { g.tf.par.kids.RemoveAt(g.tf.GetSiblingIndex()); g.tf.par = null; }
-                foreach (var x in all) { foreach (var c in x.comps) Kill(c); Kill(x); }
-            }
-            else if (o is Component c)
-            {
-                c.state = 1;
-                if (c is MonoBehaviour m) { if (m.live) { m.live = false; Send(m, "OnDisable"); } if (m.awoken) Send(m, "OnDestroy"); }
-                c.go?.comps.Remove(c);
-                Kill(c);
-            }
-            else Kill(o);
-        }
-        static void Kill(Object o)
-        {
-            o.state = 2;
-            if (o is MonoBehaviour m) m.StopAllCoroutines();
-        }
+    public static void Reset()
+    {
+        if (inFrame) throw new InvalidOperationException("Engine.Reset inside a frame");
+        foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null).ToList()) DestroyNow(g);
+        foreach (var o in objects) o.state = 2;
+        objects.Clear(); behaviours.Clear(); routines.Clear(); pending.Clear(); keys.Clear(); nextKeys.Clear(); scenes.Clear();
+        loading = null;
+        Init();
+    }
 
-        // ---- finding ----
-        internal static IEnumerable<Object> Find(Type t, bool all)
-        {
-            foreach (var o in objects.ToArray())
-            {
-                if (o.state != 0 || !t.IsInstanceOfType(o)) continue;
-                var g = o as GameObject ?? (o as Component)?.go;
-                if (all || g is null || g.sc.IsValid() && g.activeInHierarchy) yield return o;
-            }
-        }
+    public static void PressKey(KeyCode key) => nextKeys.Add(key);
+    public static void SetScreen(int w, int h) { width = w; height = h; }
+    public static void RegisterScene(string name, Action build) => scenes[name] = build;
+    public static GameObject MakeAsset(GameObject go) { SetScene(go, default); Sync(go); return go; }
 
-        // ---- coroutines ----
-        internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
+    // ---- messages ----
+    static readonly Dictionary<(Type, string), MethodInfo> msgs = new Dictionary<(Type, string), MethodInfo>();
+    static MethodInfo Msg(Type t, string name, int args)
+    {
+        if (msgs.TryGetValue((t, name), out var m)) return m;
+        for (var b = t; b != null && b.Assembly != typeof(Object).Assembly && m == null; b = b.BaseType)
+            m = b.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                .FirstOrDefault(x => x.Name == name && !x.IsAbstract && x.GetParameters().Length == args);
+        return msgs[(t, name)] = m;
+    }
+    internal static void Send(MonoBehaviour b, string name) => Invoke(b, Msg(b.GetType(), name, 0), null, name == "Start");
+    static void Invoke(object target, MethodInfo m, object[] args, bool routine)
+    {
+        if (m == null) return;
+        try
         {
-            if (routine == null) throw new NullReferenceException("routine is null");
-            if (!owner.go.activeInHierarchy)
-            {
-                Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.go.nm}' is inactive!");
-                return null;
-            }
-            var c = new Coroutine { owner = owner, root = routine };
-            c.stack.Push(routine);
-            owner.routines.Add(c); routines.Add(c);
-            Step(c);
-            return c;
+            var r = m.Invoke(target, args);
+            if (routine && r is IEnumerator e && target is MonoBehaviour mb) mb.StartCoroutine(e);
         }
-        static void Tick(Coroutine c)
+        catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
+        catch (Exception ex) { Debug.LogException(ex); }
+    }
+    internal static void Awake(Object o) => Invoke(o, Msg(o.GetType(), "Awake", 0), null, false);
+    static void Phase(string name)
+    {
+        foreach (var b in behaviours.ToArray())
+            if (b.state == 0 && b.started && b.live && b.isActiveAndEnabled) Send(b, name);
+    }
+
+    // ---- activation ----
+    internal static Component Add(GameObject g, Type t)
+    {
+        if (typeof(RectTransform).IsAssignableFrom(t) || typeof(UnityEngine.EventSystems.UIBehaviour).IsAssignableFrom(t) || t == typeof(Canvas)) MakeRect(g);
+        if (typeof(Transform).IsAssignableFrom(t)) return g.tf;
+        foreach (RequireComponent r in t.GetCustomAttributes(typeof(RequireComponent), true))
+            if (g.GetComponent(r.m_Type0) == null) Add(g, r.m_Type0);
+        var c = (Component)Activator.CreateInstance(t, true);
+        c.go = g; g.comps.Add(c);
+        if (c is MonoBehaviour m) behaviours.Add(m);
+        Sync(g);
+        return c;
+    }
+    static void MakeRect(GameObject g)
+    {
+        var o = g.tf;
+        if (o is RectTransform) return;
+        var r = new RectTransform { go = g, par = o.par, lp = o.lp, ls = o.ls, lr = o.lr };
+        r.kids.AddRange(o.kids);
+        foreach (var k in r.kids) k.par = r;
+        if (o.par is not null) o.par.kids[o.GetSiblingIndex()] = r;
+        g.comps[0] = r; o.state = 2;
+    }
+    internal static void Sync(GameObject root)
+    {
+        foreach (var g in root.Tree(true))
         {
-            if (c.done || c.frame == frameCount) return;
-            if (c.owner.state == 2 || !c.owner.go.activeInHierarchy) { c.done = true; return; }
-            if (c.wait != null) { if (!c.wait.done) return; c.wait = null; }
-            if (c.until >= 0) { if (time + 1e-6 < c.until) return; c.until = -1; }
-            Step(c);
-        }
-        static void Step(Coroutine c)
-        {
-            c.frame = frameCount;
-            while (c.stack.Count > 0 && !c.done)
-            {
-                var e = c.stack.Peek();
-                bool more;
-                try { more = e.MoveNext(); }
-                catch (Exception ex) { c.done = true; Debug.LogException(ex); break; }
-                if (!more) { c.stack.Pop(); continue; }
-                switch (e.Current)
+            bool act = g.state == 0 && g.activeInHierarchy && g.sc.IsValid();
+            foreach (var c in g.comps.ToArray())
+                if (c is MonoBehaviour m && m.state == 0)
                 {
-                    case IEnumerator n: c.stack.Push(n); continue;
-                    case Coroutine k: c.wait = k; return;
-                    case WaitForSeconds w: c.until = time + w.seconds; return;
-                    default: return;
+                    if (act && !m.awoken) { m.awoken = true; Send(m, "Awake"); }
+                    Refresh(m);
+                    if (!m.go.activeInHierarchy) m.StopAllCoroutines();
                 }
-            }
-            c.done = true;
-            c.owner.routines.Remove(c);
         }
+    }
+    internal static void Refresh(MonoBehaviour m)
+    {
+        bool want = m.state != 2 && m.awoken && m.on_ && m.go.activeInHierarchy && m.go.sc.IsValid();
+        if (want == m.live) return;
+        m.live = want;
+        Send(m, want ? "OnEnable" : "OnDisable");
+    }
+    static void SetScene(GameObject g, Scene s) { foreach (var x in g.Tree(true)) x.sc = s; }
+    internal static void Reparent(Transform t, Transform p, bool stays)
+    {
+        if (p is not null && p.IsChildOf(t)) { Debug.LogError($"Cannot make '{t.go.nm}' a child of its own descendant"); return; }
+        Vector3 wp = t.position, ws = t.lossyScale;
+        if (t.par is not null) t.par.kids.RemoveAt(t.GetSiblingIndex());
+        t.par = p;
+        if (p is not null) { p.kids.Add(t); SetScene(t.go, p.go.sc); }
+        if (stays)
+        {
+            t.lp = p is null ? wp : wp - p.position;
+            var s = p is null ? Vector3.one : p.lossyScale;
+            t.ls = new Vector3(s.x == 0 ? 0 : ws.x / s.x, s.y == 0 ? 0 : ws.y / s.y, s.z == 0 ? 0 : ws.z / s.z);
+        }
+        Sync(t.go);
+    }
+    internal static void KeepOnLoad(Object o)
+    {
+        var g = o as GameObject ?? (o as Component)?.go;
+        if (g is null) return;
+        if (g.tf.par is not null) { Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects."); return; }
+        SetScene(g, ddol);
+    }
 
-        // ---- cloning ----
-        static readonly object Skip = new object();
-        static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
-        static readonly Type[] bases = { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform) };
-        static FieldInfo[] Fields(Type t)
+    // ---- destruction ----
+    internal static void DestroyLater(Object o, float t)
+    {
+        if (o is null || o.state != 0 || pending.Any(p => ReferenceEquals(p.o, o))) return;
+        pending.Add((o, time + t));
+    }
+    internal static void DestroyNow(Object o)
+    {
+        if (o is null || o.state != 0) return;
+        if (o is Transform tr && tr.go is not null) { Debug.LogError("Destroying the transform component is not permitted. Cause: The transform of GameObject '" + tr.go.nm + "'."); return; }
+        if (o is GameObject g)
         {
-            if (fieldCache.TryGetValue(t, out var f)) return f;
-            var l = new List<FieldInfo>();
-            for (var b = t; b != null && !bases.Contains(b); b = b.BaseType)
-                l.AddRange(b.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(x =>
-                    (x.Attributes & FieldAttributes.NotSerialized) == 0 && !x.IsInitOnly && !typeof(Delegate).IsAssignableFrom(x.FieldType) &&
-                    (x.IsPublic || x.IsDefined(typeof(SerializeField)) || x.DeclaringType.Assembly == typeof(Object).Assembly)));
-            return fieldCache[t] = l.ToArray();
+            var all = g.Tree(true);
+            foreach (var x in all) x.state = 1;
+            var ms = all.SelectMany(x => x.comps.OfType<MonoBehaviour>()).ToList();
+            foreach (var m in ms) if (m.live) { m.live = false; Send(m, "OnDisable"); }
+            foreach (var m in ms) if (m.awoken) Send(m, "OnDestroy");
+            if (g.tf.par is not null) { g.tf.par.kids.RemoveAt(g.tf.GetSiblingIndex()); g.tf.par = null; }
+            foreach (var x in all) { foreach (var c in x.comps) Kill(c); Kill(x); }
         }
-        static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth)
+        else if (o is Component c)
         {
-            foreach (var f in Fields(src.GetType()))
+            c.state = 1;
+            if (c is MonoBehaviour m) { if (m.live) { m.live = false; Send(m, "OnDisable"); } if (m.awoken) Send(m, "OnDestroy"); }
+            c.go?.comps.Remove(c);
+            Kill(c);
+        }
+        else Kill(o);
+    }
+    static void Kill(Object o)
+    {
+        o.state = 2;
+        if (o is MonoBehaviour m) m.StopAllCoroutines();
+    }
+
+    // ---- finding ----
+    internal static IEnumerable<Object> Find(Type t, bool all)
+    {
+        foreach (var o in objects.ToArray())
+        {
+            if (o.state != 0 || !t.IsInstanceOfType(o)) continue;
+            var g = o as GameObject ?? (o as Component)?.go;
+            if (all || g is null || g.sc.IsValid() && g.activeInHierarchy) yield return o;
+        }
+    }
+
+    // ---- coroutines ----
+    internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
+    {
+        if (routine == null) throw new NullReferenceException("routine is null");
+        if (!owner.go.activeInHierarchy)
+        {
+            Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.go.nm}' is inactive!");
+            return null;
+        }
+        var c = new Coroutine { owner = owner, root = routine };
+        c.stack.Push(routine);
+        owner.routines.Add(c); routines.Add(c);
+        Step(c);
+        return c;
+    }
+    static void Tick(Coroutine c)
+    {
+        if (c.done || c.frame == frameCount) return;
+        if (c.owner.state == 2 || !c.owner.go.activeInHierarchy) { c.done = true; return; }
+        if (c.wait != null) { if (!c.wait.done) return; c.wait = null; }
+        if (c.until >= 0) { if (time + 1e-6 < c.until) return; c.until = -1; }
+        Step(c);
+    }
+    static void Step(Coroutine c)
+    {
+        c.frame = frameCount;
+        while (c.stack.Count > 0 && !c.done)
+        {
+            var e = c.stack.Peek();
+            bool more;
+            try { more = e.MoveNext(); }
+            catch (Exception ex) { c.done = true; Debug.LogException(ex); break; }
+            if (!more) { c.stack.Pop(); continue; }
+            switch (e.Current)
             {
-                var v = Copy(f.GetValue(src), map, depth);
-                if (v != Skip) f.SetValue(dst, v);
+                case IEnumerator n: c.stack.Push(n); continue;
+                case Coroutine k: c.wait = k; return;
+                case WaitForSeconds w: c.until = time + w.seconds; return;
+                default: return;
             }
         }
-        static object Copy(object v, Dictionary<Object, Object> map, int depth)
-        {
-            switch (v)
-            {
-                case null: return null;
-                case Object o: return map.TryGetValue(o, out var m) ? m : o;
-                case string _: case ValueType _: return v;
-                case UnityEventBase _: return Activator.CreateInstance(v.GetType(), true);
-                case Array a:
-                    var na = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
-                    for (int i = 0; i < a.Length; i++) { var x = Copy(a.GetValue(i), map, depth + 1); na.SetValue(x == Skip ? a.GetValue(i) : x, i); }
-                    return na;
-                case IList l when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>):
-                    var nl = (IList)Activator.CreateInstance(v.GetType());
-                    foreach (var e in l) { var x = Copy(e, map, depth + 1); nl.Add(x == Skip ? e : x); }
-                    return nl;
-            }
-            var t = v.GetType();
-            if (depth > 7 || (t.Attributes & TypeAttributes.Serializable) == 0 || t.FullName.StartsWith("System.")) return Skip;
-            var n = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
-                ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
-            CopyFields(v, n, map, depth + 1);
-            return n;
-        }
-        static GameObject CloneTree(GameObject s, Dictionary<Object, Object> map, Scene sc)
-        {
-            var g = new GameObject(s.nm, s.tf is RectTransform, sc) { active = s.active, tag = s.tag, layer = s.layer };
-            map[s] = g; map[s.tf] = g.tf;
-            g.tf.lp = s.tf.lp; g.tf.ls = s.tf.ls; g.tf.lr = s.tf.lr;
-            foreach (var c in s.comps.Skip(1))
-            {
-                if (c.state == 2) continue;
-                var n = (Component)Activator.CreateInstance(c.GetType(), true);
-                n.go = g; g.comps.Add(n); map[c] = n;
-                if (c is Behaviour b) ((Behaviour)n).on_ = b.on_;
-                if (n is MonoBehaviour m) behaviours.Add(m);
-            }
-            foreach (var k in s.tf.kids)
-            {
-                var kt = CloneTree(k.go, map, sc).tf;
-                kt.par = g.tf; g.tf.kids.Add(kt);
-            }
-            return g;
-        }
-        internal static Object Clone(Object src, Transform parent, bool world, Vector3? pos)
-        {
-            if (src == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            var sg = src as GameObject ?? (src as Component)?.go;
-            var map = new Dictionary<Object, Object>();
-            if (sg is null)
-            {
-                var o = (Object)Activator.CreateInstance(src.GetType(), true);
-                CopyFields(src, o, map, 0);
-                o.nm = src.nm + "(Clone)";
-                return o;
-            }
-            var g = CloneTree(sg, map, parent is null ? NewObjectScene : parent.go.sc);
-            foreach (var p in map) if (p.Key is Component && !(p.Key is Transform && !(p.Key is RectTransform))) CopyFields(p.Key, p.Value, map, 0);
-            g.nm = sg.nm + "(Clone)";
-            if (parent is not null)
-            {
-                g.tf.par = parent; parent.kids.Add(g.tf);
-                if (world) g.tf.lp = sg.tf.position - parent.position;
-            }
-            if (pos.HasValue) g.tf.position = pos.Value;
-            Sync(g);
-            return map[src];
-        }
+        c.done = true;
+        c.owner.routines.Remove(c);
+        foreach (var r in routines.ToArray()) if (r.wait == c && !r.done) { r.wait = null; Step(r); }
+    }
 
-        // ---- scenes ----
-        internal static void LoadScene(string name, LoadSceneMode mode)
+    // ---- cloning ----
+    static readonly object Skip = new object();
+    static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
+    static readonly Type[] bases = { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform) };
+    static FieldInfo[] Fields(Type t)
+    {
+        if (fieldCache.TryGetValue(t, out var f)) return f;
+        var l = new List<FieldInfo>();
+        for (var b = t; b != null && !bases.Contains(b); b = b.BaseType)
+            l.AddRange(b.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(x =>
+                !x.IsDefined(typeof(NonSerializedAttribute)) && !x.IsInitOnly && !typeof(Delegate).IsAssignableFrom(x.FieldType) &&
+                (x.IsPublic || x.IsDefined(typeof(SerializeField)) || x.DeclaringType.Assembly == typeof(Object).Assembly)));
+        return fieldCache[t] = l.ToArray();
+    }
+    static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth)
+    {
+        foreach (var f in Fields(src.GetType()))
         {
-            if (!scenes.TryGetValue(name, out var build))
-            {
-                Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings");
-                return;
-            }
-            var s = new Scene(++sceneIds, name);
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.IsValid() && g.sc != ddol).ToList()) DestroyNow(g);
-                active = s;
-            }
-            loading = s;
-            try { build?.Invoke(); }
-            finally { loading = null; }
-            SceneManager.Loaded(s, mode);
+            var v = Copy(f.GetValue(src), map, depth);
+            if (v != Skip) f.SetValue(dst, v);
         }
     }
-}
-
-namespace UnityEngine
-{
-    public class YieldInstruction { }
-    public sealed class Coroutine : YieldInstruction
+    static object Copy(object v, Dictionary<Object, Object> map, int depth)
     {
-        internal MonoBehaviour owner;
-        internal IEnumerator root;
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal bool done;
-        internal Coroutine wait;
-        internal double until = -1;
-        internal int frame;
-    }
-    public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
+        switch (v)
         {
-            get
-            {
-                if (until < 0) until = StandIn.Engine.unscaledTime + waitTime;
-                bool wait = StandIn.Engine.unscaledTime + 1e-6 < until;
-                if (!wait) until = -1;
-                return wait;
-            }
+            case null: return null;
+            case Object o: return map.TryGetValue(o, out var m) ? m : o;
+            case string _: case ValueType _: return v;
+            case UnityEventBase _: return Activator.CreateInstance(v.GetType(), true);
+            case Array a:
+                var na = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
+                for (int i = 0; i < a.Length; i++) { var x = Copy(a.GetValue(i), map, depth + 1); na.SetValue(x == Skip ? a.GetValue(i) : x, i); }
+                return na;
+            case IList l when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>):
+                var nl = (IList)Activator.CreateInstance(v.GetType());
+                foreach (var e in l) { var x = Copy(e, map, depth + 1); nl.Add(x == Skip ? e : x); }
+                return nl;
         }
-        public override void Reset() => until = -1;
+        var t = v.GetType();
+        if (depth > 7 || !t.IsDefined(typeof(SerializableAttribute), false) || t.FullName.StartsWith("System.")) return Skip;
+        var n = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+            ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
+        CopyFields(v, n, map, depth + 1);
+        return n;
     }
-    public sealed class WaitUntil : CustomYieldInstruction
+    static GameObject CloneTree(GameObject s, Dictionary<Object, Object> map, Scene sc)
     {
-        readonly Func<bool> p;
-        public WaitUntil(Func<bool> predicate) { p = predicate; }
-        public override bool keepWaiting => !p();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> p;
-        public WaitWhile(Func<bool> predicate) { p = predicate; }
-        public override bool keepWaiting => p();
-    }
-
-    public static class Time
-    {
-        public static float time => (float)(StandIn.Engine.inFixed ? StandIn.Engine.fixedTime : StandIn.Engine.time);
-        public static float deltaTime => StandIn.Engine.inFixed ? StandIn.Engine.fixedDt : (float)StandIn.Engine.dt;
-        public static float unscaledTime => (float)StandIn.Engine.unscaledTime;
-        public static float unscaledDeltaTime => (float)StandIn.Engine.unscaledDt;
-        public static float realtimeSinceStartup => (float)StandIn.Engine.unscaledTime;
-        public static float fixedTime => (float)StandIn.Engine.fixedTime;
-        public static float fixedDeltaTime { get => StandIn.Engine.fixedDt; set => StandIn.Engine.fixedDt = value; }
-        public static float timeScale { get => StandIn.Engine.timeScale; set => StandIn.Engine.timeScale = value; }
-        public static int frameCount => StandIn.Engine.frameCount;
-    }
-
-    public static class Input
-    {
-        public static bool GetKeyDown(KeyCode key) => StandIn.Engine.keys.Contains(key);
-        public static bool GetKey(KeyCode key) => StandIn.Engine.keys.Contains(key);
-        public static bool anyKeyDown => StandIn.Engine.keys.Count > 0;
-    }
-
-    public enum KeyCode
-    {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt, Mouse0 = 323, Mouse1, Mouse2,
-    }
-
-    public static class Screen
-    {
-        public static int width => StandIn.Engine.width;
-        public static int height => StandIn.Engine.height;
-        public static bool fullScreen { get; set; } = true;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static void SetResolution(int width, int height, bool fullscreen) { StandIn.Engine.SetScreen(width, height); fullScreen = fullscreen; }
-    }
-
-    public struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int refreshRate { get; set; }
-        public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
-    }
-
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        static void Write(LogType type, object message, string stack = "")
+        var g = new GameObject(s.nm, s.tf is RectTransform, sc) { active = s.active, layer = s.layer };
+        map[s] = g; map[s.tf] = g.tf;
+        g.tf.lp = s.tf.lp; g.tf.ls = s.tf.ls; g.tf.lr = s.tf.lr;
+        foreach (var c in s.comps.Skip(1))
         {
-            string text = message?.ToString() ?? "Null";
-            Console.WriteLine(type == LogType.Exception ? text + "\n" + stack : type == LogType.Log ? text : type + ": " + text);
-            Application.Raise(text, stack, type);
+            if (c.state == 2) continue;
+            var n = (Component)Activator.CreateInstance(c.GetType(), true);
+            n.go = g; g.comps.Add(n); map[c] = n;
+            if (c is Behaviour b) ((Behaviour)n).on_ = b.on_;
+            if (n is MonoBehaviour m) behaviours.Add(m);
         }
-    }
-
-    public static class Application
-    {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        public static bool isPlaying => true;
-        internal static void Raise(string condition, string stack, LogType type)
+        foreach (var k in s.tf.kids)
         {
-            foreach (LogCallback h in logMessageReceived?.GetInvocationList() ?? Array.Empty<Delegate>())
-                try { h(condition, stack, type); } catch (Exception e) { Console.WriteLine("Exception in log callback: " + e); }
+            var kt = CloneTree(k.go, map, sc).tf;
+            kt.par = g.tf; g.tf.kids.Add(kt);
         }
+        return g;
     }
-
-    public static class SystemInfo
+    internal static Object Clone(Object src, Transform parent, bool world, Vector3? pos)
     {
-        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
-    }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    public struct Scene : IEquatable<Scene>
-    {
-        internal int handle;
-        string n;
-        internal Scene(int handle, string name) { this.handle = handle; n = name; }
-        public string name => n;
-        public bool IsValid() => handle != 0;
-        public GameObject[] GetRootGameObjects()
+        if (src == null) throw new ArgumentException("The Object you want to instantiate is null.");
+        var sg = src as GameObject ?? (src as Component)?.go;
+        var map = new Dictionary<Object, Object>();
+        if (sg is null)
         {
-            var h = handle;
-            return StandIn.Engine.objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.handle == h).ToArray();
+            var o = (Object)Activator.CreateInstance(src.GetType(), true);
+            CopyFields(src, o, map, 0);
+            o.nm = src.nm + "(Clone)";
+            return o;
         }
-        public bool Equals(Scene other) => handle == other.handle;
-        public override bool Equals(object obj) => obj is Scene s && Equals(s);
-        public override int GetHashCode() => handle;
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
+        var g = CloneTree(sg, map, parent is null ? NewObjectScene : parent.go.sc);
+        foreach (var p in map) if (p.Key is Component && !(p.Key is Transform && !(p.Key is RectTransform))) CopyFields(p.Key, p.Value, map, 0);
+        g.nm = sg.nm + "(Clone)";
+        if (parent is not null)
+        {
+            g.tf.par = parent; parent.kids.Add(g.tf);
+            if (world) g.tf.lp = sg.tf.position - parent.position;
+        }
+        if (pos.HasValue) g.tf.position = pos.Value;
+        Sync(g);
+        return map[src];
     }
 
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
-
-    public static class SceneManager
+    // ---- scenes ----
+    internal static void LoadScene(string name, LoadSceneMode mode)
     {
-        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static Scene GetActiveScene() => StandIn.Engine.active;
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => StandIn.Engine.LoadScene(sceneName, mode);
-        internal static void Loaded(Scene s, LoadSceneMode mode)
+        if (!scenes.TryGetValue(name, out var build))
         {
-            foreach (UnityAction<Scene, LoadSceneMode> h in sceneLoaded?.GetInvocationList() ?? Array.Empty<Delegate>())
-                try { h(s, mode); } catch (Exception e) { Debug.LogException(e); }
+            Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings");
+            return;
         }
-    }
-}
-
-namespace UnityEngine.Scripting
-{
-    public static class GarbageCollector
-    {
-        public enum Mode { Disabled = 0, Enabled = 1, Manual = 2 }
-        internal static Mode mode = Mode.Enabled;
-        public static event Action<Mode> GCModeChanged;
-        public static Mode GCMode
+        var s = new Scene(++sceneIds, name);
+        if (mode == LoadSceneMode.Single)
         {
-            get => mode;
-            set { if (mode == value) return; mode = value; GCModeChanged?.Invoke(value); }
+            foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.IsValid() && g.sc != ddol).ToList()) DestroyNow(g);
+            active = s;
         }
+        loading = s;
+        try { build?.Invoke(); }
+        finally { loading = null; }
+        SceneManager.Loaded(s, mode);
     }
 }

@@ -1,0 +1,128 @@
+// Stand-in for UnityEngine's runtime services: coroutine yields, Time, Input, Screen, Debug, Application, SystemInfo.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using E = UnityEngine.StandIn.Engine;
+
+namespace UnityEngine;
+
+public class YieldInstruction { }
+public sealed class Coroutine : YieldInstruction
+{
+    internal MonoBehaviour owner;
+    internal IEnumerator root;
+    internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+    internal bool done;
+    internal Coroutine wait;
+    internal double until = -1;
+    internal int frame;
+}
+public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
+public sealed class WaitForEndOfFrame : YieldInstruction { }
+public sealed class WaitForFixedUpdate : YieldInstruction { }
+public abstract class CustomYieldInstruction : IEnumerator
+{
+    public abstract bool keepWaiting { get; }
+    public object Current => null;
+    public bool MoveNext() => keepWaiting;
+    public virtual void Reset() { }
+}
+public class WaitForSecondsRealtime : CustomYieldInstruction
+{
+    double until = -1;
+    public float waitTime { get; set; }
+    public WaitForSecondsRealtime(float time) { waitTime = time; }
+    public override bool keepWaiting
+    {
+        get
+        {
+            if (until < 0) until = E.unscaledTime + waitTime;
+            bool wait = E.unscaledTime + 1e-6 < until;
+            if (!wait) until = -1;
+            return wait;
+        }
+    }
+    public override void Reset() => until = -1;
+}
+public sealed class WaitUntil : CustomYieldInstruction
+{
+    readonly Func<bool> p;
+    public WaitUntil(Func<bool> predicate) { p = predicate; }
+    public override bool keepWaiting => !p();
+}
+
+public static class Time
+{
+    public static float time => (float)(E.inFixed ? E.fixedTime : E.time);
+    public static float deltaTime => E.inFixed ? E.fixedDt : (float)E.dt;
+    public static float unscaledTime => (float)E.unscaledTime;
+    public static float unscaledDeltaTime => (float)E.unscaledDt;
+    public static float realtimeSinceStartup => (float)E.unscaledTime;
+    public static float fixedTime => (float)E.fixedTime;
+    public static float fixedDeltaTime { get => E.fixedDt; set => E.fixedDt = value; }
+    public static float timeScale { get => E.timeScale; set => E.timeScale = value; }
+    public static int frameCount => E.frameCount;
+}
+
+public static class Input
+{
+    public static bool GetKeyDown(KeyCode key) => E.keys.Contains(key);
+}
+
+public enum KeyCode
+{
+    None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+    Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+    A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
+    UpArrow = 273, DownArrow, RightArrow, LeftArrow,
+}
+
+public static class Screen
+{
+    public static int width => E.width;
+    public static int height => E.height;
+    public static bool fullScreen { get; set; } = true;
+    public static void SetResolution(int width, int height, bool fullscreen) { E.SetScreen(width, height); fullScreen = fullscreen; }
+}
+
+public struct Resolution
+{
+    public int width { get; set; }
+    public int height { get; set; }
+    public int refreshRate { get; set; }
+    public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
+}
+
+public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
+public static class Debug
+{
+    public static void Log(object message) => Write(LogType.Log, message);
+    public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
+    public static void LogWarning(object message) => Write(LogType.Warning, message);
+    public static void LogError(object message) => Write(LogType.Error, message);
+    public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
+    static void Write(LogType type, object message, string stack = "")
+    {
+        string text = message?.ToString() ?? "Null";
+        Console.WriteLine(type == LogType.Exception ? text + "\n" + stack : type == LogType.Log ? text : type + ": " + text);
+        Application.Raise(text, stack, type);
+    }
+}
+
+public static class Application
+{
+    public delegate void LogCallback(string condition, string stackTrace, LogType type);
+    public static event LogCallback logMessageReceived;
+    public static bool isPlaying => true;
+    internal static void Raise(string condition, string stack, LogType type)
+    {
+        foreach (LogCallback h in logMessageReceived?.GetInvocationList() ?? Array.Empty<Delegate>())
+            try { h(condition, stack, type); } catch (Exception e) { Console.WriteLine("Exception in log callback: " + e); }
+    }
+}
+
+public static class SystemInfo
+{
+    public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+}

@@ -1,0 +1,56 @@
+// Stand-in for UnityEngine.SceneManagement (scenes) and UnityEngine.Scripting (GarbageCollector).
+using System;
+using System.Linq;
+using UnityEngine.Events;
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene : IEquatable<Scene>
+    {
+        internal int handle;
+        string n;
+        internal Scene(int handle, string name) { this.handle = handle; n = name; }
+        public string name => n;
+        public bool IsValid() => handle != 0;
+        public GameObject[] GetRootGameObjects()
+        {
+            var h = handle;
+            return StandIn.Engine.objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.handle == h).ToArray();
+        }
+        public bool Equals(Scene other) => handle == other.handle;
+        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override int GetHashCode() => handle;
+        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
+        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
+    }
+
+    public enum LoadSceneMode { Single = 0, Additive = 1 }
+
+    public static class SceneManager
+    {
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static Scene GetActiveScene() => StandIn.Engine.active;
+        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => StandIn.Engine.LoadScene(sceneName, mode);
+        internal static void Loaded(Scene s, LoadSceneMode mode)
+        {
+            foreach (UnityAction<Scene, LoadSceneMode> h in sceneLoaded?.GetInvocationList() ?? Array.Empty<Delegate>())
+                try { h(s, mode); } catch (Exception e) { Debug.LogException(e); }
+        }
+    }
+}
+
+namespace UnityEngine.Scripting
+{
+    public static class GarbageCollector
+    {
+        public enum Mode { Disabled = 0, Enabled = 1, Manual = 2 }
+        internal static Mode mode = Mode.Enabled;
+        public static event Action<Mode> GCModeChanged;
+        public static Mode GCMode
+        {
+            get => mode;
+            set { if (mode == value) return; mode = value; GCModeChanged?.Invoke(value); }
+        }
+    }
+}
