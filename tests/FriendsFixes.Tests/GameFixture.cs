@@ -18,6 +18,8 @@ namespace FriendsFixes.Tests
         readonly List<string> log = new List<string>();
 
         public List<BaseUnityPlugin> Plugins { get; }
+        /// How many log lines the boot wrote.
+        public int Booted { get; }
 
         public GameFixture()
         {
@@ -25,6 +27,7 @@ namespace FriendsFixes.Tests
             ManualLogSource.MessageLogged += (level, source, text) => { lock (log) log.Add($"[{level}:{source}] {text}"); };
             Plugins = Host.Game.Boot(AppContext.BaseDirectory);
             Engine.Frame(0.02f);
+            Booted = Mark();
         }
 
         /// Where the log stands now; LogSince(mark) gives what came after.
