@@ -44,7 +44,6 @@ public class Collision2D
     public Collider2D collider { get; set; }
     public Rigidbody2D rigidbody { get; set; }
     public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider?.gameObject;
-    public Transform transform => gameObject?.transform;
 }
 
 public struct RaycastHit2D
@@ -88,7 +87,6 @@ public class Renderer : Component
 {
     public bool enabled { get; set; } = true;
     public Material material { get; set; }
-    public Material sharedMaterial { get => material; set => material = value; }
     public int sortingOrder { get; set; }
     public string sortingLayerName { get; set; } = "Default";
 }
@@ -118,12 +116,6 @@ public sealed class Canvas : Behaviour
     public RenderMode renderMode { get; set; }
     public int sortingOrder { get; set; }
     public Camera worldCamera { get; set; }
-}
-public sealed class CanvasGroup : Behaviour
-{
-    public float alpha { get; set; } = 1;
-    public bool interactable { get; set; } = true;
-    public bool blocksRaycasts { get; set; } = true;
 }
 
 public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
@@ -215,7 +207,7 @@ public class ScriptableObject : Object
     public static ScriptableObject CreateInstance(Type type)
     {
         var o = (ScriptableObject)Activator.CreateInstance(type, true);
-        Engine.Awake(o);
+        Engine.Send(o, "Awake");
         return o;
     }
 }

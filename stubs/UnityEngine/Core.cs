@@ -9,13 +9,8 @@ namespace UnityEngine;
 public class YieldInstruction { }
 public sealed class Coroutine : YieldInstruction
 {
-    internal MonoBehaviour owner;
-    internal IEnumerator root;
+    internal MonoBehaviour owner; internal IEnumerator root; internal Coroutine wait; internal bool done; internal int frame; internal double until = -1;
     internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-    internal bool done;
-    internal Coroutine wait;
-    internal double until = -1;
-    internal int frame;
 }
 public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
 public sealed class WaitForEndOfFrame : YieldInstruction { }
@@ -34,13 +29,7 @@ public class WaitForSecondsRealtime : CustomYieldInstruction
     public WaitForSecondsRealtime(float time) { waitTime = time; }
     public override bool keepWaiting
     {
-        get
-        {
-            if (until < 0) until = E.unscaledTime + waitTime;
-            bool wait = E.unscaledTime + 1e-6 < until;
-            if (!wait) until = -1;
-            return wait;
-        }
+        get { if (until < 0) until = E.unscaledTime + waitTime; bool w = E.unscaledTime + 1e-6 < until; if (!w) until = -1; return w; }
     }
     public override void Reset() => until = -1;
 }

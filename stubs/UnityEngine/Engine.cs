@@ -86,28 +86,22 @@ public static class Engine
     public static GameObject MakeAsset(GameObject go) { SetScene(go, default); Sync(go); return go; }
 
     // ---- messages ----
+    const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
     static readonly Dictionary<(Type, string), MethodInfo> msgs = new Dictionary<(Type, string), MethodInfo>();
-    static MethodInfo Msg(Type t, string name, int args)
+    static MethodInfo Msg(Type t, string name)
     {
         if (msgs.TryGetValue((t, name), out var m)) return m;
         for (var b = t; b != null && b.Assembly != typeof(Object).Assembly && m == null; b = b.BaseType)
-            m = b.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                .FirstOrDefault(x => x.Name == name && !x.IsAbstract && x.GetParameters().Length == args);
+            m = b.GetMethods(All | BindingFlags.DeclaredOnly)
+                .FirstOrDefault(x => x.Name == name && !x.IsAbstract && x.GetParameters().Length == 0);
         return msgs[(t, name)] = m;
     }
-    internal static void Send(MonoBehaviour b, string name) => Invoke(b, Msg(b.GetType(), name, 0), null, name == "Start");
-    static void Invoke(object target, MethodInfo m, object[] args, bool routine)
+    internal static void Send(Object o, string name)
     {
-        if (m == null) return;
-        try
-        {
-            var r = m.Invoke(target, args);
-            if (routine && r is IEnumerator e && target is MonoBehaviour mb) mb.StartCoroutine(e);
-        }
+        try { if (Msg(o.GetType(), name)?.Invoke(o, null) is IEnumerator e && name == "Start") ((MonoBehaviour)o).StartCoroutine(e); }
         catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
         catch (Exception ex) { Debug.LogException(ex); }
     }
-    internal static void Awake(Object o) => Invoke(o, Msg(o.GetType(), "Awake", 0), null, false);
     static void Phase(string name)
     {
         foreach (var b in behaviours.ToArray())
@@ -191,7 +185,7 @@ public static class Engine
     internal static void DestroyNow(Object o)
     {
         if (o is null || o.state != 0) return;
-        if (o is Transform tr && tr.go is not null) { Debug.LogError("Destroying the transform component is not permitted. Cause: The transform of GameObject '" + tr.go.nm + "'."); return; }
+        if (o is Transform tr && tr.go is not null) { Debug.LogError("Destroying the transform component is not permitted."); return; }
         if (o is GameObject g)
         {
             var all = g.Tree(true);
@@ -283,7 +277,7 @@ public static class Engine
         if (fieldCache.TryGetValue(t, out var f)) return f;
         var l = new List<FieldInfo>();
         for (var b = t; b != null && !bases.Contains(b); b = b.BaseType)
-            l.AddRange(b.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(x =>
+            l.AddRange(b.GetFields(All | BindingFlags.DeclaredOnly).Where(x =>
                 !x.IsDefined(typeof(NonSerializedAttribute)) && !x.IsInitOnly && !typeof(Delegate).IsAssignableFrom(x.FieldType) &&
                 (x.IsPublic || x.IsDefined(typeof(SerializeField)) || x.DeclaringType.Assembly == typeof(Object).Assembly)));
         return fieldCache[t] = l.ToArray();
@@ -315,7 +309,7 @@ public static class Engine
         }
         var t = v.GetType();
         if (depth > 7 || !t.IsDefined(typeof(SerializableAttribute), false) || t.FullName.StartsWith("System.")) return Skip;
-        var n = t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+        var n = t.GetConstructor(All, null, Type.EmptyTypes, null) != null
             ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
         CopyFields(v, n, map, depth + 1);
         return n;

@@ -61,19 +61,14 @@ public struct Vector3 : IEquatable<Vector3>
     public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
 }
 
-public struct Quaternion : IEquatable<Quaternion>
+public struct Quaternion
 {
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new Quaternion(0, 0, 0, 1);
-    public static bool operator ==(Quaternion a, Quaternion b) => a.Equals(b);
-    public static bool operator !=(Quaternion a, Quaternion b) => !a.Equals(b);
-    public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
-    public override bool Equals(object o) => o is Quaternion q && Equals(q);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 }
 
-public struct Color : IEquatable<Color>
+public struct Color
 {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -87,11 +82,6 @@ public struct Color : IEquatable<Color>
     public static Color magenta => new Color(1, 0, 1);
     public static Color gray => new Color(0.5f, 0.5f, 0.5f);
     public static Color clear => new Color(0, 0, 0, 0);
-    public static bool operator ==(Color x, Color y) => x.Equals(y);
-    public static bool operator !=(Color x, Color y) => !x.Equals(y);
-    public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
-    public override bool Equals(object o) => o is Color c && Equals(c);
-    public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 }
 
@@ -103,7 +93,6 @@ public struct Bounds
     public Vector3 extents => size * 0.5f;
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
-    public override string ToString() => $"Center: {center}, Extents: {extents}";
 }
 
 public struct Mathf

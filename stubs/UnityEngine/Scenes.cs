@@ -5,7 +5,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         internal int handle;
         string n;
@@ -17,8 +17,7 @@ namespace UnityEngine.SceneManagement
             var h = handle;
             return StandIn.Engine.objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.handle == h).ToArray();
         }
-        public bool Equals(Scene other) => handle == other.handle;
-        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override bool Equals(object obj) => obj is Scene s && s.handle == handle;
         public override int GetHashCode() => handle;
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
