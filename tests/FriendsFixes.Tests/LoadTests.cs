@@ -14,6 +14,8 @@ namespace FriendsFixes.Tests
         public void EveryFixLogsItsLineAndNoneFailed()
         {
             var lines = game.FixLog();
+            // Only the start's lines: other tests log their own "[tag] ..." lines later.
+            lines = lines.Take(lines.FindIndex(l => l.Contains("(late check)")) + 1).ToList();
             // Awake's 55 fixes and Start's late Hardened check each log "[name] what it did".
             var names = lines.Select(l => Regex.Match(l, @"^\[Info:Friends Fixes\] \[([^\]]+)\] ")).Where(m => m.Success)
                 .Select(m => m.Groups[1].Value).Distinct().ToList();
