@@ -117,11 +117,9 @@ namespace FriendsFixes.Tests
         public void PickCardsOnWideScreensComeBackIntoA16By9Area()
         {
             var cam = MainCam.instance.cam;
-            float Right10()
-            {
-                var at = cam.transform.position;
-                return cam.WorldToScreenPoint(at + Vector3.right * 10f).WorldPoint().x - at.x;
-            }
+            // The screen point under the world point 10 units right of the camera.
+            float Right10() => new Vector3(Screen.width * (0.5f + 10f / (2 * cam.orthographicSize * cam.aspect)), Screen.height / 2f, 0f)
+                .WorldPoint().x - cam.transform.position.x;
             // 2560x1080 is 64:27 (aspect 2.370), so 10 × (16/9) / 2.370 = 7.5; 7.62 is the figure for a true 21:9 (2.333).
             Engine.SetScreen(2560, 1080);
             Assert.Equal(7.5f, Right10(), 2);
