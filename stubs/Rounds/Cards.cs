@@ -159,3 +159,11 @@ public class CardBar : MonoBehaviour
 }
 
 public class CardBarButton : MonoBehaviour { public CardInfo card; }
+
+// A card's look: whether it is the card highlighted in the pick.
+public class CardVisuals : MonoBehaviour
+{
+    public bool isSelected;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ChangeSelected(bool setSelected) => isSelected = setSelected;
+}

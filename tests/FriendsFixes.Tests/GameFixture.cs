@@ -25,7 +25,11 @@ namespace FriendsFixes.Tests
             ManualLogSource.MessageLogged += (level, source, text) => { lock (log) log.Add($"[{level}:{source}] {text}"); };
             Plugins = Host.Game.Boot(AppContext.BaseDirectory);
             Engine.Frame(0.02f);
+            BootFixLog = FixLog();
         }
+
+        /// The plugin's lines from the start, before any test ran.
+        public List<string> BootFixLog { get; }
 
         /// Where the log stands now; LogSince(mark) gives what came after.
         public int Mark() { lock (log) return log.Count; }

@@ -13,7 +13,7 @@ namespace FriendsFixes.Tests
         [Fact]
         public void EveryFixLogsItsLineAndNoneFailed()
         {
-            var lines = game.FixLog();
+            var lines = game.BootFixLog;
             // Awake's 55 fixes and Start's late Hardened check each log "[name] what it did".
             var names = lines.Select(l => Regex.Match(l, @"^\[Info:Friends Fixes\] \[([^\]]+)\] ")).Where(m => m.Success)
                 .Select(m => m.Groups[1].Value).Distinct().ToList();
