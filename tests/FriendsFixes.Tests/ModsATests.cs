@@ -36,7 +36,7 @@ namespace FriendsFixes.Tests
             var empower = Go("EMPOWER").AddComponent<CardInfo>();
             empower.cardName = "EMPOWER";
             a.data.currentCards.Add(empower);
-            MainScene.MakeBullet(a).Hit(new HitInfo { transform = b.transform, normal = Vector2.down });
+            MainScene.MakeBullet(a).Hit(new HitInfo { transform = b.transform, normal = new Vector2(0, -1) });
             Assert.Equal(100f - 55f - 20f, b.data.health);
             Assert.Equal("Gear Up Cards started normally; nothing to do.", GearUpRepairFix.Install());
         }

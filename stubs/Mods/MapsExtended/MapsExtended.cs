@@ -102,6 +102,7 @@ namespace MapsExt.MapObjects
     {
         public Vector3 endPosition;
         internal override GameObject Build(Transform map) => Fastened(map, position) && Fastened(map, endPosition) ? base.Build(map) : null;
-        static bool Fastened(Transform map, Vector3 p) => map.GetComponentsInChildren<Collider2D>().Any(c => c.OverlapPoint(p));
+        static bool Fastened(Transform map, Vector3 p) => map.GetComponentsInChildren<Collider2D>().Select(c => c.bounds)
+            .Any(b => p.x >= b.min.x && p.x <= b.max.x && p.y >= b.min.y && p.y <= b.max.y);
     }
 }

@@ -44,12 +44,11 @@ namespace UltrawideResolutions.Patches
     [HarmonyPatch(typeof(OptionsButton), nameof(OptionsButton.SetResolutionAndFullscreen))]
     public class SetResolutionAndFullscreenPatch
     {
-        // Saves only a change from the screen's resolution, but the game has already switched to the new
-        // one by now, so nothing is ever saved.
+        // Saves only a change from the screen's size, but the game has already switched to the new one by
+        // now, so nothing is ever saved.
         public static void Postfix(Resolution newRess, Optionshandler.FullScreenOption fullScreen)
         {
-            var now = Screen.currentResolution;
-            if (now.width != newRess.width || now.height != newRess.height)
+            if (Screen.width != newRess.width || Screen.height != newRess.height)
                 ResolutionConfig.SaveResolution(newRess.width, newRess.height, (int)fullScreen);
         }
     }
