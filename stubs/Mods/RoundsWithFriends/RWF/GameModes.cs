@@ -14,7 +14,6 @@ namespace RWF.GameModes
     public class RWFGameModeHandler : GameModeHandler
     {
         public RWFGameModeHandler(RWFGameMode mode) : base("Deathmatch", mode, false) { }
-        public void StartGame() => ((RWFGameMode)GameMode).StartGame();
         public override void PlayerLeft(Player leftPlayer) => PlayerManager.instance.players.Remove(leftPlayer);
     }
 
