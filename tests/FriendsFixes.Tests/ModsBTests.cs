@@ -156,8 +156,9 @@ namespace FriendsFixes.Tests
             Cloud.JoinRoom();
             var picker = MainScene.MakePlayer(9, 1, Cloud.AddRemote(3, "Friend"));
             CardChoice.instance.pickrID = 9;
-            PickNoRefresh.taken = 0;
+            (PickNoRefresh.picksPerHand, PickNoRefresh.taken) = (2, 0);
             CardChoice.instance.Pick(CardChoice.instance.cards[0].gameObject);
+            PickNoRefresh.picksPerHand = 1;
             Assert.Equal(0, PickNoRefresh.taken);
             Assert.Empty(picker.data.currentCards);
             Gone(picker);

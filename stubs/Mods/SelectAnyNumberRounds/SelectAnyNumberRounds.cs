@@ -21,7 +21,8 @@ namespace SelectAnyNumberRounds.Patch
 {
     public static class PickNoRefresh
     {
-        public static int picksPerHand = 2, taken;
+        // The host's setting; 1 is the game's own one pick per hand.
+        public static int picksPerHand = 1, taken;
 
         // Before the hand's last pick the card goes to the picker on every PC and the hand stays;
         // the last pick is the game's own, which ends it.
