@@ -18,8 +18,6 @@ namespace FriendsFixes.Tests
         readonly List<string> log = new List<string>();
 
         public List<BaseUnityPlugin> Plugins { get; }
-        /// How many log lines the boot wrote.
-        public int Booted { get; }
 
         public GameFixture()
         {
@@ -27,8 +25,11 @@ namespace FriendsFixes.Tests
             ManualLogSource.MessageLogged += (level, source, text) => { lock (log) log.Add($"[{level}:{source}] {text}"); };
             Plugins = Host.Game.Boot(AppContext.BaseDirectory);
             Engine.Frame(0.02f);
-            Booted = Mark();
+            BootFixLog = FixLog();
         }
+
+        /// The plugin's lines from the start, before any test ran.
+        public List<string> BootFixLog { get; }
 
         /// Where the log stands now; LogSince(mark) gives what came after.
         public int Mark() { lock (log) return log.Count; }

@@ -9,6 +9,7 @@ using Photon.StandIn;
 using RoundsWithBots.Extensions;
 using RWF;
 using RWF.Algorithms;
+using RWF.GameModes;
 using RWF.UI;
 using TMPro;
 using UnboundLib;
@@ -42,6 +43,7 @@ namespace FriendsFixes.Tests
             SceneManager.LoadScene("Main");
             NetworkConnectionHandler.instance.HostPrivate();
             game.Run(0.2f);
+            GameModeManager.CurrentHandler = new RWFGameModeHandler(RWFGameMode.instance);
             return PrivateRoomHandler.instance;
         }
         static void Chars(Photon.Realtime.Player p, params int[] ids) =>
@@ -114,20 +116,22 @@ namespace FriendsFixes.Tests
             new Mode(true);
             prh.StartGame();
             Assert.Equal(new[] { 0, 1 }, bots.Select(p => p.teamID));
+            GameModeManager.CurrentHandler = new RWFGameModeHandler(RWFGameMode.instance);
         }
 
         [Fact]
         public void StartGameSwitchesTheGameModeOn()
         {
             var prh = Host();
-            var mode = new Mode(false).GameMode.gameObject;
+            Cloud.AddRemote(2, "Bob");
+            var mode = RWFGameMode.instance.gameObject;
             mode.SetActive(false);
             int mark = game.Mark();
             prh.StartGame();
             prh.StartGame();
-            game.Run(0.1f);
             Assert.True(mode.activeSelf && GameManager.instance.isPlaying);
-            Assert.Single(game.FixLog(mark), l => l.Contains("[game mode] 'Test' was switched off"));
+            Assert.Single(game.FixLog(mark), l => l.Contains("[game mode] 'Deathmatch' was switched off"));
+            RWFGameMode.instance.StopAllCoroutines();
         }
 
         [Fact]

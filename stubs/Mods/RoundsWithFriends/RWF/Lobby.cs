@@ -14,6 +14,12 @@ using RPlayer = Photon.Realtime.Player;
 
 namespace RWF
 {
+    public partial class RWFMod
+    {
+        // The Photon custom-property key Rounds With Friends stores a value under.
+        public static string GetCustomPropertyKey(string prop) => "io.olavim.rounds.rwf/" + prop;
+    }
+
     // One character a player brings to the lobby; each player lists theirs in the "players" property.
     public class LobbyCharacter
     {
@@ -88,21 +94,14 @@ namespace RWF
             yield break;
         }
 
-        // The host starts the match: lobby and room close, and the current game mode starts its game.
+        // The host starts the match: lobby and room close, and the current game mode (Rounds With Friends') starts it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartGame()
         {
             if (!PhotonNetwork.IsMasterClient) return;
             IsOpen = false;
             PhotonNetwork.CurrentRoom.IsOpen = false;
-            var mode = GameModeManager.CurrentHandler?.GameMode;
-            if (mode != null) mode.StartCoroutine(Begin());
-        }
-
-        static IEnumerator Begin()
-        {
-            GameManager.instance.isPlaying = true;
-            yield return GameModeManager.TriggerHook(GameModeHooks.HookGameStart);
+            (GameModeManager.CurrentHandler?.GameMode as GameModes.RWFGameMode)?.StartGame();
         }
     }
 

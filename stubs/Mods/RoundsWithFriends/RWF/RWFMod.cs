@@ -1,14 +1,21 @@
-// Stand-in for Rounds With Friends' plugin class: its custom-property keys.
+// Stand-in for Rounds With Friends' plugin: its game mode is made UnboundLib's current one.
 using BepInEx;
+using Photon.Pun;
+using RWF.GameModes;
+using UnboundLib.GameModes;
+using UnityEngine;
 
 namespace RWF
 {
-    [BepInPlugin(ModId, "Rounds With Friends", "2.0.0")]
-    public class RWFMod : BaseUnityPlugin
+    [BepInPlugin("io.olavim.rounds.rwf", "Rounds With Friends", "2.2.0")]
+    public partial class RWFMod : BaseUnityPlugin
     {
-        public const string ModId = "io.olavim.rounds.rwf";
-
-        // The Photon custom-property key Rounds With Friends stores a value under.
-        public static string GetCustomPropertyKey(string prop) => ModId + "/" + prop;
+        void Awake()
+        {
+            var go = new GameObject("RWFGameMode");
+            DontDestroyOnLoad(go);
+            go.AddComponent<PhotonView>().ViewID = 900;
+            GameModeManager.CurrentHandler = new RWFGameModeHandler(go.AddComponent<RWFGameMode>());
+        }
     }
 }
