@@ -8,9 +8,8 @@ namespace ModdingUtils.Utils
 {
     public class Cards
     {
-        public enum SelectionType { All, Oldest, Newest, Random }
+        public enum SelectionType { All, Newest }
         public static readonly Cards instance = new Cards();
-        static readonly System.Random random = new System.Random();
 
         // Takes each card from the player's cards (the chosen copy of it) and runs the card's removal hooks.
         public CardInfo[] RemoveCardsFromPlayer(Player player, CardInfo[] cards, SelectionType selectionType = SelectionType.All)
@@ -22,8 +21,6 @@ namespace ModdingUtils.Utils
                 var idx = Enumerable.Range(0, current.Count).Where(i => current[i] == card || current[i] != null && current[i].name == card.name).ToList();
                 if (idx.Count == 0) continue;
                 if (selectionType == SelectionType.Newest) idx = new[] { idx.Last() }.ToList();
-                else if (selectionType == SelectionType.Oldest) idx = new[] { idx.First() }.ToList();
-                else if (selectionType == SelectionType.Random) idx = new[] { idx[random.Next(idx.Count)] }.ToList();
                 foreach (int i in idx.OrderByDescending(i => i)) { removed.Add(current[i]); current.RemoveAt(i); }
             }
             foreach (var card in removed) OnRemove(player, card);
