@@ -8,11 +8,10 @@ using GameSaver.Network;
 using GameSaver.Util;
 using Photon.Pun;
 using Steamworks;
-using TMPro;
 using UnboundLib.GameModes;
 using UnboundLib.Networking;
+using UnboundLib.Utils.UI;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Steamworks
 {
@@ -60,13 +59,7 @@ namespace GameSaver.Network
         public void LoadSaveButton()
         {
             var group = GameObject.Find("PrivateRoom/Main/Group");
-            if (group == null) return;
-            var b = new GameObject("LOAD_SAVE", typeof(RectTransform));
-            b.transform.SetParent(group.transform, false);
-            b.AddComponent<Button>();
-            var t = new GameObject("Text").AddComponent<TextMeshProUGUI>();
-            t.transform.SetParent(b.transform, false);
-            t.text = "LOAD";
+            if (group != null) MenuHandler.CreateButton("LOAD", group).name = "LOAD_SAVE";
         }
 
         public override void OnJoinedRoom() => SendSteamId(PhotonNetwork.LocalPlayer.ActorNumber, SteamUser.GetSteamID().m_SteamID);
@@ -88,7 +81,7 @@ namespace GameSaver.Util
     // Saves are {config}/Saves/Game-*/game.json with save<n>.json beside it.
     public static class SaveManager
     {
-        [Serializable] public class GameData { public string gameMode; }
+        [Serializable] public class GameData { }
         [Serializable] public class SaveData { public int round; public List<string> seralizedPlayers = new List<string>(); }
 
         public static SaveData _selectedSave;
