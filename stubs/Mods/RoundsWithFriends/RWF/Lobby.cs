@@ -146,9 +146,7 @@ namespace RWF.UI
         {
             var go = new GameObject("CharacterSelector");
             if (VersusDisplay.instance != null) go.transform.SetParent(VersusDisplay.instance.transform);
-            var view = go.AddComponent<PhotonView>();
-            view.ViewID = Cloud.NewViewID();
-            view.Owner = owner;
+            var view = MainScene.View(go, owner);
             view.InstantiationData = new object[] { owner.ActorNumber, localID };
             var sel = go.AddComponent<PrivateRoomCharacterSelectionInstance>();
             sel.OnPhotonInstantiate(new PhotonMessageInfo(owner, PhotonNetwork.ServerTimestamp, view));
