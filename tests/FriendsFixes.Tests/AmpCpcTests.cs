@@ -87,7 +87,6 @@ namespace FriendsFixes.Tests
         {
             var p = NewPlayer(26);
             var goth = new GameObject("Goth").AddComponent<GothCard>();
-            void GameStart() { game.Plugins[0].StartCoroutine(GameModeManager.TriggerHook(GameModeHooks.HookGameStart)); game.Run(0.1f); }
             void Step(bool add, int draws)
             {
                 if (add) goth.OnAddCard(p, null, null, null, null, null, null, null);
@@ -109,7 +108,7 @@ namespace FriendsFixes.Tests
             SetPickerDraws(26, 4);
             game.Run(1.1f);
             Step(true, 2);
-            GameStart();
+            game.Hook(GameModeHooks.HookGameStart, 0.1f);
             Step(false, 5);
         }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
+using UnboundLib.GameModes;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -37,6 +38,9 @@ namespace FriendsFixes.Tests
         public List<string> FixLog(int mark = 0) => LogSince(mark).Where(l => l.Contains(":Friends Fixes] ")).ToList();
 
         public void Run(float seconds, float step = 0.02f) => Engine.Run(seconds, step);
+
+        /// Runs the hooks of key as a game mode does, then frames for that long.
+        public void Hook(string key, float seconds = 0.02f) { Plugins[0].StartCoroutine(GameModeManager.TriggerHook(key)); Run(seconds); }
     }
 
     [CollectionDefinition("game")]

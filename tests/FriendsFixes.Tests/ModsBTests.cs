@@ -125,8 +125,7 @@ namespace FriendsFixes.Tests
             GameModeManager.AddHook(GameModeHooks.HookGameStart, other);
             Assert.Contains(GameModeManager.GetHooks(GameModeHooks.HookGameStart), h => h.Action == other);
             GameModeManager.RemoveHook(GameModeHooks.HookGameStart, other);
-            game.Plugins[0].StartCoroutine(GameModeManager.TriggerHook(GameModeHooks.HookGameStart));
-            game.Run(1f);
+            game.Hook(GameModeHooks.HookGameStart, 1f);
             Assert.DoesNotContain(errors, e => e.Contains("GameStart hook"));
         }
 

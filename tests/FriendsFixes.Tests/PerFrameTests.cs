@@ -22,7 +22,6 @@ namespace FriendsFixes.Tests
 
         // A fresh Main scene, a second out of any room (per-room state is dropped), then in a room of this PC's own if asked.
         void Fresh(bool room = false) { Cloud.Reset(); SceneManager.LoadScene("Main"); game.Run(1f, 0.25f); if (room) Cloud.JoinRoom(); }
-        void Hook(string key) { CardChoice.instance.StartCoroutine(GameModeManager.TriggerHook(key)); game.Run(0.02f); }
         static string Worn(Component c) => string.Join(",", c.GetComponentsInChildren<CharacterItem>().Select(i => i.name.Replace("(Clone)", "")));
 
         [Fact]
@@ -93,7 +92,7 @@ namespace FriendsFixes.Tests
             CardManager.cards.Clear();
             var a = Card("Heals at HP ≤ 50%", "+1", "Range ≥ 2"); var b = Card("Plain", "≥2", "Bounces"); Card("Other", "+1", "HP");
             int mark = game.Mark();
-            Hook(GameModeHooks.HookGameStart);
+            game.Hook(GameModeHooks.HookGameStart);
             Assert.Equal(("Heals at HP <= 50%", "Range >= 2", ">=2"), (a.cardDestription, a.cardStats[0].stat, b.cardStats[0].amount));
             Assert.Contains("[Info:Friends Fixes] [card text] replaced ≤/≥ on 2 card(s).", game.FixLog(mark));
         }
@@ -142,7 +141,7 @@ namespace FriendsFixes.Tests
             foreach (var key in new[] { GameModeHooks.HookPointEnd, GameModeHooks.HookGameEnd })
             {
                 var next = Synced(me);
-                Hook(key);
+                game.Hook(key);
                 Assert.False(next);
             }
             Assert.True(theirs);

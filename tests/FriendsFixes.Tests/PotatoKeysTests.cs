@@ -70,8 +70,7 @@ namespace FriendsFixes.Tests
             Assert.Equal(new[] { a, b }, p.data.currentCards);
             Assert.True(e.gainedCards.Count == 0 && e.roundsSurvived == 0);
             Assert.Equal("Rougelike: Progress Reset!", p.transform.Find("RougelikeText").GetComponent<TMPro.TextMeshProUGUI>().text);
-            game.Plugins[0].StartCoroutine(GameModeManager.TriggerHook(GameModeHooks.HookGameStart));
-            game.Run(0.04f);
+            game.Hook(GameModeHooks.HookGameStart, 0.04f);
             Assert.True(e == null);
             Assert.DoesNotContain(CardEffect.hooked, h => h == null);
         }
