@@ -1,10 +1,10 @@
 using System;
-using System.Collections.Generic;
 using Photon.Pun;
 using Photon.StandIn;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static FriendsFixes.Tests.GameFixture;
 using Object = UnityEngine.Object;
 
 namespace FriendsFixes.Tests
@@ -16,16 +16,6 @@ namespace FriendsFixes.Tests
         public GameFixTests(GameFixture game) { this.game = game; }
 
         static void Fresh() { Cloud.Reset(); Cloud.GoOffline(); SceneManager.LoadScene("Main"); }
-
-        // The exceptions the engine logged from messages and coroutines while a ran.
-        static List<string> Errors(Action a)
-        {
-            var l = new List<string>();
-            Application.LogCallback h = (m, s, t) => { if (t == LogType.Exception) l.Add(m); };
-            Application.logMessageReceived += h;
-            try { a(); } finally { Application.logMessageReceived -= h; }
-            return l;
-        }
 
         [Fact]
         public void HitsOnDestroyedObjectsAreIgnoredOthersLand()

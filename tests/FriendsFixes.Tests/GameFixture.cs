@@ -5,6 +5,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using UnboundLib.GameModes;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -41,6 +42,16 @@ namespace FriendsFixes.Tests
 
         /// Runs the hooks of key as a game mode does, then frames for that long.
         public void Hook(string key, float seconds = 0.02f) { Plugins[0].StartCoroutine(GameModeManager.TriggerHook(key)); Run(seconds); }
+
+        /// The errors and exceptions the engine logged while a ran.
+        public static List<string> Errors(Action a)
+        {
+            var l = new List<string>();
+            Application.LogCallback h = (m, s, t) => { if (t != LogType.Log && t != LogType.Warning) l.Add(m); };
+            Application.logMessageReceived += h;
+            try { a(); } finally { Application.logMessageReceived -= h; }
+            return l;
+        }
     }
 
     [CollectionDefinition("game")]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
 using DamageIndicators;
 using HarmonyLib;
@@ -17,18 +16,16 @@ using UnityEngine;
 using UnityEngine.UI;
 using WWMO.MonoBehaviours;
 using Xunit;
+using static FriendsFixes.Tests.GameFixture;
 using Object = UnityEngine.Object;
 
 namespace FriendsFixes.Tests
 {
     [Collection("game")]
-    public class ModsBTests : IDisposable
+    public class ModsBTests
     {
         readonly GameFixture game;
-        readonly List<string> errors = new List<string>();
-        public ModsBTests(GameFixture game) { this.game = game; Application.logMessageReceived += Logged; }
-        void Logged(string text, string stack, LogType type) { if (type != LogType.Log && type != LogType.Warning) errors.Add(text); }
-        public void Dispose() => Application.logMessageReceived -= Logged;
+        public ModsBTests(GameFixture game) { this.game = game; }
 
         static void Gone(params Component[] cs) { foreach (var c in cs) { PlayerManager.instance.players.Remove(c as Player); Object.DestroyImmediate(c.gameObject); } }
 
@@ -42,9 +39,8 @@ namespace FriendsFixes.Tests
             var at = number.transform.position;
             Assert.True(at.y > 1f);
             Object.DestroyImmediate(target.gameObject);
-            game.Run(0.1f);
+            Assert.Empty(Errors(() => game.Run(0.1f)));
             Assert.Equal(at, number.transform.position);
-            Assert.Empty(errors);
             Gone(number);
         }
 
@@ -90,11 +86,10 @@ namespace FriendsFixes.Tests
             bullet.transform.position = lava.transform.position;
             bullet.damage = 15f;
             bullet.GetComponentInChildren<ProjectileCollision>().health = 50f;
-            game.Run(0.06f);
+            Assert.Empty(Errors(() => game.Run(0.06f)));
             Assert.Equal(1f, bullet.damage);
             Assert.Equal(new[] { true, true }, bullet.GetComponent<BulletInWater_Mono>().hadWater);
             Assert.Equal(20f, bullet.GetComponentInChildren<ProjectileCollision>().health);
-            Assert.Empty(errors);
             Gone(lava.transform, bullet);
         }
 
@@ -125,8 +120,7 @@ namespace FriendsFixes.Tests
             GameModeManager.AddHook(GameModeHooks.HookGameStart, other);
             Assert.Contains(GameModeManager.GetHooks(GameModeHooks.HookGameStart), h => h.Action == other);
             GameModeManager.RemoveHook(GameModeHooks.HookGameStart, other);
-            game.Hook(GameModeHooks.HookGameStart, 1f);
-            Assert.DoesNotContain(errors, e => e.Contains("GameStart hook"));
+            Assert.DoesNotContain(Errors(() => game.Hook(GameModeHooks.HookGameStart, 1f)), e => e.Contains("GameStart hook"));
         }
 
         [Fact]
