@@ -1,8 +1,6 @@
 using System;
 using Photon.Pun;
-using Photon.StandIn;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 using static FriendsFixes.Tests.GameFixture;
 using Object = UnityEngine.Object;
@@ -14,8 +12,6 @@ namespace FriendsFixes.Tests
     {
         readonly GameFixture game;
         public GameFixTests(GameFixture game) { this.game = game; }
-
-        static void Fresh() { Cloud.Reset(); Cloud.GoOffline(); SceneManager.LoadScene("Main"); }
 
         [Fact]
         public void HitsOnDestroyedObjectsAreIgnoredOthersLand()

@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
+using Photon.StandIn;
 using UnboundLib.GameModes;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -42,6 +44,17 @@ namespace FriendsFixes.Tests
 
         /// Runs the hooks of key as a game mode does, then frames for that long.
         public void Hook(string key, float seconds = 0.02f) { Plugins[0].StartCoroutine(GameModeManager.TriggerHook(key)); Run(seconds); }
+
+        /// A fresh Main scene: offline, or online as master with remote player 2 ("B"), who is returned.
+        public static Photon.Realtime.Player Fresh(bool online = false)
+        {
+            Cloud.Reset();
+            Photon.Realtime.Player remote = null;
+            if (online) { Cloud.JoinRoom(); remote = Cloud.AddRemote(2, "B"); }
+            else Cloud.GoOffline();
+            SceneManager.LoadScene("Main");
+            return remote;
+        }
 
         /// The errors and exceptions the engine logged while a ran.
         public static List<string> Errors(Action a)

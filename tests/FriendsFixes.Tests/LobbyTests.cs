@@ -187,9 +187,7 @@ namespace FriendsFixes.Tests
         [Fact]
         public void BotNamesAndColoursShowEverywhere()
         {
-            Cloud.Reset();
-            Cloud.GoOffline();
-            SceneManager.LoadScene("Main");
+            GameFixture.Fresh();
             var off = MainScene.MakePlayer(1, 1);
             off.data.GetAdditionalData().IsBot = true;
             BotNames.Set(off, "Offline Bot");

@@ -1,14 +1,13 @@
 using System.Linq;
 using KeysCards.Cards;
-using Photon.StandIn;
 using PotatoCards.Cards;
 using PotatoCards.Hooks;
 using UnboundLib.Cards;
 using UnboundLib.GameModes;
 using UnboundLib.Networking;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
+using static FriendsFixes.Tests.GameFixture;
 
 namespace FriendsFixes.Tests
 {
@@ -17,17 +16,6 @@ namespace FriendsFixes.Tests
     {
         readonly GameFixture game;
         public PotatoKeysTests(GameFixture game) { this.game = game; }
-
-        // A fresh Main scene, online as master (with remote player 2) or offline.
-        static Photon.Realtime.Player Fresh(bool online)
-        {
-            Cloud.Reset();
-            Photon.Realtime.Player remote = null;
-            if (online) { Cloud.JoinRoom(); remote = Cloud.AddRemote(2, "B"); }
-            else Cloud.GoOffline();
-            SceneManager.LoadScene("Main");
-            return remote;
-        }
 
         static void Call(CustomCard c, string hook, Player p) => c.GetType().GetMethod(hook).Invoke(c, new object[] { p, p.GetComponent<Gun>(),
             p.GetComponent<GunAmmo>(), p.data, p.GetComponent<HealthHandler>(), p.GetComponent<Gravity>(), p.GetComponent<Block>(), p.GetComponent<CharacterStatModifiers>() });
@@ -78,7 +66,7 @@ namespace FriendsFixes.Tests
         [Fact]
         public void DyingWillShockwaveHurtsForTheNearestHolder()
         {
-            Fresh(false);
+            Fresh();
             var a = MainScene.MakePlayer(0, 0);
             var b = MainScene.MakePlayer(1, 1);
             b.transform.position = new Vector3(2f, 0f, 0f);
@@ -95,7 +83,7 @@ namespace FriendsFixes.Tests
         [Fact]
         public void RemovingAPotatoCardTakesTheNewestEffectsItGave()
         {
-            Fresh(false);
+            Fresh();
             var p = MainScene.MakePlayer(0, 0);
             var phantom = new GameObject("Phantom").AddComponent<PhantomCard>();
             Call(phantom, "OnAddCard", p);
@@ -136,7 +124,7 @@ namespace FriendsFixes.Tests
         [Fact]
         public void BindingChainToALeftPlayerIsRemoved()
         {
-            Fresh(false);
+            Fresh();
             var chain = new GameObject("Chain").AddComponent<BindingChainsObjMono>();
             chain.player = MainScene.MakePlayer(0, 0);
             chain.target = MainScene.MakePlayer(1, 1);
@@ -151,7 +139,7 @@ namespace FriendsFixes.Tests
         [Fact]
         public void HatchlingsWithoutPlayerOrCardsDoNothingAndHatchOtherwise()
         {
-            Fresh(false);
+            Fresh();
             var p = MainScene.MakePlayer(0, 0);
             var gone = MainScene.MakePlayer(1, 1);
             var deck = CardChoice.instance.cards;
