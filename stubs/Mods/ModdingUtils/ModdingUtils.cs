@@ -27,17 +27,12 @@ namespace ModdingUtils.Utils
             return removed.ToArray();
         }
 
-        // Calls OnRemoveCard(Player, ...) on the card's behaviours, each argument taken from the player.
+        // Calls the card's OnRemoveCard with the player's parts.
         static void OnRemove(Player player, CardInfo card)
         {
-            foreach (var mb in card.GetComponents<MonoBehaviour>())
-                foreach (var m in mb.GetType().GetMethods().Where(m => m.Name == "OnRemoveCard" && m.GetParameters().FirstOrDefault()?.ParameterType == typeof(Player)))
-                {
-                    var args = m.GetParameters().Select(p => p.ParameterType == typeof(Player) ? player
-                        : typeof(Component).IsAssignableFrom(p.ParameterType) ? (object)player.GetComponentInChildren(p.ParameterType, true) : null).ToArray();
-                    try { m.Invoke(mb, args); }
-                    catch (Exception e) { Debug.LogError(e.InnerException ?? e); }
-                }
+            foreach (var c in card.GetComponents<UnboundLib.Cards.CustomCard>())
+                try { c.OnRemoveCard(player, player.GetComponent<Gun>(), player.GetComponent<GunAmmo>(), player.data, player.GetComponent<HealthHandler>(), player.GetComponent<Gravity>(), player.GetComponent<Block>(), player.GetComponent<CharacterStatModifiers>()); }
+                catch (Exception e) { Debug.LogError(e); }
         }
     }
 }
