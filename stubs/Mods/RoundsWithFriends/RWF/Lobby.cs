@@ -14,12 +14,6 @@ using RPlayer = Photon.Realtime.Player;
 
 namespace RWF
 {
-    public partial class RWFMod
-    {
-        // The Photon custom-property key Rounds With Friends stores a value under.
-        public static string GetCustomPropertyKey(string prop) => "io.olavim.rounds.rwf/" + prop;
-    }
-
     // One character a player brings to the lobby; each player lists theirs in the "players" property.
     public class LobbyCharacter
     {

@@ -1,4 +1,4 @@
-// Stand-in for Rounds With Friends' plugin: its game mode is made UnboundLib's current one.
+// Stand-in for Rounds With Friends' plugin: its custom-property keys, and its game mode made UnboundLib's current one.
 using BepInEx;
 using Photon.Pun;
 using RWF.GameModes;
@@ -8,8 +8,11 @@ using UnityEngine;
 namespace RWF
 {
     [BepInPlugin("io.olavim.rounds.rwf", "Rounds With Friends", "2.2.0")]
-    public partial class RWFMod : BaseUnityPlugin
+    public class RWFMod : BaseUnityPlugin
     {
+        // The Photon custom-property key Rounds With Friends stores a value under.
+        public static string GetCustomPropertyKey(string prop) => "io.olavim.rounds.rwf/" + prop;
+
         void Awake()
         {
             var go = new GameObject("RWFGameMode");
