@@ -12,18 +12,8 @@ namespace UnityEngine;
 
 public class Collider2D : Behaviour
 {
-    public Vector2 offset { get; set; }
-    public bool isTrigger { get; set; }
     internal virtual Vector2 LocalSize => Vector2.one;
-    public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>(true);
-    public Bounds bounds
-    {
-        get
-        {
-            var p = transform.position;
-            return new Bounds(new Vector3(p.x + offset.x, p.y + offset.y, p.z), Vector3.Scale(LocalSize, transform.lossyScale));
-        }
-    }
+    public Bounds bounds => new Bounds(transform.position, Vector3.Scale(LocalSize, transform.lossyScale));
 }
 public class BoxCollider2D : Collider2D
 {
@@ -31,29 +21,15 @@ public class BoxCollider2D : Collider2D
     internal override Vector2 LocalSize => size;
 }
 
-public enum ForceMode2D { Force = 0, Impulse = 1 }
-public class Rigidbody2D : Component
-{
-    public Vector2 velocity { get; set; }
-    public Vector2 position { get => transform.position; set => transform.position = value; }
-    public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) => velocity += force * (mode == ForceMode2D.Impulse ? 1 : Time.fixedDeltaTime);
-}
-
 public class Collision2D
 {
     public Collider2D collider { get; set; }
-    public Rigidbody2D rigidbody { get; set; }
-    public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider?.gameObject;
 }
 
 public struct RaycastHit2D
 {
     public Collider2D collider { get; internal set; }
-    public Vector2 point { get; internal set; }
     public float distance { get; internal set; }
-    public Transform transform => collider != null ? collider.transform : null;
-    public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
-    public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
 }
 
 public static class Physics2D
@@ -77,7 +53,7 @@ public static class Physics2D
             }
             float t = Math.Max(t0, 0);
             if (miss || t1 < t || t > distance) continue;
-            hits.Add(new RaycastHit2D { collider = c, distance = t, point = origin + d * t });
+            hits.Add(new RaycastHit2D { collider = c, distance = t });
         }
         return hits.OrderBy(h => h.distance).ToArray();
     }
@@ -87,20 +63,13 @@ public class Renderer : Component
 {
     public bool enabled { get; set; } = true;
     public Material material { get; set; }
-    public int sortingOrder { get; set; }
-    public string sortingLayerName { get; set; } = "Default";
 }
-public class SpriteRenderer : Renderer
-{
-    public Sprite sprite { get; set; }
-    public Color color { get; set; } = Color.white;
-}
+public class SpriteRenderer : Renderer { }
 public class ParticleSystemRenderer : Renderer { }
 
 public class Camera : Behaviour
 {
     float? asp;
-    public bool orthographic { get; set; } = true;
     public float orthographicSize { get; set; } = 20;
     public float aspect { get => asp ?? (float)Screen.width / Screen.height; set => asp = value; }
     public Vector3 ViewportToWorldPoint(Vector3 v)
@@ -116,7 +85,6 @@ public sealed class Canvas : Behaviour
 {
     public RenderMode renderMode { get; set; }
     public int sortingOrder { get; set; }
-    public Camera worldCamera { get; set; }
 }
 
 public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
@@ -125,13 +93,10 @@ public sealed class ParticleSystem : Component
     MinMaxGradient color = Color.white;
     MinMaxCurve size = 1, lifetime = 5, rate = 10, rateDist;
     ParticleSystemSimulationSpace space;
-    bool emit = true, shapeOn = true, playing;
+    bool shapeOn = true;
     public MainModule main => new MainModule(this);
     public EmissionModule emission => new EmissionModule(this);
     public ShapeModule shape => new ShapeModule(this);
-    public bool isPlaying => playing;
-    public void Play() => playing = true;
-    public void Stop() => playing = false;
 
     public struct MinMaxCurve
     {
@@ -158,7 +123,6 @@ public sealed class ParticleSystem : Component
     {
         readonly ParticleSystem p;
         internal EmissionModule(ParticleSystem p) { this.p = p; }
-        public bool enabled { get => p.emit; set => p.emit = value; }
         public MinMaxCurve rateOverTime { get => p.rate; set => p.rate = value; }
         public MinMaxCurve rateOverDistance { get => p.rateDist; set => p.rateDist = value; }
     }
@@ -182,24 +146,11 @@ public class Shader : Object
 }
 public class Material : Object
 {
-    public Shader shader { get; set; }
-    public Color color { get; set; } = Color.white;
     public Material(Shader shader)
     {
         if (shader == null) throw new ArgumentNullException(nameof(shader));
-        this.shader = shader; nm = shader.nm;
+        nm = shader.nm;
     }
-    public Material(Material source) { shader = source.shader; color = source.color; nm = source.nm; }
-}
-public class Texture2D : Object
-{
-    public int width { get; set; }
-    public int height { get; set; }
-    public Texture2D(int width, int height) { this.width = width; this.height = height; }
-}
-public sealed class Sprite : Object
-{
-    public Texture2D texture { get; set; }
 }
 
 public class ScriptableObject : Object
@@ -218,29 +169,24 @@ public sealed class AssetBundle : Object
     byte[] data;
     public static AssetBundle LoadFromMemory(byte[] binary) => binary == null || binary.Length == 0 ? null : new AssetBundle { data = binary };
     public Object[] LoadAllAssets() => new Object[0];
-    public T LoadAsset<T>(string name) where T : Object => null;
-    public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
 }
 
 public static class Resources
 {
     public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.Find(typeof(T), true).Cast<T>().ToArray();
-    public static Object[] FindObjectsOfTypeAll(Type type) => Engine.Find(type, true).ToArray();
 }
 
 public static class JsonUtility
 {
-    static JsonSerializerOptions Options(bool indent) => new JsonSerializerOptions
+    static readonly JsonSerializerOptions plain = new JsonSerializerOptions
     {
-        IncludeFields = true, WriteIndented = indent, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
+        IncludeFields = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
         TypeInfoResolver = new DefaultJsonTypeInfoResolver
         {
             Modifiers = { ti => { if (ti.Kind == JsonTypeInfoKind.Object) foreach (var p in ti.Properties.Where(p => !(p.AttributeProvider is FieldInfo)).ToList()) ti.Properties.Remove(p); } }
         }
     };
-    static readonly JsonSerializerOptions plain = Options(false), pretty = Options(true);
-    public static string ToJson(object obj) => ToJson(obj, false);
-    public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : plain);
+    public static string ToJson(object obj) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), plain);
     public static object FromJson(string json, Type type) => string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize(json, type, plain);
     public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, plain);
 }

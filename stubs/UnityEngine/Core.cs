@@ -9,12 +9,9 @@ namespace UnityEngine;
 public class YieldInstruction { }
 public sealed class Coroutine : YieldInstruction
 {
-    internal MonoBehaviour owner; internal IEnumerator root; internal Coroutine wait; internal bool done; internal int frame; internal double until = -1;
+    internal MonoBehaviour owner; internal Coroutine wait; internal bool done; internal int frame;
     internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 }
-public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class WaitForFixedUpdate : YieldInstruction { }
 public abstract class CustomYieldInstruction : IEnumerator
 {
     public abstract bool keepWaiting { get; }
@@ -33,12 +30,6 @@ public class WaitForSecondsRealtime : CustomYieldInstruction
     }
     public override void Reset() => until = -1;
 }
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    readonly Func<bool> p;
-    public WaitUntil(Func<bool> predicate) { p = predicate; }
-    public override bool keepWaiting => !p();
-}
 
 public static class Time
 {
@@ -48,9 +39,7 @@ public static class Time
     public static float unscaledDeltaTime => (float)E.unscaledDt;
     public static float realtimeSinceStartup => (float)E.unscaledTime;
     public static float fixedTime => (float)E.fixedTime;
-    public static float fixedDeltaTime { get => E.fixedDt; set => E.fixedDt = value; }
     public static float timeScale { get => E.timeScale; set => E.timeScale = value; }
-    public static int frameCount => E.frameCount;
 }
 
 public static class Input
@@ -70,31 +59,26 @@ public static class Screen
 {
     public static int width => E.width;
     public static int height => E.height;
-    public static bool fullScreen { get; set; } = true;
-    public static void SetResolution(int width, int height, bool fullscreen) { E.SetScreen(width, height); fullScreen = fullscreen; }
+    public static void SetResolution(int width, int height, bool fullscreen) => E.SetScreen(width, height);
 }
 
 public struct Resolution
 {
     public int width { get; set; }
     public int height { get; set; }
-    public int refreshRate { get; set; }
-    public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
 }
 
 public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
 public static class Debug
 {
-    public static void Log(object message) => Write(LogType.Log, message);
-    public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
     public static void LogWarning(object message) => Write(LogType.Warning, message);
     public static void LogError(object message) => Write(LogType.Error, message);
     public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
     static void Write(LogType type, object message, string stack = "")
     {
         string text = message?.ToString() ?? "Null";
-        Console.WriteLine(type == LogType.Exception ? text + "\n" + stack : type == LogType.Log ? text : type + ": " + text);
+        Console.WriteLine(type == LogType.Exception ? text + "\n" + stack : type + ": " + text);
         Application.Raise(text, stack, type);
     }
 }
@@ -103,7 +87,6 @@ public static class Application
 {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
-    public static bool isPlaying => true;
     internal static void Raise(string condition, string stack, LogType type)
     {
         foreach (LogCallback h in logMessageReceived?.GetInvocationList() ?? Array.Empty<Delegate>())

@@ -30,7 +30,7 @@ public static class Engine
         time = dt = unscaledTime = unscaledDt = fixedTime = 0; timeScale = 1; fixedDt = 0.02f; frameCount = 0;
         width = 1920; height = 1080;
         active = new Scene(++sceneIds, "Init");
-        Scripting.GarbageCollector.mode = Scripting.GarbageCollector.Mode.Enabled;
+        Scripting.GarbageCollector.GCMode = Scripting.GarbageCollector.Mode.Enabled;
     }
 
     internal static Scene NewObjectScene => loading ?? active;
@@ -83,7 +83,6 @@ public static class Engine
     public static void PressKey(KeyCode key) => nextKeys.Add(key);
     public static void SetScreen(int w, int h) { width = w; height = h; }
     public static void RegisterScene(string name, Action build) => scenes[name] = build;
-    public static GameObject MakeAsset(GameObject go) { SetScene(go, default); Sync(go); return go; }
 
     // ---- messages ----
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -125,7 +124,7 @@ public static class Engine
     {
         var o = g.tf;
         if (o is RectTransform) return;
-        var r = new RectTransform { go = g, par = o.par, lp = o.lp, ls = o.ls, lr = o.lr };
+        var r = new RectTransform { go = g, par = o.par, lp = o.lp, ls = o.ls };
         r.kids.AddRange(o.kids);
         foreach (var k in r.kids) k.par = r;
         if (o.par is not null) o.par.kids[o.GetSiblingIndex()] = r;
@@ -231,7 +230,7 @@ public static class Engine
             Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.go.nm}' is inactive!");
             return null;
         }
-        var c = new Coroutine { owner = owner, root = routine };
+        var c = new Coroutine { owner = owner };
         c.stack.Push(routine);
         owner.routines.Add(c); routines.Add(c);
         Step(c);
@@ -242,7 +241,6 @@ public static class Engine
         if (c.done || c.frame == frameCount) return;
         if (c.owner.state == 2 || !c.owner.go.activeInHierarchy) { c.done = true; return; }
         if (c.wait != null) { if (!c.wait.done) return; c.wait = null; }
-        if (c.until >= 0) { if (time + 1e-6 < c.until) return; c.until = -1; }
         Step(c);
     }
     static void Step(Coroutine c)
@@ -259,7 +257,6 @@ public static class Engine
             {
                 case IEnumerator n: c.stack.Push(n); continue;
                 case Coroutine k: c.wait = k; return;
-                case WaitForSeconds w: c.until = time + w.seconds; return;
                 default: return;
             }
         }
@@ -318,7 +315,7 @@ public static class Engine
     {
         var g = new GameObject(s.nm, s.tf is RectTransform, sc) { active = s.active, layer = s.layer };
         map[s] = g; map[s.tf] = g.tf;
-        g.tf.lp = s.tf.lp; g.tf.ls = s.tf.ls; g.tf.lr = s.tf.lr;
+        g.tf.lp = s.tf.lp; g.tf.ls = s.tf.ls;
         foreach (var c in s.comps.Skip(1))
         {
             if (c.state == 2) continue;
@@ -334,27 +331,15 @@ public static class Engine
         }
         return g;
     }
-    internal static Object Clone(Object src, Transform parent, bool world, Vector3? pos)
+    internal static Object Clone(Object src, Transform parent)
     {
         if (src == null) throw new ArgumentException("The Object you want to instantiate is null.");
-        var sg = src as GameObject ?? (src as Component)?.go;
+        var sg = src as GameObject ?? ((Component)src).go;
         var map = new Dictionary<Object, Object>();
-        if (sg is null)
-        {
-            var o = (Object)Activator.CreateInstance(src.GetType(), true);
-            CopyFields(src, o, map, 0);
-            o.nm = src.nm + "(Clone)";
-            return o;
-        }
         var g = CloneTree(sg, map, parent is null ? NewObjectScene : parent.go.sc);
         foreach (var p in map) if (p.Key is Component && !(p.Key is Transform && !(p.Key is RectTransform))) CopyFields(p.Key, p.Value, map, 0);
         g.nm = sg.nm + "(Clone)";
-        if (parent is not null)
-        {
-            g.tf.par = parent; parent.kids.Add(g.tf);
-            if (world) g.tf.lp = sg.tf.position - parent.position;
-        }
-        if (pos.HasValue) g.tf.position = pos.Value;
+        if (parent is not null) { g.tf.par = parent; parent.kids.Add(g.tf); }
         Sync(g);
         return map[src];
     }

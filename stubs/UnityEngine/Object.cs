@@ -44,17 +44,11 @@ public class Object
     public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
     public static void DontDestroyOnLoad(Object target) => Engine.KeepOnLoad(target);
 
-    public static Object Instantiate(Object original) => Engine.Clone(original, null, false, null);
-    public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, null);
-    public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Engine.Clone(original, parent, instantiateInWorldSpace, null);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, false, position);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, position);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent);
 
     public static Object[] FindObjectsOfType(Type type) => Engine.Find(type, false).ToArray();
     public static T[] FindObjectsOfType<T>() where T : Object => Engine.Find(typeof(T), false).Cast<T>().ToArray();
     public static Object FindObjectOfType(Type type) => Engine.Find(type, false).FirstOrDefault();
-    public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
 }
 
 public sealed class GameObject : Object
@@ -64,7 +58,6 @@ public sealed class GameObject : Object
     internal Scene sc;
     public int layer { get; set; }
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, false, Engine.NewObjectScene) { }
     public GameObject(string name, params Type[] components) : this(name, components.Any(t => typeof(RectTransform).IsAssignableFrom(t)), Engine.NewObjectScene)
     {
@@ -79,7 +72,6 @@ public sealed class GameObject : Object
 
     internal Transform tf => (Transform)comps[0];
     public Transform transform { get { Alive(); return tf; } }
-    public GameObject gameObject { get { Alive(); return this; } }
     public bool activeSelf => active;
     public bool activeInHierarchy { get { for (var t = tf; t is not null; t = t.par) if (!t.go.active || t.go.state == 2) return false; return true; } }
     public Scene scene { get { Alive(); return sc; } }
@@ -170,23 +162,19 @@ public class MonoBehaviour : Behaviour
     internal bool awoken, started, live;
     internal readonly List<Coroutine> routines = new List<Coroutine>();
     public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-    public void StopCoroutine(IEnumerator routine) { foreach (var c in routines) if (c.root == routine) c.done = true; }
     public void StopAllCoroutines() { foreach (var c in routines) c.done = true; }
 }
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Transform par;
     internal readonly List<Transform> kids = new List<Transform>();
     internal Vector3 lp, ls = Vector3.one;
-    internal Quaternion lr = Quaternion.identity;
 
     public Transform parent { get { Alive(); return par; } set => SetParent(value, true); }
     public Transform root { get { var t = this; while (t.par is not null) t = t.par; return t; } }
     public int childCount => kids.Count;
     public Transform GetChild(int index) => kids[index];
-    public Vector3 localPosition { get { Alive(); return lp; } set { Alive(); lp = value; } }
     public Vector3 position
     {
         get { Alive(); return par is null ? lp : par.position + lp; }
@@ -194,8 +182,6 @@ public class Transform : Component, IEnumerable
     }
     public Vector3 localScale { get { Alive(); return ls; } set { Alive(); ls = value; } }
     public Vector3 lossyScale => par is null ? localScale : Vector3.Scale(par.lossyScale, localScale);
-    public Quaternion localRotation { get => lr; set => lr = value; }
-    public Quaternion rotation { get => lr; set => lr = value; }
 
     public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform parent, bool worldPositionStays) { Alive(); Engine.Reparent(this, parent, worldPositionStays); }
@@ -217,7 +203,6 @@ public class Transform : Component, IEnumerable
         par.kids.RemoveAt(GetSiblingIndex());
         par.kids.Insert(Math.Clamp(index, 0, par.kids.Count), this);
     }
-    public IEnumerator GetEnumerator() => kids.ToList().GetEnumerator();
 }
 
 public sealed class RectTransform : Transform
@@ -243,5 +228,4 @@ public sealed class RectTransform : Transform
 public class MissingReferenceException : SystemException
 {
     public MissingReferenceException(string message) : base(message) { }
-    public MissingReferenceException(string message, Exception innerException) : base(message, innerException) { }
 }

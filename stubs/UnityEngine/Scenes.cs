@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.SceneManagement (scenes) and UnityEngine.Scripting (GarbageCollector).
 using System;
-using System.Linq;
 using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
@@ -12,11 +11,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle, string name) { this.handle = handle; n = name; }
         public string name => n;
         public bool IsValid() => handle != 0;
-        public GameObject[] GetRootGameObjects()
-        {
-            var h = handle;
-            return StandIn.Engine.objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.handle == h).ToArray();
-        }
         public override bool Equals(object obj) => obj is Scene s && s.handle == handle;
         public override int GetHashCode() => handle;
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
@@ -28,7 +22,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static Scene GetActiveScene() => StandIn.Engine.active;
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => StandIn.Engine.LoadScene(sceneName, mode);
         internal static void Loaded(Scene s, LoadSceneMode mode)
@@ -44,12 +37,6 @@ namespace UnityEngine.Scripting
     public static class GarbageCollector
     {
         public enum Mode { Disabled = 0, Enabled = 1, Manual = 2 }
-        internal static Mode mode = Mode.Enabled;
-        public static event Action<Mode> GCModeChanged;
-        public static Mode GCMode
-        {
-            get => mode;
-            set { if (mode == value) return; mode = value; GCModeChanged?.Invoke(value); }
-        }
+        public static Mode GCMode { get; set; } = Mode.Enabled;
     }
 }

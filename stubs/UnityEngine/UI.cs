@@ -13,20 +13,17 @@ namespace UnityEngine.Events
     {
         internal readonly List<Delegate> calls = new List<Delegate>();
         public void RemoveAllListeners() => calls.Clear();
-        public int GetPersistentEventCount() => 0;
     }
     [Serializable]
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
         public void Invoke() { foreach (UnityAction a in calls.ToArray()) a(); }
     }
     [Serializable]
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in calls.ToArray()) a(arg0); }
     }
 }
@@ -45,19 +42,16 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public virtual bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
     }
     public abstract class MaskableGraphic : Graphic
     {
     }
     public class Image : MaskableGraphic
     {
-        public Sprite sprite { get; set; }
         public float fillAmount { get; set; } = 1;
     }
     public class Selectable : UIBehaviour
     {
-        public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
     }
     public class Button : Selectable
