@@ -78,7 +78,6 @@ namespace Photon.StandIn
             if (Room == null) throw new InvalidOperationException("Not in a room.");
             var p = new Player(actor, nick);
             Room.Players.Add(actor, p);
-            Fire(c => c.OnPlayerEnteredRoom(p));
             return p;
         }
 
@@ -88,14 +87,9 @@ namespace Photon.StandIn
             bool wasMaster = Room.MasterClientId == p.ActorNumber;
             if (wasMaster) Room.MasterClientId = Room.Players.Keys.Min();
             Fire(c => c.OnPlayerLeftRoom(p));
-            if (wasMaster) { var m = Room.GetPlayer(Room.MasterClientId); Fire(c => c.OnMasterClientSwitched(m)); }
         }
 
-        public static void SetMaster(Player p)
-        {
-            Room.MasterClientId = p.ActorNumber;
-            Fire(c => c.OnMasterClientSwitched(p));
-        }
+        public static void SetMaster(Player p) => Room.MasterClientId = p.ActorNumber;
 
         // An RPC sent by another PC arrives at this view.
         public static void ReceiveRpc(PhotonView view, string method, Player sender, params object[] args) => Execute(view, method, sender, args);

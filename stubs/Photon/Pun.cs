@@ -2,7 +2,6 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using ExitGames.Client.Photon;
 using Photon.Realtime;
 using Photon.StandIn;
 using UnityEngine;
@@ -19,9 +18,7 @@ namespace Photon.Pun
     public struct PhotonMessageInfo
     {
         public readonly Player Sender;
-        public readonly PhotonView photonView;
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; SentServerTimestamp = timestamp; photonView = view; }
-        public int SentServerTimestamp { get; }
+        public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; }
     }
 
     public static class PhotonNetwork
@@ -52,7 +49,7 @@ namespace Photon.Pun
             Cloud.Later(() =>
             {
                 if (r != null && Cloud.Pings.ContainsKey(r)) { Cloud.State = Net.Ready; Cloud.Fire(c => c.OnConnectedToMaster()); }
-                else { Cloud.State = Net.Off; Cloud.Region = null; Cloud.Fire(c => c.OnDisconnected(DisconnectCause.InvalidRegion)); }
+                else { Cloud.State = Net.Off; Cloud.Region = null; }
             });
             return true;
         }
@@ -64,22 +61,16 @@ namespace Photon.Pun
             if (OfflineMode) OfflineMode = false;
             else if (Cloud.State == Net.Off) return;
             Cloud.State = Net.Disconnecting;
-            Cloud.Later(() =>
-            {
-                bool had = Cloud.Room != null;
-                Cloud.Room = null; Cloud.Region = null; Cloud.State = Net.Off;
-                if (had) Cloud.Fire(c => c.OnLeftRoom());
-                Cloud.Fire(c => c.OnDisconnected(DisconnectCause.DisconnectByClientLogic));
-            });
+            Cloud.Later(() => { Cloud.Room = null; Cloud.Region = null; Cloud.State = Net.Off; });
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool LeaveRoom(bool becomeInactive = true)
+        public static bool LeaveRoom()
         {
             if (!InRoom) { Cloud.Warn("LeaveRoom() called while not in a room."); return false; }
-            if (OfflineMode) { Cloud.Room = null; Cloud.Fire(c => c.OnLeftRoom()); return true; }
+            if (OfflineMode) { Cloud.Room = null; return true; }
             Cloud.State = Net.Leaving;
-            Cloud.Later(() => { Cloud.Room = null; Cloud.State = Net.Ready; Cloud.Fire(c => c.OnLeftRoom()); Cloud.Fire(c => c.OnConnectedToMaster()); });
+            Cloud.Later(() => { Cloud.Room = null; Cloud.State = Net.Ready; Cloud.Fire(c => c.OnConnectedToMaster()); });
             return true;
         }
 
@@ -94,7 +85,7 @@ namespace Photon.Pun
 
         // A serialize update from another PC; data[0] is the view id.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void OnSerializeRead(object[] data, Player sender, int networkTime = 0, short correctPrefix = 0)
+        public static void OnSerializeRead(object[] data, Player sender)
         {
             var view = data != null && data.Length > 0 && data[0] is int id ? GetPhotonView(id) : null;
             if (view == null) { Cloud.Warn($"Received a serialize update from {sender} for view ID {(data != null && data.Length > 0 ? data[0] : null)}, but there is no such PhotonView here."); return; }
@@ -147,12 +138,7 @@ namespace Photon.Pun
     public class MonoBehaviourPunCallbacks : MonoBehaviourPun
     {
         public virtual void OnConnectedToMaster() { }
-        public virtual void OnDisconnected(DisconnectCause cause) { }
         public virtual void OnJoinedRoom() { }
-        public virtual void OnLeftRoom() { }
-        public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
         public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
-        public virtual void OnMasterClientSwitched(Player newMasterClient) { }
-        public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
     }
 }

@@ -2,13 +2,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using ExitGames.Client.Photon;
-using Photon.Pun;
-using Photon.StandIn;
 
 namespace Photon.Realtime
 {
     public enum ServerConnection { MasterServer, GameServer, NameServer }
-    public enum DisconnectCause { None, InvalidRegion, DisconnectByClientLogic }
 
     public class AppSettings { public string FixedRegion; }
 
@@ -18,7 +15,6 @@ namespace Photon.Realtime
         public int ActorNumber { get; }
         public string NickName { get; set; }
         public bool IsLocal { get; }
-        public bool IsMasterClient => PhotonNetwork.OfflineMode ? IsLocal : PhotonNetwork.CurrentRoom?.MasterClientId == ActorNumber;
         public Hashtable CustomProperties { get; } = new Hashtable();
 
         // Merged at once: the local echo and what every other PC sees.
@@ -27,7 +23,6 @@ namespace Photon.Realtime
             if (propertiesToSet == null || propertiesToSet.Count == 0) return false;
             foreach (var kv in propertiesToSet.ToList())
                 if (kv.Value == null) CustomProperties.Remove(kv.Key); else CustomProperties[kv.Key] = kv.Value;
-            Cloud.Fire(c => c.OnPlayerPropertiesUpdate(this, propertiesToSet));
             return true;
         }
         public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
