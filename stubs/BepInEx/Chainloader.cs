@@ -13,14 +13,10 @@ namespace BepInEx.Bootstrap
     {
         static readonly ManualLogSource log = new ManualLogSource("BepInEx");
 
-        public static GameObject ManagerObject { get; private set; }
-        public static Dictionary<string, BaseUnityPlugin> Plugins { get; } = new Dictionary<string, BaseUnityPlugin>();
-
         /// Every assembly is already loaded when the first plugin wakes, so lookups by name find
         /// every plugin present. Returns the plugins in the order they were started.
         public static List<BaseUnityPlugin> Start(IEnumerable<Assembly> assemblies)
         {
-            Plugins.Clear();
             var found = new Dictionary<string, Type>();
             foreach (var asm in assemblies)
                 foreach (var t in asm.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
@@ -47,8 +43,8 @@ namespace BepInEx.Bootstrap
             }
             foreach (var guid in found.Keys.ToList()) Visit(guid);
 
-            ManagerObject = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
             var started = new List<BaseUnityPlugin>();
             foreach (var t in order)
             {
@@ -56,9 +52,7 @@ namespace BepInEx.Bootstrap
                 log.LogInfo($"Loading [{info.Name} {info.Version}]");
                 try
                 {
-                    var plugin = (BaseUnityPlugin)ManagerObject.AddComponent(t);
-                    Plugins[info.GUID] = plugin;
-                    started.Add(plugin);
+                    started.Add((BaseUnityPlugin)manager.AddComponent(t));
                 }
                 catch (Exception e)
                 {
