@@ -116,12 +116,6 @@ public class CardBarHandler : MonoBehaviour
     {
         if (playerID >= 0 && playerID < cardBars.Length) cardBars[playerID].AddCard(card);
     }
-
-    // The clean-up after a round: every player's bar is emptied.
-    public void ResetCardBars()
-    {
-        foreach (var p in PlayerManager.instance.players) cardBars[p.playerID].ClearBar();
-    }
 }
 
 public class CardBar : MonoBehaviour
@@ -133,12 +127,6 @@ public class CardBar : MonoBehaviour
         var go = new GameObject(card.cardName);
         go.transform.SetParent(transform, false);
         go.AddComponent<CardBarButton>().card = card;
-    }
-
-    public void ClearBar()
-    {
-        StopHover();
-        foreach (var b in GetComponentsInChildren<CardBarButton>(true)) Destroy(b.gameObject);
     }
 
     // Shows a preview of the card and enlarges its button.

@@ -4,12 +4,9 @@ using Photon.Pun;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.StandIn;
 
 public static class MainScene
 {
-    public static void Register() => Engine.RegisterScene("Main", Build);
-
     public static void Build()
     {
         CharacterCreatorPortrait.savedFace = new PlayerFace();
