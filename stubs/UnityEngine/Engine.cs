@@ -22,18 +22,13 @@ public static class Engine
     internal static int frameCount, width, height, sceneIds;
     internal static bool inFrame, inFixed;
     internal static Scene active, ddol = new Scene(-1, "DontDestroyOnLoad");
-    static Scene? loading;
 
-    static Engine() { Init(); }
-    static void Init()
+    static Engine()
     {
-        time = dt = unscaledTime = unscaledDt = fixedTime = 0; timeScale = 1; fixedDt = 0.02f; frameCount = 0;
+        timeScale = 1; fixedDt = 0.02f;
         width = 1920; height = 1080;
         active = new Scene(++sceneIds, "Init");
-        Scripting.GarbageCollector.GCMode = Scripting.GarbageCollector.Mode.Enabled;
     }
-
-    internal static Scene NewObjectScene => loading ?? active;
 
     public static void Frame(float dt)
     {
@@ -68,16 +63,6 @@ public static class Engine
     public static void Run(float seconds, float dt = 0.02f)
     {
         for (double t = 0; t < seconds - 1e-6; t += dt) Frame(dt);
-    }
-
-    public static void Reset()
-    {
-        if (inFrame) throw new InvalidOperationException("Engine.Reset inside a frame");
-        foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null).ToList()) DestroyNow(g);
-        foreach (var o in objects) o.state = 2;
-        objects.Clear(); behaviours.Clear(); routines.Clear(); pending.Clear(); keys.Clear(); nextKeys.Clear(); scenes.Clear();
-        loading = null;
-        Init();
     }
 
     public static void PressKey(KeyCode key) => nextKeys.Add(key);
@@ -313,7 +298,7 @@ public static class Engine
     }
     static GameObject CloneTree(GameObject s, Dictionary<Object, Object> map, Scene sc)
     {
-        var g = new GameObject(s.nm, s.tf is RectTransform, sc) { active = s.active, layer = s.layer };
+        var g = new GameObject(s.nm, s.tf is RectTransform, sc) { active = s.active };
         map[s] = g; map[s.tf] = g.tf;
         g.tf.lp = s.tf.lp; g.tf.ls = s.tf.ls;
         foreach (var c in s.comps.Skip(1))
@@ -336,7 +321,7 @@ public static class Engine
         if (src == null) throw new ArgumentException("The Object you want to instantiate is null.");
         var sg = src as GameObject ?? ((Component)src).go;
         var map = new Dictionary<Object, Object>();
-        var g = CloneTree(sg, map, parent is null ? NewObjectScene : parent.go.sc);
+        var g = CloneTree(sg, map, parent is null ? active : parent.go.sc);
         foreach (var p in map) if (p.Key is Component && !(p.Key is Transform && !(p.Key is RectTransform))) CopyFields(p.Key, p.Value, map, 0);
         g.nm = sg.nm + "(Clone)";
         if (parent is not null) { g.tf.par = parent; parent.kids.Add(g.tf); }
@@ -345,22 +330,16 @@ public static class Engine
     }
 
     // ---- scenes ----
-    internal static void LoadScene(string name, LoadSceneMode mode)
+    internal static void LoadScene(string name)
     {
         if (!scenes.TryGetValue(name, out var build))
         {
             Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings");
             return;
         }
-        var s = new Scene(++sceneIds, name);
-        if (mode == LoadSceneMode.Single)
-        {
-            foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.IsValid() && g.sc != ddol).ToList()) DestroyNow(g);
-            active = s;
-        }
-        loading = s;
-        try { build?.Invoke(); }
-        finally { loading = null; }
-        SceneManager.Loaded(s, mode);
+        foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.IsValid() && g.sc != ddol).ToList()) DestroyNow(g);
+        active = new Scene(++sceneIds, name);
+        build?.Invoke();
+        SceneManager.Loaded(active, LoadSceneMode.Single);
     }
 }

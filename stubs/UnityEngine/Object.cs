@@ -56,10 +56,9 @@ public sealed class GameObject : Object
     internal readonly List<Component> comps = new List<Component>();
     internal bool active = true;
     internal Scene sc;
-    public int layer { get; set; }
 
-    public GameObject(string name) : this(name, false, Engine.NewObjectScene) { }
-    public GameObject(string name, params Type[] components) : this(name, components.Any(t => typeof(RectTransform).IsAssignableFrom(t)), Engine.NewObjectScene)
+    public GameObject(string name) : this(name, false, Engine.active) { }
+    public GameObject(string name, params Type[] components) : this(name, components.Any(t => typeof(RectTransform).IsAssignableFrom(t)), Engine.active)
     {
         foreach (var t in components) AddComponent(t);
     }

@@ -22,8 +22,7 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => StandIn.Engine.LoadScene(sceneName, mode);
+        public static void LoadScene(string sceneName) => StandIn.Engine.LoadScene(sceneName);
         internal static void Loaded(Scene s, LoadSceneMode mode)
         {
             foreach (UnityAction<Scene, LoadSceneMode> h in sceneLoaded?.GetInvocationList() ?? Array.Empty<Delegate>())
