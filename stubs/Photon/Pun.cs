@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { All, Others, MasterClient, OthersBuffered = 4 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }

@@ -80,14 +80,14 @@ public class Camera : Behaviour
     public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / Screen.width, s.y / Screen.height, s.z));
 }
 
-public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+public enum RenderMode { ScreenSpaceOverlay = 0 }
 public sealed class Canvas : Behaviour
 {
     public RenderMode renderMode { get; set; }
     public int sortingOrder { get; set; }
 }
 
-public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
 public sealed class ParticleSystem : Component
 {
     MinMaxGradient color = Color.white;

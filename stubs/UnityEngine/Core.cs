@@ -47,13 +47,7 @@ public static class Input
     public static bool GetKeyDown(KeyCode key) => E.keys.Contains(key);
 }
 
-public enum KeyCode
-{
-    None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-    Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-    A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
-    UpArrow = 273, DownArrow, RightArrow, LeftArrow,
-}
+public enum KeyCode { None = 0, Tab = 9, C = 99, K = 107, L = 108 }
 
 public static class Screen
 {
@@ -68,7 +62,7 @@ public struct Resolution
     public int height { get; set; }
 }
 
-public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
 public static class Debug
 {

@@ -17,7 +17,7 @@ namespace UnityEngine.SceneManagement
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
     }
 
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public static class SceneManager
     {
@@ -35,7 +35,7 @@ namespace UnityEngine.Scripting
 {
     public static class GarbageCollector
     {
-        public enum Mode { Disabled = 0, Enabled = 1, Manual = 2 }
+        public enum Mode { Disabled = 0, Enabled = 1 }
         public static Mode GCMode { get; set; } = Mode.Enabled;
     }
 }
