@@ -117,11 +117,10 @@ public static class MainScene
     static CharacterItem[] Items(GameObject parent, params string[] names)
         => names.Select(n => Make(n, parent.transform).AddComponent<CharacterItem>()).ToArray();
 
-    static CharacterCreatorItemEquipper Face(Transform parent)
+    static void Face(Transform parent)
     {
         var eq = Make("Face", parent).AddComponent<CharacterCreatorItemEquipper>();
         eq.itemParent = eq.gameObject;
-        return eq;
     }
 
     static CardInfo Card(GameObject deck, string name, int reflects, string amount, string stat)
