@@ -119,7 +119,7 @@ public static class Engine
     {
         foreach (var g in root.Tree(true))
         {
-            bool act = g.state == 0 && g.activeInHierarchy && g.sc.IsValid();
+            bool act = g.state == 0 && g.activeInHierarchy;
             foreach (var c in g.comps.ToArray())
                 if (c is MonoBehaviour m && m.state == 0)
                 {
@@ -131,7 +131,7 @@ public static class Engine
     }
     internal static void Refresh(MonoBehaviour m)
     {
-        bool want = m.state != 2 && m.awoken && m.on_ && m.go.activeInHierarchy && m.go.sc.IsValid();
+        bool want = m.state != 2 && m.awoken && m.on_ && m.go.activeInHierarchy;
         if (want == m.live) return;
         m.live = want;
         Send(m, want ? "OnEnable" : "OnDisable");
@@ -202,7 +202,7 @@ public static class Engine
         {
             if (o.state != 0 || !t.IsInstanceOfType(o)) continue;
             var g = o as GameObject ?? (o as Component)?.go;
-            if (all || g is null || g.sc.IsValid() && g.activeInHierarchy) yield return o;
+            if (all || g is null || g.activeInHierarchy) yield return o;
         }
     }
 
@@ -337,7 +337,7 @@ public static class Engine
             Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings");
             return;
         }
-        foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.IsValid() && g.sc != ddol).ToList()) DestroyNow(g);
+        foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc != ddol).ToList()) DestroyNow(g);
         active = new Scene(++sceneIds, name);
         build?.Invoke();
         SceneManager.Loaded(active, LoadSceneMode.Single);

@@ -116,7 +116,7 @@ public sealed class GameObject : Object
         bool rooted = name.StartsWith("/");
         var segs = name.Trim('/').Split('/');
         foreach (var o in Engine.objects)
-            if (o is GameObject g && g.state == 0 && g.nm == segs[^1] && g.sc.IsValid() && g.activeInHierarchy)
+            if (o is GameObject g && g.state == 0 && g.nm == segs[^1] && g.activeInHierarchy)
             {
                 var t = g.tf;
                 int i = segs.Length - 2;
