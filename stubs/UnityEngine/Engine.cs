@@ -22,18 +22,13 @@ public static class Engine
     internal static int frameCount, width, height, sceneIds;
     internal static bool inFrame, inFixed;
     internal static Scene active, ddol = new Scene(-1, "DontDestroyOnLoad");
-    static Scene? loading;
 
-    static Engine() { Init(); }
-    static void Init()
+    static Engine()
     {
-        time = dt = unscaledTime = unscaledDt = fixedTime = 0; timeScale = 1; fixedDt = 0.02f; frameCount = 0;
+        timeScale = 1; fixedDt = 0.02f;
         width = 1920; height = 1080;
         active = new Scene(++sceneIds, "Init");
-        Scripting.GarbageCollector.mode = Scripting.GarbageCollector.Mode.Enabled;
     }
-
-    internal static Scene NewObjectScene => loading ?? active;
 
     public static void Frame(float dt)
     {
@@ -70,20 +65,9 @@ public static class Engine
         for (double t = 0; t < seconds - 1e-6; t += dt) Frame(dt);
     }
 
-    public static void Reset()
-    {
-        if (inFrame) throw new InvalidOperationException("Engine.Reset inside a frame");
-        foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null).ToList()) DestroyNow(g);
-        foreach (var o in objects) o.state = 2;
-        objects.Clear(); behaviours.Clear(); routines.Clear(); pending.Clear(); keys.Clear(); nextKeys.Clear(); scenes.Clear();
-        loading = null;
-        Init();
-    }
-
     public static void PressKey(KeyCode key) => nextKeys.Add(key);
     public static void SetScreen(int w, int h) { width = w; height = h; }
     public static void RegisterScene(string name, Action build) => scenes[name] = build;
-    public static GameObject MakeAsset(GameObject go) { SetScene(go, default); Sync(go); return go; }
 
     // ---- messages ----
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -125,7 +109,7 @@ public static class Engine
     {
         var o = g.tf;
         if (o is RectTransform) return;
-        var r = new RectTransform { go = g, par = o.par, lp = o.lp, ls = o.ls, lr = o.lr };
+        var r = new RectTransform { go = g, par = o.par, lp = o.lp, ls = o.ls };
         r.kids.AddRange(o.kids);
         foreach (var k in r.kids) k.par = r;
         if (o.par is not null) o.par.kids[o.GetSiblingIndex()] = r;
@@ -135,7 +119,7 @@ public static class Engine
     {
         foreach (var g in root.Tree(true))
         {
-            bool act = g.state == 0 && g.activeInHierarchy && g.sc.IsValid();
+            bool act = g.state == 0 && g.activeInHierarchy;
             foreach (var c in g.comps.ToArray())
                 if (c is MonoBehaviour m && m.state == 0)
                 {
@@ -147,7 +131,7 @@ public static class Engine
     }
     internal static void Refresh(MonoBehaviour m)
     {
-        bool want = m.state != 2 && m.awoken && m.on_ && m.go.activeInHierarchy && m.go.sc.IsValid();
+        bool want = m.state != 2 && m.awoken && m.on_ && m.go.activeInHierarchy;
         if (want == m.live) return;
         m.live = want;
         Send(m, want ? "OnEnable" : "OnDisable");
@@ -218,7 +202,7 @@ public static class Engine
         {
             if (o.state != 0 || !t.IsInstanceOfType(o)) continue;
             var g = o as GameObject ?? (o as Component)?.go;
-            if (all || g is null || g.sc.IsValid() && g.activeInHierarchy) yield return o;
+            if (all || g is null || g.activeInHierarchy) yield return o;
         }
     }
 
@@ -231,7 +215,7 @@ public static class Engine
             Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.go.nm}' is inactive!");
             return null;
         }
-        var c = new Coroutine { owner = owner, root = routine };
+        var c = new Coroutine { owner = owner };
         c.stack.Push(routine);
         owner.routines.Add(c); routines.Add(c);
         Step(c);
@@ -242,7 +226,6 @@ public static class Engine
         if (c.done || c.frame == frameCount) return;
         if (c.owner.state == 2 || !c.owner.go.activeInHierarchy) { c.done = true; return; }
         if (c.wait != null) { if (!c.wait.done) return; c.wait = null; }
-        if (c.until >= 0) { if (time + 1e-6 < c.until) return; c.until = -1; }
         Step(c);
     }
     static void Step(Coroutine c)
@@ -259,7 +242,6 @@ public static class Engine
             {
                 case IEnumerator n: c.stack.Push(n); continue;
                 case Coroutine k: c.wait = k; return;
-                case WaitForSeconds w: c.until = time + w.seconds; return;
                 default: return;
             }
         }
@@ -316,9 +298,9 @@ public static class Engine
     }
     static GameObject CloneTree(GameObject s, Dictionary<Object, Object> map, Scene sc)
     {
-        var g = new GameObject(s.nm, s.tf is RectTransform, sc) { active = s.active, layer = s.layer };
+        var g = new GameObject(s.nm, s.tf is RectTransform, sc) { active = s.active };
         map[s] = g; map[s.tf] = g.tf;
-        g.tf.lp = s.tf.lp; g.tf.ls = s.tf.ls; g.tf.lr = s.tf.lr;
+        g.tf.lp = s.tf.lp; g.tf.ls = s.tf.ls;
         foreach (var c in s.comps.Skip(1))
         {
             if (c.state == 2) continue;
@@ -334,48 +316,30 @@ public static class Engine
         }
         return g;
     }
-    internal static Object Clone(Object src, Transform parent, bool world, Vector3? pos)
+    internal static Object Clone(Object src, Transform parent)
     {
         if (src == null) throw new ArgumentException("The Object you want to instantiate is null.");
-        var sg = src as GameObject ?? (src as Component)?.go;
+        var sg = src as GameObject ?? ((Component)src).go;
         var map = new Dictionary<Object, Object>();
-        if (sg is null)
-        {
-            var o = (Object)Activator.CreateInstance(src.GetType(), true);
-            CopyFields(src, o, map, 0);
-            o.nm = src.nm + "(Clone)";
-            return o;
-        }
-        var g = CloneTree(sg, map, parent is null ? NewObjectScene : parent.go.sc);
+        var g = CloneTree(sg, map, parent is null ? active : parent.go.sc);
         foreach (var p in map) if (p.Key is Component && !(p.Key is Transform && !(p.Key is RectTransform))) CopyFields(p.Key, p.Value, map, 0);
         g.nm = sg.nm + "(Clone)";
-        if (parent is not null)
-        {
-            g.tf.par = parent; parent.kids.Add(g.tf);
-            if (world) g.tf.lp = sg.tf.position - parent.position;
-        }
-        if (pos.HasValue) g.tf.position = pos.Value;
+        if (parent is not null) { g.tf.par = parent; parent.kids.Add(g.tf); }
         Sync(g);
         return map[src];
     }
 
     // ---- scenes ----
-    internal static void LoadScene(string name, LoadSceneMode mode)
+    internal static void LoadScene(string name)
     {
         if (!scenes.TryGetValue(name, out var build))
         {
             Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings");
             return;
         }
-        var s = new Scene(++sceneIds, name);
-        if (mode == LoadSceneMode.Single)
-        {
-            foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc.IsValid() && g.sc != ddol).ToList()) DestroyNow(g);
-            active = s;
-        }
-        loading = s;
-        try { build?.Invoke(); }
-        finally { loading = null; }
-        SceneManager.Loaded(s, mode);
+        foreach (var g in objects.OfType<GameObject>().Where(g => g.state == 0 && g.tf.par is null && g.sc != ddol).ToList()) DestroyNow(g);
+        active = new Scene(++sceneIds, name);
+        build?.Invoke();
+        SceneManager.Loaded(active, LoadSceneMode.Single);
     }
 }
