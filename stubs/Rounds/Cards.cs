@@ -92,18 +92,15 @@ public class CardChoice : MonoBehaviour
 
 public class CardChoiceVisuals : MonoBehaviour
 {
-    public bool isShowing;
-
     // Shows the pick next to the picking player.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(int pickerID)
     {
         var p = PlayerManager.instance.players.Find(x => x != null && x.playerID == pickerID);
         transform.position = p.transform.position;
-        isShowing = true;
     }
 
-    public void Hide() => isShowing = false;
+    public void Hide() { }
 }
 
 public class CardBarHandler : MonoBehaviour
@@ -151,7 +148,6 @@ public class CardBarButton : MonoBehaviour { public CardInfo card; }
 // A card's look: whether it is the card highlighted in the pick.
 public class CardVisuals : MonoBehaviour
 {
-    public bool isSelected;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ChangeSelected(bool setSelected) => isSelected = setSelected;
+    public void ChangeSelected(bool setSelected) { }
 }

@@ -71,7 +71,10 @@ public static class MainScene
         name.AddComponent<PlayerName>();
         name.AddComponent<TextMeshProUGUI>().text = data.view.Owner?.NickName ?? "Player " + playerID;
         Face(go.transform);
-        var bar = Make("HealthBar", go.transform).AddComponent<HealthBar>();
+        Make("Body", go.transform).AddComponent<SpriteRenderer>();
+        var canvas = Make("Canvas", go.transform);
+        canvas.AddComponent<Canvas>();
+        var bar = Make("HealthBar", canvas.transform).AddComponent<HealthBar>();
         bar.hp = Make("Health", bar.transform).AddComponent<Image>();
         bar.white = Make("White", bar.transform).AddComponent<Image>();
         PlayerManager.instance.players.Add(p);

@@ -8,7 +8,6 @@ public class NetworkConnectionHandler : MonoBehaviourPunCallbacks
 {
     public static NetworkConnectionHandler instance;
     public bool isConnectedToMaster, m_ForceRegion;
-    public string disconnectReason;
     public void Awake() => instance = this;
 
     // Connects to the cloud: to RegionSelector.region while m_ForceRegion is set.
@@ -31,7 +30,6 @@ public class NetworkConnectionHandler : MonoBehaviourPunCallbacks
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator DoDisconnect(string reason)
     {
-        disconnectReason = reason;
         yield return new WaitForSecondsRealtime(1f);
         NetworkRestart();
     }
@@ -58,7 +56,6 @@ public class MainCam : MonoBehaviour
 public class Optionshandler : MonoBehaviour
 {
     public enum FullScreenOption { FullScreen, WindowedFullScreen, Windowed }
-    public static FullScreenOption fullScreen;
 }
 
 public class OptionsButton : MonoBehaviour
@@ -67,6 +64,5 @@ public class OptionsButton : MonoBehaviour
     public void SetResolutionAndFullscreen(Resolution newRess, Optionshandler.FullScreenOption fullScreen)
     {
         Screen.SetResolution(newRess.width, newRess.height, fullScreen != Optionshandler.FullScreenOption.Windowed);
-        Optionshandler.fullScreen = fullScreen;
     }
 }

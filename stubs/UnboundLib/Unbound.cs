@@ -17,12 +17,12 @@ namespace UnboundLib
     {
         public class ModMenu
         {
-            public string name; public Action onOpen; public Action<GameObject> buildGui; public GameObject parent; public bool showInPauseMenu;
+            public string name; public Action onOpen; public Action<GameObject> buildGui; public GameObject parent;
         }
         public static readonly List<ModMenu> menus = new List<ModMenu>();
 
         public static void RegisterMenu(string name, Action onOpen, Action<GameObject> buildGui, GameObject parent = null, bool showInPauseMenu = false)
-            => menus.Add(new ModMenu { name = name, onOpen = onOpen, buildGui = buildGui, parent = parent, showInPauseMenu = showInPauseMenu });
+            => menus.Add(new ModMenu { name = name, onOpen = onOpen, buildGui = buildGui, parent = parent });
 
         // Opens a registered menu as the Mods menu does: a fresh menu object, built, then onOpen.
         public static GameObject OpenMenu(string name)

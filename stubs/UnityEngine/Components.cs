@@ -88,6 +88,7 @@ public sealed class Canvas : Behaviour
 }
 
 public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+[RequireComponent(typeof(ParticleSystemRenderer))]
 public sealed class ParticleSystem : Component
 {
     MinMaxGradient color = Color.white;

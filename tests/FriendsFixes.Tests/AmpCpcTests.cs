@@ -41,6 +41,7 @@ namespace FriendsFixes.Tests
             game.Run(0.02f);
             Assert.Same(owner, grapple.owner);
             Assert.Equal(Color.magenta, bullet.GetComponent<ParticleSystem>().main.startColor.color);
+            Assert.NotNull(bullet.GetComponent<ParticleSystemRenderer>().material);
         }
 
         [Fact]

@@ -139,6 +139,7 @@ namespace FriendsFixes.Tests
             bullet.DestroyMe();
             game.Run(0.02f);
             Assert.True(bullet == null);
+            Assert.Empty(Errors(bullet.DestroyMe));
         }
 
         [Fact]

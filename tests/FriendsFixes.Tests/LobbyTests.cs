@@ -222,6 +222,10 @@ namespace FriendsFixes.Tests
             var dir = Directory.CreateDirectory(Path.Combine(Paths.ConfigPath, "Saves", "Game-1")).FullName;
             File.WriteAllText(Path.Combine(dir, "game.json"), "{}");
             File.WriteAllText(Path.Combine(dir, "save3.json"), JsonUtility.ToJson(new SaveManager.SaveData { round = 3, seralizedPlayers = { "{\"name\":\"Ann\"}", "{\"name\":\"Bob\"}" } }));
+            var older = Directory.CreateDirectory(Path.Combine(Paths.ConfigPath, "Saves", "Game-2")).FullName;
+            File.WriteAllText(Path.Combine(older, "game.json"), "{}");
+            File.WriteAllText(Path.Combine(older, "save5.json"), JsonUtility.ToJson(new SaveManager.SaveData { round = 5 }));
+            File.SetLastWriteTimeUtc(Path.Combine(older, "save5.json"), System.DateTime.UtcNow.AddHours(-1));
             var prh = Host("Ann");
             var resume = GameObject.Find("PrivateRoom/Main/Group/FF_RESUME");
             var label = resume.GetComponentInChildren<TextMeshProUGUI>();

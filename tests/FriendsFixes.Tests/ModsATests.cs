@@ -71,13 +71,19 @@ namespace FriendsFixes.Tests
         [Fact]
         public void CardZoomSkippedWithoutCardOrCamera()
         {
+            var cam = MainCam.instance.cam;
+            var start = cam.transform.position;
             var card = Go("Card").AddComponent<CardVisuals>();
+            card.transform.position = new Vector3(3f, 4f, 0f);
+            card.ChangeSelected(true);
+            Assert.True(cam.transform.position == new Vector3(3f, 4f, start.z));
             Object.DestroyImmediate(card.gameObject);
             card.ChangeSelected(true);
-            var cam = MainCam.instance.cam;
             MainCam.instance.cam = null;
             Go("Card").AddComponent<CardVisuals>().ChangeSelected(true);
             MainCam.instance.cam = cam;
+            Assert.True(cam.transform.position == new Vector3(3f, 4f, start.z));
+            cam.transform.position = start;
         }
 
         [Fact]

@@ -144,17 +144,22 @@ namespace FriendsFixes.Tests
         }
 
         [Fact]
-        public void SelectAnyNumberPickIsSkippedOnAPcThatDoesNotOwnThePicker()
+        public void SelectAnyNumberPickRunsOnlyOnThePcThatOwnsThePicker()
         {
             Cloud.JoinRoom();
             var picker = MainScene.MakePlayer(9, 1, Cloud.AddRemote(3, "Friend"));
             CardChoice.instance.pickrID = 9;
             (PickNoRefresh.picksPerHand, PickNoRefresh.taken) = (2, 0);
             CardChoice.instance.Pick(CardChoice.instance.cards[0].gameObject);
-            PickNoRefresh.picksPerHand = 1;
             Assert.Equal(0, PickNoRefresh.taken);
             Assert.Empty(picker.data.currentCards);
-            Gone(picker);
+            var mine = MainScene.MakePlayer(8, 0);
+            CardChoice.instance.pickrID = 8;
+            CardChoice.instance.Pick(CardChoice.instance.cards[0].gameObject);
+            PickNoRefresh.picksPerHand = 1;
+            Assert.Equal(1, PickNoRefresh.taken);
+            Assert.Equal(new[] { CardChoice.instance.cards[0] }, mine.data.currentCards);
+            Gone(picker, mine);
         }
     }
 }

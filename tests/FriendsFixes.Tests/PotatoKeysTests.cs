@@ -25,10 +25,9 @@ namespace FriendsFixes.Tests
         {
             var remote = Fresh(true);
             var ps = new[] { MainScene.MakePlayer(0, 0), MainScene.MakePlayer(1, 1, remote) };
-            var art = ps.Select(p => new GameObject("Art", typeof(SpriteRenderer), typeof(Canvas)) { transform = { parent = p.transform } }).ToArray();
             var off = new GameObject("Off", typeof(SpriteRenderer)) { transform = { parent = ps[1].transform } }.GetComponent<SpriteRenderer>();
             off.enabled = false;
-            bool Shown(int i) => art[i].GetComponent<SpriteRenderer>().enabled && art[i].GetComponent<Canvas>().enabled;
+            bool Shown(int i) => ps[i].GetComponentInChildren<SpriteRenderer>().enabled && ps[i].GetComponentInChildren<Canvas>().enabled;
             var fx = ps.Select(p => p.gameObject.AddComponent<PhantomEffect>()).ToArray();
             foreach (var e in fx) e.OnBlock();
             Assert.False(Shown(0) || Shown(1));

@@ -15,6 +15,8 @@ namespace FriendsFixes.Tests
             Assert.Equal(new[] { 1 }, WaitBlame.Blame(1, new int[0], new Dictionary<int, int[]> { [2] = new[] { 1 }, [3] = new[] { 1 } }));
             // 1 -> 2 -> 3 -> 1: no end, so everyone waited on is named, sorted and once each.
             Assert.Equal(new[] { 1, 2, 3 }, WaitBlame.Blame(1, new[] { 2 }, new Dictionary<int, int[]> { [2] = new[] { 3, 3 }, [3] = new[] { 1 } }));
+            // 5 -> 1 -> 2 <-> 4: only the cycle is named, not this PC that merely waits on it.
+            Assert.Equal(new[] { 2, 4 }, WaitBlame.Blame(1, new[] { 2 }, new Dictionary<int, int[]> { [5] = new[] { 1 }, [2] = new[] { 4 }, [4] = new[] { 2 } }));
             Assert.Empty(WaitBlame.Blame(1, new int[0], new Dictionary<int, int[]> { [2] = new int[0] }));
         }
     }

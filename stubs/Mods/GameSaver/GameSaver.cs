@@ -85,9 +85,8 @@ namespace GameSaver.Util
         [Serializable] public class SaveData { public int round; public List<string> seralizedPlayers = new List<string>(); }
 
         public static SaveData _selectedSave;
-        public static GameData _selectedGame;
 
-        public static void SelectSave(GameData game, SaveData save) { _selectedGame = game; _selectedSave = save; }
+        public static void SelectSave(GameData game, SaveData save) => _selectedSave = save;
 
         // At the game start the ID table starts over, holding only this PC's own ID.
         [MethodImpl(MethodImplOptions.NoInlining)]
