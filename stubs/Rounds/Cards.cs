@@ -145,7 +145,7 @@ public class CardBar : MonoBehaviour
 
 public class CardBarButton : MonoBehaviour { public CardInfo card; }
 
-// A card's look: whether it is the card highlighted in the pick.
+// A card's look; selecting it in the pick is what MapsExtended's card zoom follows.
 public class CardVisuals : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
