@@ -19,10 +19,11 @@ namespace FriendsFixes
 
         public static void Set(Player bot, string name)
         {
-            // Nothing is sent for a missing bot or name; the name is cleaned before it goes out so
-            // the RPC carries at most 24 characters.
-            if (bot == null || string.IsNullOrEmpty(name)) return;
+            // Nothing is sent for a missing bot or a name that is empty once cleaned; the name is
+            // cleaned before it goes out so the RPC carries at most 24 characters.
+            if (bot == null) return;
             name = Clean(name);
+            if (name.Length == 0) return;
             int viewID = bot.data?.view?.ViewID ?? 0;
             // ViewID 0 means the bot has no view yet, so there is nothing to key the entry by.
             if (viewID == 0) return;
@@ -64,8 +65,9 @@ namespace FriendsFixes
         public static void RPCA_BotName(int viewID, string name)
         {
             // Cleaned again on receipt: the text from another PC is not assumed to have been
-            // cleaned.
+            // cleaned. A name left empty by cleaning keeps the shown name.
             name = Clean(name);
+            if (name.Length == 0) return;
             if (!names.TryGetValue(viewID, out var was) || was != name)
                 Plugin.Log.LogInfo($"[bot names] asked: view {viewID} -> \"{name}\" (bots only)");
             names[viewID] = name;

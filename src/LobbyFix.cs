@@ -65,9 +65,9 @@ namespace FriendsFixes
             removePlayer = AccessTools.Method(prhT, "RemovePlayer");
             onInstantiate = AccessTools.Method(selT, "OnPhotonInstantiate");
             playersKey = (string)AccessTools.Method("RWF.RWFMod:GetCustomPropertyKey")
-                .Invoke(null, new object[] { "players" });
+                ?.Invoke(null, new object[] { "players" });
             // If any one of these names is not found, the fix reports itself as not active.
-            int missing = new object[] { prhInstance, vdInstance, devices, selGOs, created, isOpen, lockReadies, removePlayer, onInstantiate }.Count(x => x == null);
+            int missing = new object[] { playersKey, prhInstance, vdInstance, devices, selGOs, created, isOpen, lockReadies, removePlayer, onInstantiate }.Count(x => x == null);
             return missing > 0 ? $"Rounds With Friends changed ({missing} names not found); not active."
                 : $"a character that doesn't show up in the lobby is rebuilt after {MissingFor:0} s (no more leaving and rejoining).";
         }

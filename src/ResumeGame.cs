@@ -347,7 +347,7 @@ namespace FriendsFixes
                 if (PlayerManager.instance == null || PlayerManager.instance.players.Count == 0
                     || GameManager.instance == null || !GameManager.instance.isPlaying) return;
                 // "Ann" then "Bo" gives "Ann, Bo"; a repeated "Bo" leaves it unchanged.
-                droppedNames = droppedNames.Length == 0 ? nick : droppedNames.Contains(nick) ? droppedNames : droppedNames + ", " + nick;
+                droppedNames = droppedNames.Length == 0 ? nick : droppedNames.Split(new[] { ", " }, StringSplitOptions.None).Contains(nick) ? droppedNames : droppedNames + ", " + nick;
                 paused = true;
                 Plugin.Log.LogInfo("[pause] " + nick + " disconnected: the game pauses before the next fight or pick");
                 ShowOverlay();
