@@ -9,7 +9,7 @@ using UnityEngine; // MonoBehaviour, Resources.Load, Object, Vector3
 
 namespace FriendsFixes
 {
-    // Fix #5. Every CharacterItem sits in a numbered list (eyes, mouth, accessories). A mod that adds face
+    // Every CharacterItem sits in a numbered list (eyes, mouth, accessories). A mod that adds face
     // items shifts those numbers, so the same number can mean a different item on each PC.
     //
     // Every player shares their own lists by name; when the lists differ, the numbers a player sends are

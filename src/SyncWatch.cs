@@ -15,7 +15,7 @@ using UnityEngine.UI;
 
 namespace FriendsFixes
 {
-    /// The host can stop waiting for whoever never answers (#63).
+    /// The host can stop waiting for whoever never answers.
     ///
     /// So the host may give up. When it has waited on a player for 15 s it gets a button. Pressing it
     /// sends every PC an RPC, and each of them drops that player from all of its pending lists, so
@@ -51,7 +51,7 @@ namespace FriendsFixes
         private static GameObject overlay;
         private static TextMeshProUGUI text;
         private static GameObject button;
-        /// FF_TEST_DEAF=1 and FF_TEST_SKIPWAIT=1 exist so the two-PC check (#61) can exercise this
+        /// FF_TEST_DEAF=1 and FF_TEST_SKIPWAIT=1 exist so the two-PC check can exercise this
         /// without waiting on a second machine or assuming the host presses the button.
         private static readonly bool testDeaf = Environment.GetEnvironmentVariable("FF_TEST_DEAF") == "1";
         private static float testPressAt = -1f;

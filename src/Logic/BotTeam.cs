@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace FriendsFixes.Logic
 {
-    /// Where a filled bot sits, by the teams the match actually uses (#52).
+    /// Where a filled bot sits, by the teams the match actually uses.
     public static class BotTeam
     {
         /// Without teams every seat is its own team, so the bot gets a new one. With teams it is put

@@ -2,7 +2,7 @@ using System;
 
 namespace FriendsFixes.Logic
 {
-    /// When to let Mono collect around fights (#54).
+    /// When to let Mono collect around fights.
     ///
     /// So this is the policy: collect whenever nobody is fighting, so the collection is part of the
     /// wait for the round; collect through fights only while what has grown this fight wants more

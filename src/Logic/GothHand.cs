@@ -3,13 +3,13 @@ using System.Collections.Generic;
 
 namespace FriendsFixes.Logic
 {
-    /// How many appearances Goth takes (#66).
+    /// How many appearances Goth takes.
     public sealed class GothHand
     {
         public const int Take = 3;
         public const int Floor = 2;
 
-        /// How long what she just did still counts before the count changes (#80).
+        /// How long what she just did still counts before the count changes.
         public const float PendingFor = 1f;
 
         readonly Dictionary<int, Stack<int>> taken = new Dictionary<int, Stack<int>>();

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace FriendsFixes.Logic
 {
-    /// Whose game everybody is waiting on, from who waits on whom (#63).
+    /// Whose game everybody is waiting on, from who waits on whom.
     public static class WaitBlame
     {
         /// mine is who this PC (actor me) has waited on long enough; others is who each other actor
