@@ -51,7 +51,7 @@ namespace FriendsFixes
                 float t = Time.unscaledTime;
                 // Scanner calls between checks reuse the last answer, so a bot added or removed
                 // shows up within half a second.
-                if (t >= nextBotCheck) { nextBotCheck = t + 0.5f; bots = Object.FindObjectOfType(aiT) != null; }
+                if (t >= nextBotCheck) { nextBotCheck = t + BotCheckEvery; bots = Object.FindObjectOfType(aiT) != null; }
                 if (t >= nextReport)
                 {
                     if (ran + skipped > 0) Plugin.Log.LogInfo($"[bot map scan] last 5 min: ran {ran}, skipped {skipped}, bot found no route (off the scanned map) {noRoute}");

@@ -42,12 +42,12 @@ namespace FriendsFixes
             selT = AccessTools.TypeByName("RWF.UI.PrivateRoomCharacterSelectionInstance");
             if (Environment.GetEnvironmentVariable("FF_TEST_NOFACESYNC") == "1") return "TEST: off.";
 
-            // Priority 800 runs these prefixes ahead of default-priority (400) prefixes, so those
+            // Priority.First runs these prefixes ahead of default-priority prefixes, so those
             // see the numbers already translated.
             h.Patch(AccessTools.Method(typeof(CharacterCreatorItemEquipper), "RPCA_SetFace"),
-                prefix: new HarmonyMethod(typeof(FaceIdSync), nameof(EquipperPrefix)) { priority = 800 });
+                prefix: new HarmonyMethod(typeof(FaceIdSync), nameof(EquipperPrefix)) { priority = Priority.First });
             h.Patch(AccessTools.Method(typeof(Player), "RPCA_SetFace"),
-                prefix: new HarmonyMethod(typeof(FaceIdSync), nameof(PlayerPrefix)) { priority = 800 });
+                prefix: new HarmonyMethod(typeof(FaceIdSync), nameof(PlayerPrefix)) { priority = Priority.First });
             return "friends' faces show the same items on every PC, even when your face-item mods differ.";
         }
 

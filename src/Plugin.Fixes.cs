@@ -677,10 +677,10 @@ namespace FriendsFixes
                 harmony.Patch(fromRoom, prefix: new HarmonyMethod(typeof(Plugin), nameof(SafePlayerLeftRoom)));
                 done.Add("player-left handler");
             }
-            // Priority 800 is Harmony's Priority.First, so these prefixes run before other mods'
-            // prefixes on DoPick and Show.
-            harmony.Patch(AccessTools.Method(typeof(CardChoice), "DoPick"), prefix: new HarmonyMethod(typeof(Plugin), nameof(SkipPickForMissingPlayer)) { priority = 800 });
-            harmony.Patch(AccessTools.Method(typeof(CardChoiceVisuals), "Show"), prefix: new HarmonyMethod(typeof(Plugin), nameof(SkipShowForMissingPlayer)) { priority = 800 });
+            // Priority.First makes these prefixes run before other mods' prefixes on DoPick and
+            // Show.
+            harmony.Patch(AccessTools.Method(typeof(CardChoice), "DoPick"), prefix: new HarmonyMethod(typeof(Plugin), nameof(SkipPickForMissingPlayer)) { priority = Priority.First });
+            harmony.Patch(AccessTools.Method(typeof(CardChoiceVisuals), "Show"), prefix: new HarmonyMethod(typeof(Plugin), nameof(SkipShowForMissingPlayer)) { priority = Priority.First });
             done.Add("picks of players who left");
             return $"guarded: {string.Join(", ", done)}.";
         }

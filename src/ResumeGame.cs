@@ -301,12 +301,12 @@ namespace FriendsFixes
         {
             // The hook's enumerator is the Hold coroutine, so while paused it keeps the game from
             // moving into the fight or pick. Priority 900 on every hook.
-            GameModeManager.AddHook("PointStart", _ => Hold("fight"), 900);
-            GameModeManager.AddHook("PickStart", _ => Hold("pick"), 900);
+            GameModeManager.AddHook(GameModeHooks.HookPointStart, _ => Hold("fight"), 900);
+            GameModeManager.AddHook(GameModeHooks.HookPickStart, _ => Hold("pick"), 900);
             // A new or finished game clears all pause state, including names left over from an
             // earlier match.
-            GameModeManager.AddHook("GameStart", _ => ResetPause(), 900);
-            GameModeManager.AddHook("GameEnd", _ => ResetPause(), 900);
+            GameModeManager.AddHook(GameModeHooks.HookGameStart, _ => ResetPause(), 900);
+            GameModeManager.AddHook(GameModeHooks.HookGameEnd, _ => ResetPause(), 900);
             SceneManager.sceneLoaded += (scene, mode) =>
             {
                 // Only the online Main scene, meaning back in a room's lobby.

@@ -30,7 +30,7 @@ namespace FriendsFixes
             var read = AccessTools.Method(typeof(PhotonNetwork), "OnSerializeRead");
             if (read == null) return "Photon changed (OnSerializeRead not found); not active.";
             if (!testNoFix)
-                h.Patch(read, prefix: new HarmonyMethod(typeof(SneakyFix), nameof(ReadPrefix)) { priority = 800 });
+                h.Patch(read, prefix: new HarmonyMethod(typeof(SneakyFix), nameof(ReadPrefix)) { priority = Priority.First });
 
             GameModeManager.AddHook(GameModeHooks.HookPointEnd, _ => ClearMine("the point ended"), priority: 900);
             GameModeManager.AddHook(GameModeHooks.HookGameEnd, _ => ClearMine("the game ended"), priority: 900);
