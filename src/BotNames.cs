@@ -234,9 +234,9 @@ namespace FriendsFixes
         static bool rwfLooked;
 
         // RoundsWithBots' CharacterData extension tells whether a player is a bot (IsBot).
-        static MethodInfo extra;
+        static MethodInfo botData;
         static PropertyInfo isBot;
-        static bool looked;
+        static bool botLooked;
 
         /// <summary>
         /// Any failure, or a missing IsBot, counts as "not a bot", so the chosen name is not shown
@@ -246,13 +246,13 @@ namespace FriendsFixes
         {
             try
             {
-                if (!looked)
+                if (!botLooked)
                 {
-                    looked = true;
-                    extra = AccessTools.Method("RoundsWithBots.Extensions.CharacterDataExtension:GetAdditionalData");
-                    isBot = extra == null ? null : AccessTools.Property(extra.ReturnType, "IsBot");
+                    botLooked = true;
+                    botData = AccessTools.Method("RoundsWithBots.Extensions.CharacterDataExtension:GetAdditionalData");
+                    isBot = botData == null ? null : AccessTools.Property(botData.ReturnType, "IsBot");
                 }
-                return isBot != null && (bool)isBot.GetValue(extra.Invoke(null, new object[] { p.data }));
+                return isBot != null && (bool)isBot.GetValue(botData.Invoke(null, new object[] { p.data }));
             }
             catch { return false; }
         }

@@ -15,7 +15,7 @@ namespace FriendsFixes
         /// </summary>
         const float Interval = 0.1f;   /* 10 times a second */
         const float BotCheckEvery = 0.5f;
-        static System.Type aiT;
+        static System.Type pathfindType;
         static bool bots;
         static float nextBotCheck;
         static int skipped, ran, noRoute;
@@ -27,13 +27,13 @@ namespace FriendsFixes
             if (scanner == null) return "Round With Bots not installed; nothing to do.";
             // With this variable set to 1 nothing is patched.
             if (System.Environment.GetEnvironmentVariable("FF_TEST_NOBOTSCAN") == "1") return "TEST: off.";
-            aiT = AccessTools.TypeByName("RoundsWithBots.AI.Movement.AIPathfindModule");
-            var fuMap = AccessTools.Method(scanner, "FixedUpdate");
-            if (fuMap == null || aiT == null) return "Round With Bots changed; not active.";
-            h.Patch(fuMap, prefix: new HarmonyMethod(typeof(BotScanFix), nameof(Prefix)) { priority = Priority.First });
+            pathfindType = AccessTools.TypeByName("RoundsWithBots.AI.Movement.AIPathfindModule");
+            var fixedUpdate = AccessTools.Method(scanner, "FixedUpdate");
+            if (fixedUpdate == null || pathfindType == null) return "Round With Bots changed; not active.";
+            h.Patch(fixedUpdate, prefix: new HarmonyMethod(typeof(BotScanFix), nameof(Prefix)) { priority = Priority.First });
             // a bot off the scanned map throws a NullReferenceException when it looks for a route:
             // that is taken as "no route".
-            var astar = AccessTools.Method(aiT, "AttemptPathfindToTarget");
+            var astar = AccessTools.Method(pathfindType, "AttemptPathfindToTarget");
             string status = "";
             if (astar != null && System.Environment.GetEnvironmentVariable("FF_TEST_NOROUTEFIX") != "1")
             {
@@ -51,7 +51,7 @@ namespace FriendsFixes
                 float t = Time.unscaledTime;
                 // Scanner calls between checks reuse the last answer, so a bot added or removed
                 // shows up within half a second.
-                if (t >= nextBotCheck) { nextBotCheck = t + BotCheckEvery; bots = Object.FindObjectOfType(aiT) != null; }
+                if (t >= nextBotCheck) { nextBotCheck = t + BotCheckEvery; bots = Object.FindObjectOfType(pathfindType) != null; }
                 if (t >= nextReport)
                 {
                     if (ran + skipped > 0) Plugin.Log.LogInfo($"[bot map scan] last 5 min: ran {ran}, skipped {skipped}, bot found no route (off the scanned map) {noRoute}");

@@ -131,7 +131,7 @@ namespace FriendsFixes
                 // curse. The last part is the total of cards all players hold. Both counts change
                 // after a curse is taken, so the next roll gets a new seed. An example text is
                 // "Room|2|5|12".
-                int seed = Hash($"{room}|{player.playerID}|{player.data.currentCards.Count}|{GameModeRound()}");
+                int seed = Hash($"{room}|{player.playerID}|{player.data.currentCards.Count}|{TotalCardsHeld()}");
                 // A fresh generator replaces the field on every roll. If anything throws, the
                 // original runs with its existing generator.
                 curseRng.SetValue(__instance, new System.Random(seed));
@@ -140,7 +140,7 @@ namespace FriendsFixes
         }
 
         // A stand-in for the round number: the total of cards all players hold.
-        private static int GameModeRound()
+        private static int TotalCardsHeld()
         {
             try
             {

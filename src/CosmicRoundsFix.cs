@@ -26,11 +26,11 @@ namespace FriendsFixes
         public static string Install(Harmony h)
         {
             // This type is both the presence check and the way to reach Cosmic Rounds' assembly.
-            var cr = AccessTools.TypeByName("CR.MonoBehaviors.IceTrailMono");
-            if (cr == null) return "Cosmic Rounds not installed; nothing to do.";
-            var asm = cr.Assembly;
+            var iceTrailType = AccessTools.TypeByName("CR.MonoBehaviors.IceTrailMono");
+            if (iceTrailType == null) return "Cosmic Rounds not installed; nothing to do.";
+            var asm = iceTrailType.Assembly;
             var fireballType = AccessTools.TypeByName("CR.MonoBehaviors.FireballMono");
-            iceTrail = AccessTools.Field(cr, "trail");
+            iceTrail = AccessTools.Field(iceTrailType, "trail");
             fbPlayer = fireballType == null ? null : AccessTools.Field(fireballType, "player");
             fbMove = fireballType == null ? null : AccessTools.Field(fireballType, "move");
             fbBullet = fireballType == null ? null : AccessTools.Field(fireballType, "bullet");
@@ -38,7 +38,7 @@ namespace FriendsFixes
             var guarded = new List<string>();
             if (iceTrail != null)
             {
-                h.Patch(AccessTools.Method(cr, "Update"),
+                h.Patch(AccessTools.Method(iceTrailType, "Update"),
                     prefix: new HarmonyMethod(typeof(CosmicRoundsFix), nameof(IceUpdate)));
                 guarded.Add("ice trail");
             }

@@ -18,9 +18,9 @@ namespace FriendsFixes
     internal static class FaceIdSync
     {
         private const string KeyHash = "ffFaceHash";
-        private const string KeyE = "ffFaceE";
-        private const string KeyM = "ffFaceM";
-        private const string KeyD = "ffFaceD";
+        private const string KeyEyes = "ffFaceE";
+        private const string KeyMouths = "ffFaceM";
+        private const string KeyDetails = "ffFaceD";
 
         /// <summary>
         /// Not readonly because it is cleared after the single test drop.
@@ -28,9 +28,9 @@ namespace FriendsFixes
         private static bool testDrop = Environment.GetEnvironmentVariable("FF_TEST_FACEDROP") == "1";
         private static readonly HashSet<string> warned = new HashSet<string>();
         private static Type selT;
-        private static string[] myE;
-        private static string[] myM;
-        private static string[] myD;
+        private static string[] myEyes;
+        private static string[] myMouths;
+        private static string[] myDetails;
         private static string myHash;
         private static bool published;
         private static float next;
@@ -63,9 +63,9 @@ namespace FriendsFixes
         {
             var l = CharacterCreatorItemLoader.instance;
             if (l == null || l.eyes == null || l.mouths == null || l.accessories == null) return false;
-            myE = l.eyes.Select(Clean).ToArray();
-            myM = l.mouths.Select(Clean).ToArray();
-            myD = l.accessories.Select(Clean).ToArray();
+            myEyes = l.eyes.Select(Clean).ToArray();
+            myMouths = l.mouths.Select(Clean).ToArray();
+            myDetails = l.accessories.Select(Clean).ToArray();
             // The hash may overflow and wrap. The counts at the front keep lists of different
             // lengths from ever comparing equal, e.g. 12 eyes, 10 mouths and 30 details give
             // "12.10.30." plus eight hex digits. The "|" separators keep a name that moves between
@@ -73,9 +73,9 @@ namespace FriendsFixes
             unchecked
             {
                 int h = 17;
-                foreach (string s in myE.Concat(new[] { "|" }).Concat(myM).Concat(new[] { "|" }).Concat(myD))
+                foreach (string s in myEyes.Concat(new[] { "|" }).Concat(myMouths).Concat(new[] { "|" }).Concat(myDetails))
                     foreach (char c in s) h = h * 31 + c;
-                myHash = $"{myE.Length}.{myM.Length}.{myD.Length}.{h:x8}";
+                myHash = $"{myEyes.Length}.{myMouths.Length}.{myDetails.Length}.{h:x8}";
             }
             return true;
         }
@@ -104,9 +104,9 @@ namespace FriendsFixes
                 Photon.Realtime.Player p = PhotonNetwork.LocalPlayer;
                 Hashtable props = new Hashtable();
                 props.Add(KeyHash, myHash);
-                props.Add(KeyE, myE);
-                props.Add(KeyM, myM);
-                props.Add(KeyD, myD);
+                props.Add(KeyEyes, myEyes);
+                props.Add(KeyMouths, myMouths);
+                props.Add(KeyDetails, myDetails);
                 p.SetCustomProperties(props);
                 // Set only on success, so a failed share is retried a second later.
                 published = true;
@@ -148,15 +148,15 @@ namespace FriendsFixes
             string theirs = p[KeyHash] as string;
             if (theirs == null || theirs == myHash) return; // identical lists, or they predate this patch
 
-            int b = eyeID, c = mouthID, d = detailID, e = detail2ID;
-            eyeID = Map(owner, p[KeyE] as string[], myE, eyeID, "eyes");
-            mouthID = Map(owner, p[KeyM] as string[], myM, mouthID, "mouth");
-            detailID = Map(owner, p[KeyD] as string[], myD, detailID, "detail");
+            int sentEye = eyeID, sentMouth = mouthID, sentDetail = detailID, sentDetail2 = detail2ID;
+            eyeID = Map(owner, p[KeyEyes] as string[], myEyes, eyeID, "eyes");
+            mouthID = Map(owner, p[KeyMouths] as string[], myMouths, mouthID, "mouth");
+            detailID = Map(owner, p[KeyDetails] as string[], myDetails, detailID, "detail");
             // Both detail slots are looked up in the detail list.
-            detail2ID = Map(owner, p[KeyD] as string[], myD, detail2ID, "detail");
+            detail2ID = Map(owner, p[KeyDetails] as string[], myDetails, detail2ID, "detail");
             // Logged once per player and list hash.
             if (warned.Add("t" + owner.ActorNumber + theirs))
-                Plugin.Log.LogInfo($"[faces] {owner.NickName}'s face items are numbered differently ({theirs} vs mine {myHash}); translating by name (e.g. {b}/{c}/{d}/{e} -> {eyeID}/{mouthID}/{detailID}/{detail2ID})");
+                Plugin.Log.LogInfo($"[faces] {owner.NickName}'s face items are numbered differently ({theirs} vs mine {myHash}); translating by name (e.g. {sentEye}/{sentMouth}/{sentDetail}/{sentDetail2} -> {eyeID}/{mouthID}/{detailID}/{detail2ID})");
         }
 
         // Whose face is being set: the owner of the room's character selection it sits in, or the player

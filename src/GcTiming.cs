@@ -28,7 +28,7 @@ namespace FriendsFixes
         private static int capMb;
         // FF_TEST_GCREPORT is in seconds (test hook).
         private static readonly float every = float.TryParse(
-            Environment.GetEnvironmentVariable("FF_TEST_GCREPORT"), out float _m) && _m > 0f ? _m : 300f;
+            Environment.GetEnvironmentVariable("FF_TEST_GCREPORT"), out float seconds) && seconds > 0f ? seconds : 300f;
         /// <summary>
         /// The first report comes "every" seconds after start; a missing or non-positive
         /// FF_TEST_GCREPORT gives 300.

@@ -21,9 +21,9 @@ namespace FriendsFixes
             if (goth == null) return "CPC Complex not installed; nothing to do.";
             if (Environment.GetEnvironmentVariable("FF_TEST_NOGOTHFIX") == "1") return "TEST: off.";
 
-            Type drawn = AccessTools.TypeByName("DrawNCards.DrawNCards");
-            getDraws = drawn == null ? null : AccessTools.Method(drawn, "GetPickerDraws");
-            setDraws = drawn == null ? null : AccessTools.Method(drawn, "SetPickerDraws");
+            Type drawNCards = AccessTools.TypeByName("DrawNCards.DrawNCards");
+            getDraws = drawNCards == null ? null : AccessTools.Method(drawNCards, "GetPickerDraws");
+            setDraws = drawNCards == null ? null : AccessTools.Method(drawNCards, "SetPickerDraws");
             Type[] args = { typeof(Player), typeof(Gun), typeof(GunAmmo), typeof(CharacterData),
                             typeof(HealthHandler), typeof(Gravity), typeof(Block), typeof(CharacterStatModifiers) };
             var add = AccessTools.Method(goth, "OnAddCard", args);

@@ -40,7 +40,7 @@ namespace FriendsFixes
         static readonly Dictionary<int, float> lastFix = new Dictionary<int, float>();
         static readonly Dictionary<int, float> lastRequest = new Dictionary<int, float>();
 
-        class Char { public int actor, localID, uid; public object lc; public Player owner; }
+        class Character { public int actor, localID, uid; public object lobbyCharacter; public Player owner; }
 
         /// <summary>
         /// "own" breaks one of my characters; any other non-null value breaks someone else's. It is
@@ -73,9 +73,9 @@ namespace FriendsFixes
         }
 
         // All characters in the room: one entry per controller each player tells everyone about
-        private static List<Char> Characters()
+        private static List<Character> Characters()
         {
-            List<Char> list = new List<Char>();
+            List<Character> list = new List<Character>();
             foreach (Player p in PhotonNetwork.CurrentRoom.Players.Values)
             {
                 object raw = p.CustomProperties[playersKey];
@@ -84,11 +84,11 @@ namespace FriendsFixes
                 if (arr == null) continue;
                 for (int i = 0; i < arr.Length; i++)
                 {
-                    object lc = arr.GetValue(i);
-                    if (lc == null) continue;
-                    int local = Traverse.Create(lc).Field("localID").GetValue<int>();
-                    list.Add(new Char { actor = p.ActorNumber, localID = local,
-                        uid = Traverse.Create(lc).Property("uniqueID").GetValue<int>(), lc = lc, owner = p });
+                    object lobbyCharacter = arr.GetValue(i);
+                    if (lobbyCharacter == null) continue;
+                    int local = Traverse.Create(lobbyCharacter).Field("localID").GetValue<int>();
+                    list.Add(new Character { actor = p.ActorNumber, localID = local,
+                        uid = Traverse.Create(lobbyCharacter).Property("uniqueID").GetValue<int>(), lobbyCharacter = lobbyCharacter, owner = p });
                 }
             }
             return list;
@@ -113,7 +113,7 @@ namespace FriendsFixes
                 Dictionary<int, GameObject> gos = (Dictionary<int, GameObject>)selGOs.GetValue(vd);
                 List<int> made = (List<int>)created.GetValue(vd);
                 IDictionary devs = (IDictionary)devices.GetValue(prh);
-                List<Char> chars = Characters();
+                List<Character> chars = Characters();
                 HashSet<int> present = new HashSet<int>(chars.Select(c => c.uid));
 
                 // Characters that have left the room but are still on RWF's "already made" list
@@ -128,7 +128,7 @@ namespace FriendsFixes
 
                 if (testBreak != null) TestBreak(chars, gos, made);
 
-                foreach (Char c in chars)
+                foreach (Character c in chars)
                 {
                     // A key whose object was destroyed (null) counts as missing, just like an
                     // absent key.
@@ -168,7 +168,7 @@ namespace FriendsFixes
         // Without a linked controller the half-made character is removed. Otherwise this character's
         // selectors and RWF's record of them are removed, so RWF's next tick sees the card is missing
         // and creates it itself.
-        private static void FixMine(MonoBehaviour prh, MonoBehaviour vd, Char c, Dictionary<int, GameObject> gos, List<int> made, IDictionary devs, bool fromFriend = false)
+        private static void FixMine(MonoBehaviour prh, MonoBehaviour vd, Character c, Dictionary<int, GameObject> gos, List<int> made, IDictionary devs, bool fromFriend = false)
         {
             if (!devs.Contains(c.localID))
             {
@@ -177,7 +177,7 @@ namespace FriendsFixes
                 {
                     Plugin.Log.LogInfo("[lobby] removing my half-made character (no controller linked); press join again");
                     // RemovePlayer returns a coroutine, which has no effect unless it is started.
-                    prh.StartCoroutine((System.Collections.IEnumerator)removePlayer.Invoke(prh, new object[] { c.lc }));
+                    prh.StartCoroutine((System.Collections.IEnumerator)removePlayer.Invoke(prh, new object[] { c.lobbyCharacter }));
                 }
                 return;
             }
@@ -193,7 +193,7 @@ namespace FriendsFixes
 
         // Someone else's card never turned up: if their selector is already here, set it up again on
         // this PC; otherwise ask their game to rebuild it
-        private static void FixRemote(Char c, Dictionary<int, GameObject> gos)
+        private static void FixRemote(Character c, Dictionary<int, GameObject> gos)
         {
             // The stale entry is dropped whichever path follows.
             gos.Remove(c.uid);
@@ -223,7 +223,7 @@ namespace FriendsFixes
                 MonoBehaviour prh = prhInstance.GetValue(null) as MonoBehaviour;
                 MonoBehaviour vd = vdInstance.GetValue(null) as MonoBehaviour;
                 if (prh == null || vd == null) return;
-                Char c = Characters().FirstOrDefault(x => x.actor == actor && x.localID == localID);
+                Character c = Characters().FirstOrDefault(x => x.actor == actor && x.localID == localID);
                 if (c == null) return;
                 // Several players may ask at once. This allows at most one rebuild per character
                 // every RetryEvery seconds.
@@ -237,10 +237,10 @@ namespace FriendsFixes
             catch (Exception e) { Plugin.Log.LogWarning("[lobby] rebuild failed: " + e.Message); }
         }
 
-        private static void TestBreak(List<Char> chars, Dictionary<int, GameObject> gos, List<int> made)
+        private static void TestBreak(List<Character> chars, Dictionary<int, GameObject> gos, List<int> made)
         {
             bool own = testBreak == "own";
-            Char c = chars.FirstOrDefault(x => (x.actor == PhotonNetwork.LocalPlayer.ActorNumber) == own && gos.TryGetValue(x.uid, out GameObject g) && g != null);
+            Character c = chars.FirstOrDefault(x => (x.actor == PhotonNetwork.LocalPlayer.ActorNumber) == own && gos.TryGetValue(x.uid, out GameObject g) && g != null);
             if (c == null) return;
             testBreak = null;
             GameObject go = gos[c.uid];

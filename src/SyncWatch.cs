@@ -58,7 +58,7 @@ namespace FriendsFixes
 
         public static string Install(Harmony h)
         {
-            int lists0 = 0;
+            int watched = 0;
             var seen = new HarmonyMethod(typeof(SyncWatch), nameof(Seen));
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
             {
@@ -67,15 +67,15 @@ namespace FriendsFixes
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 catch { continue; }
                 // Static classes show up in reflection as abstract and sealed.
-                foreach (var stub in types.Where(t => t.IsAbstract && t.IsSealed))
+                foreach (var type in types.Where(t => t.IsAbstract && t.IsSealed))
                 {
-                    foreach (var m in stub.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                    foreach (var m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                         .Where(m => m.Name == "GetPendingRequests" && m.ReturnType == typeof(HashSet<Tuple<int, string>>)))
                     {
                         // A patch that fails is only logged, and the count covers only the patched
                         // methods.
-                        try { h.Patch(m, postfix: seen); lists0++; }
-                        catch (Exception e) { Plugin.Log.LogWarning("[sync wait] " + stub.FullName + ": " + e.Message); }
+                        try { h.Patch(m, postfix: seen); watched++; }
+                        catch (Exception e) { Plugin.Log.LogWarning("[sync wait] " + type.FullName + ": " + e.Message); }
                     }
                 }
             }
@@ -92,7 +92,7 @@ namespace FriendsFixes
                 Plugin.Log.LogWarning("[sync wait] TEST: this PC never answers sync requests");
             }
 
-            return "a friend's game that stops answering shows up after " + ShowAfter.ToString("0") + " s and the host can stop waiting for them (" + lists0 + " wait lists watched).";
+            return "a friend's game that stops answering shows up after " + ShowAfter.ToString("0") + " s and the host can stop waiting for them (" + watched + " wait lists watched).";
         }
 
         private static bool DeafPrefix() { return false; }
