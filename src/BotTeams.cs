@@ -38,10 +38,9 @@ namespace FriendsFixes
             if (PhotonNetwork.LocalPlayer.CustomProperties.ContainsKey(Key)) return;
             // Custom properties of the local player are seen by everyone in the room, which is
             // what Prefix reads.
-            var me = PhotonNetwork.LocalPlayer;           // setting a property must be the local player's
-            var caps = new ExitGames.Client.Photon.Hashtable();
+            var caps = new Hashtable();
             caps.Add(Key, 1);
-            me.SetCustomProperties(caps);
+            PhotonNetwork.LocalPlayer.SetCustomProperties(caps);   // setting a property must be the local player's
         }
 
         static void Prefix()
@@ -61,7 +60,7 @@ namespace FriendsFixes
                     Plugin.Log.LogInfo("[bot team] not changed: " + string.Join(", ", others) + " need Friends Fixes 1.19.2+");
                     return;
                 }
-                bool teams = UnboundLib.GameModes.GameModeManager.CurrentHandler?.AllowTeams == true;
+                bool teams = GameModeManager.CurrentHandler?.AllowTeams == true;
                 // Non-bot teams are taken first; each bot's pick is added so the next bot is
                 // counted against it.
                 var taken = players.Except(bots).Select(p => p.teamID).ToList();   // the teams of everyone who is not a bot

@@ -56,7 +56,7 @@ namespace FriendsFixes
                 if (owner != null)
                     __instance.gameObject.AddComponent<SpawnedAttack>().spawner = owner;
             }
-            catch (Exception e) { FriendsFixes.Plugin.Log.LogWarning("[Dying Will] " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("[Dying Will] " + e.Message); }
         }
 
         // ---- Grapple: the shot's owner is set from the shot itself ----
@@ -74,7 +74,7 @@ namespace FriendsFixes
 
         // Replaces the mod's Start: the owner comes from the shot itself, and a trail
         // is added (magenta, 40 per metre, 0.15 wide).
-        private static bool GrappleStart(UnityEngine.MonoBehaviour __instance)
+        private static bool GrappleStart(MonoBehaviour __instance)
         {
             try
             {
@@ -103,7 +103,7 @@ namespace FriendsFixes
                 var r = ps.GetComponent<ParticleSystemRenderer>();
                 if (r != null) r.material = new Material(Shader.Find("Sprites/Default"));
             }
-            catch (Exception e) { FriendsFixes.Plugin.Log.LogWarning("[Grapple] " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("[Grapple] " + e.Message); }
             // Always false, so the mod's own Start never runs, even after an error.
             return false;
         }
@@ -136,7 +136,7 @@ namespace FriendsFixes
                 // original runs with its existing generator.
                 curseRng.SetValue(__instance, new System.Random(seed));
             }
-            catch (Exception e) { FriendsFixes.Plugin.Log.LogWarning("[Chaotic Curse] " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("[Chaotic Curse] " + e.Message); }
         }
 
         // A stand-in for the round number: the total of cards all players hold.
@@ -181,7 +181,7 @@ namespace FriendsFixes
         }
 
         // runs the original only while both players still exist; otherwise removes the chain
-        private static bool ChainUpdate(UnityEngine.MonoBehaviour __instance)
+        private static bool ChainUpdate(MonoBehaviour __instance)
         {
             // Player is a Unity object, so the null checks below also catch a destroyed player,
             // not only a missing reference.
@@ -212,7 +212,7 @@ namespace FriendsFixes
         }
 
         // runs the original only when its player and card data are all present
-        private static bool HatchDestroy(UnityEngine.MonoBehaviour __instance)
+        private static bool HatchDestroy(MonoBehaviour __instance)
         {
             var p = hatchPlayer.GetValue(__instance) as Player;
             var cs = hatchCards.GetValue(__instance) as CardInfo[];
@@ -238,16 +238,16 @@ namespace FriendsFixes
             return "screen-edge warp cards find the hidden screen border.";
         }
 
-        private static void BorderPostfix(ref UnityEngine.GameObject __result)
+        private static void BorderPostfix(ref GameObject __result)
         {
             // Only steps in when ModdingUtils' own lookup came back empty.
             if (__result != null) return;
             // FindObjectsOfTypeAll also returns inactive objects and assets. The scene check drops
             // prefabs and assets that are not placed in a scene.
-            var found = Resources.FindObjectsOfTypeAll<UnityEngine.GameObject>().FirstOrDefault(g =>
+            var found = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g =>
                 g.name == "Border" && g.scene.IsValid() && g.transform.parent != null
                 && (g.transform.parent.name == "BorderCanvas" || g.transform.parent.name == "Canvas")
-                && g.GetComponent<UnityEngine.RectTransform>() != null);
+                && g.GetComponent<RectTransform>() != null);
             if (found == null) return;
             // Writes ModdingUtils' static cache so later lookups return this object without
             // searching the scene again.
@@ -344,7 +344,7 @@ namespace FriendsFixes
             if (projectileHit == null) return false;
             var go = projectileHit.gameObject;
             // Reuses an existing marker so repeated lava contact does not stack components.
-            var b = (go.GetComponent(inWaterT) ?? go.AddComponent(inWaterT));
+            var b = go.GetComponent(inWaterT) ?? go.AddComponent(inWaterT);
             hadWater.SetValue(b, new[] { true, true });
             projectileHit.GetComponentInChildren<ProjectileCollision>()?.TakeDamage(10f);
             // Damage drops 10 per call but never below 1. For example, 25 goes to 15, then 5, then

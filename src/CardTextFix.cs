@@ -50,9 +50,9 @@ namespace FriendsFixes
                     if (dirty) changed++;
                 }
             }
-            catch (Exception e) { FriendsFixes.Plugin.Log.LogWarning("[card text] " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("[card text] " + e.Message); }
             if (changed > 0)
-                FriendsFixes.Plugin.Log.LogInfo($"[card text] replaced ≤/≥ on {changed} card(s).");
+                Plugin.Log.LogInfo($"[card text] replaced ≤/≥ on {changed} card(s).");
             // Finishes in the same frame, as an empty iterator.
             yield break;
         }

@@ -28,7 +28,6 @@ namespace FriendsFixes
             // This type is both the presence check and the way to reach Cosmic Rounds' assembly.
             var iceTrailType = AccessTools.TypeByName("CR.MonoBehaviors.IceTrailMono");
             if (iceTrailType == null) return "Cosmic Rounds not installed; nothing to do.";
-            var asm = iceTrailType.Assembly;
             var fireballType = AccessTools.TypeByName("CR.MonoBehaviors.FireballMono");
             iceTrail = AccessTools.Field(iceTrailType, "trail");
             fbPlayer = fireballType == null ? null : AccessTools.Field(fireballType, "player");
@@ -54,7 +53,7 @@ namespace FriendsFixes
             // every other effect method: a null-reference error skips that call
             var guard = new HarmonyMethod(typeof(CosmicRoundsFix), nameof(Finalizer));
             int methods = 0;
-            foreach (Type t in AccessTools.GetTypesFromAssembly(asm).Where(t =>
+            foreach (Type t in AccessTools.GetTypesFromAssembly(iceTrailType.Assembly).Where(t =>
                 t.Namespace == "CR.MonoBehaviors" && !t.IsInterface && !t.IsGenericTypeDefinition))
             {
                 foreach (MethodInfo m in t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic
@@ -105,7 +104,7 @@ namespace FriendsFixes
             // HashSet.Add is false for a method already seen, so each method is logged once, while
             // every swallowed call is still counted.
             if (told.Add(__originalMethod))
-                FriendsFixes.Plugin.Log.LogInfo(
+                Plugin.Log.LogInfo(
                     $"[Cosmic Rounds] {__originalMethod.DeclaringType?.Name}.{__originalMethod.Name} hit a null " +
                     "(card removed or effect left behind); skipped instead of erroring");
             return null;

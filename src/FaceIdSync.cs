@@ -101,13 +101,12 @@ namespace FriendsFixes
 
             try
             {
-                Photon.Realtime.Player p = PhotonNetwork.LocalPlayer;
                 Hashtable props = new Hashtable();
                 props.Add(KeyHash, myHash);
                 props.Add(KeyEyes, myEyes);
                 props.Add(KeyMouths, myMouths);
                 props.Add(KeyDetails, myDetails);
-                p.SetCustomProperties(props);
+                PhotonNetwork.LocalPlayer.SetCustomProperties(props);
                 // Set only on success, so a failed share is retried a second later.
                 published = true;
                 Plugin.Log.LogInfo("[faces] shared my face item list (" + myHash + ")");

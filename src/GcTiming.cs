@@ -33,7 +33,7 @@ namespace FriendsFixes
         /// The first report comes "every" seconds after start; a missing or non-positive
         /// FF_TEST_GCREPORT gives 300.
         /// </summary>
-        private static float nextReport = GcTiming.every;
+        private static float nextReport = every;
 
         public static string Install(ConfigFile config)
         {
@@ -108,8 +108,7 @@ namespace FriendsFixes
                 if (paused && growthMb > maxGrowthMb) maxGrowthMb = growthMb;
                 // Passing fight && on makes switching pausing off act like the end of the fight,
                 // so a pause is released.
-                var act = FightGc.Decide(fight && on, paused, growthMb, capMb, cappedThisFight);
-                switch (act)
+                switch (FightGc.Decide(fight && on, paused, growthMb, capMb, cappedThisFight))
                 {
                     case FightGc.Act.Pause:
                         // The baseline is taken before collections are disabled, so growth counts

@@ -78,16 +78,14 @@ namespace FriendsFixes
             List<Character> list = new List<Character>();
             foreach (Player p in PhotonNetwork.CurrentRoom.Players.Values)
             {
-                object raw = p.CustomProperties[playersKey];
-                Array arr = raw as Array;
+                Array arr = p.CustomProperties[playersKey] as Array;
                 // A player whose property is missing or not an array adds no characters.
                 if (arr == null) continue;
                 for (int i = 0; i < arr.Length; i++)
                 {
                     object lobbyCharacter = arr.GetValue(i);
                     if (lobbyCharacter == null) continue;
-                    int local = Traverse.Create(lobbyCharacter).Field("localID").GetValue<int>();
-                    list.Add(new Character { actor = p.ActorNumber, localID = local,
+                    list.Add(new Character { actor = p.ActorNumber, localID = Traverse.Create(lobbyCharacter).Field("localID").GetValue<int>(),
                         uid = Traverse.Create(lobbyCharacter).Property("uniqueID").GetValue<int>(), lobbyCharacter = lobbyCharacter, owner = p });
                 }
             }
@@ -177,7 +175,7 @@ namespace FriendsFixes
                 {
                     Plugin.Log.LogInfo("[lobby] removing my half-made character (no controller linked); press join again");
                     // RemovePlayer returns a coroutine, which has no effect unless it is started.
-                    prh.StartCoroutine((System.Collections.IEnumerator)removePlayer.Invoke(prh, new object[] { c.lobbyCharacter }));
+                    prh.StartCoroutine((IEnumerator)removePlayer.Invoke(prh, new object[] { c.lobbyCharacter }));
                 }
                 return;
             }

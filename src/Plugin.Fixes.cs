@@ -769,7 +769,7 @@ namespace FriendsFixes
                     {
                         // When the game mode can't clean up after them, they are at least taken out
                         // of the player list.
-                        Exception err = e is System.Reflection.TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : e;
+                        Exception err = e is TargetInvocationException tie && tie.InnerException != null ? tie.InnerException : e;
                         Log.LogWarning($"[player left] game mode cleanup for player {p.playerID} failed: {err.GetType().Name}: {err.Message}");
                         pm.players.Remove(p);
                     }
@@ -933,7 +933,7 @@ namespace FriendsFixes
             {
                 // The rotation is read again every second, so Crusade is taken out again whenever
                 // something adds it back.
-                var active = AccessTools.Field(LevelManagerType, "activeLevels")?.GetValue(null) as System.Collections.Generic.ICollection<string>;
+                var active = AccessTools.Field(LevelManagerType, "activeLevels")?.GetValue(null) as ICollection<string>;
                 if (active == null) return;
                 foreach (var level in SkippedMaps)
                 {
@@ -1025,10 +1025,10 @@ namespace FriendsFixes
         }
         private static readonly Dictionary<int, ulong> knownSteamIds = new Dictionary<int, ulong>();
         /// <summary>
-        /// The lambda runs once when the class is first set up. It gives null when GameSaver's type
-        /// or field is not there, and null turns off both the Steam ID patches and SteamIdsTick.
+        /// Null when GameSaver's type or field is not there, and null turns off both the Steam ID
+        /// patches and SteamIdsTick.
         /// </summary>
-        private static readonly FieldInfo GsSteamIds = ((Func<FieldInfo>)(() => { var t = AccessTools.TypeByName("GameSaver.Util.SteamManager"); return t != null ? AccessTools.Field(t, "steamIds") : null; }))();
+        private static readonly FieldInfo GsSteamIds = AccessTools.TypeByName("GameSaver.Util.SteamManager") is Type t ? AccessTools.Field(t, "steamIds") : null;
 
         // A received Steam ID is stored in our own table and copied into GameSaver's; GameSaver's own
         // handling is skipped.

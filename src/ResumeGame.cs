@@ -255,7 +255,7 @@ namespace FriendsFixes
             var names = new List<string>();
             try
             {
-                var list = AccessTools.Field(saveDataT, "seralizedPlayers")?.GetValue(sd) as System.Collections.IEnumerable;
+                var list = AccessTools.Field(saveDataT, "seralizedPlayers")?.GetValue(sd) as IEnumerable;
                 if (list != null) foreach (var entry in list)
                 {
                     // Entries can be JSON strings or objects; objects are serialized back so only

@@ -73,7 +73,7 @@ namespace FriendsFixes
         static void AlsoUnhook(MonoBehaviour __instance)
         {
             try { baseDestroy.Invoke(__instance, null); }
-            catch (Exception e) { Plugin.Log.LogWarning("[card effects] unhook failed for " + __instance?.GetType().Name + ": " + (e.InnerException?.Message)); }
+            catch (Exception e) { Plugin.Log.LogWarning("[card effects] unhook failed for " + __instance?.GetType().Name + ": " + e.InnerException?.Message); }
         }
 
         static bool ResetPrefix(MonoBehaviour __instance)
@@ -85,7 +85,7 @@ namespace FriendsFixes
                 {
                     var p = (Player)PlayerProp.GetValue(__instance, null);
                     // skip cards whose object has already been destroyed
-                    var names = ((IEnumerable<CardInfo>)Gained.GetValue(__instance)).Where(c => (UnityEngine.Object)c != null).Select(c => c.name).ToArray();
+                    var names = ((IEnumerable<CardInfo>)Gained.GetValue(__instance)).Where(c => c != null).Select(c => c.name).ToArray();
                     // Card names are sent instead of CardInfo objects. Each client resolves them
                     // against its own copy of the player's cards.
                     NetworkingManager.RPC(typeof(RoguelikeFix), nameof(RPCA_Reset), p.playerID, names);
@@ -110,7 +110,7 @@ namespace FriendsFixes
                 if (player == null) return;
                 var removed = new List<CardInfo>();
                 // skip cards whose object has already been destroyed
-                var remaining = player.data.currentCards.Where(c => (UnityEngine.Object)c != null).ToList();
+                var remaining = player.data.currentCards.Where(c => c != null).ToList();
                 foreach (string n in names)
                 {
                     // LastOrDefault takes the most recent copy with that name. Each match is taken

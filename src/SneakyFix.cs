@@ -92,7 +92,7 @@ namespace FriendsFixes
                 // second. Example: first seen at 100 s, it is removed at the first scan after 112
                 // s, for instance at 113 s.
                 if (!firstSeen.TryGetValue(pv.ViewID, out var t0)) firstSeen[pv.ViewID] = now;
-                else if (now - t0 > MaxAge) (stale != null ? stale : stale = new List<GameObject>()).Add(sp.gameObject);
+                else if (now - t0 > MaxAge) (stale ??= new List<GameObject>()).Add(sp.gameObject);
             }
             // Ids no longer seen are forgotten, so the table does not grow. A reused view id also
             // starts a fresh age.

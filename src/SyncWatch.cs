@@ -232,10 +232,9 @@ namespace FriendsFixes
             myWaits = waits;
             try
             {
-                var me = PhotonNetwork.LocalPlayer;
                 var ht = new ExitGames.Client.Photon.Hashtable();
                 ht.Add(KeyWait, waits);
-                me.SetCustomProperties(ht);
+                PhotonNetwork.LocalPlayer.SetCustomProperties(ht);
             }
             catch (Exception e) { Plugin.Log.LogWarning("[sync wait] could not share my wait list: " + e.Message); }
         }
@@ -331,12 +330,11 @@ namespace FriendsFixes
                 lrt.anchorMin = Vector2.zero; lrt.anchorMax = Vector2.one; lrt.offsetMin = lrt.offsetMax = Vector2.zero;
                 button = btn.gameObject;
             }
-            bool show = showButton;
-            button.SetActive(show);
-            ((RectTransform)text.transform).offsetMax = new Vector2(show ? -220f : -16f, 0f);
+            button.SetActive(showButton);
+            ((RectTransform)text.transform).offsetMax = new Vector2(showButton ? -220f : -16f, 0f);
             text.text = iAmBehind
                 ? "<color=#ffb060>Your game is behind: the others are waiting for it (" + waited.ToString("0") + " s).</color> <size=18>If it doesn't catch up, the host can carry on without you.</size>"
-                : "<color=#ffe060>Waiting for " + Names(stuckActors) + "'s game (" + waited.ToString("0") + " s)</color>" + (show ? "" : " <size=18>The host can stop waiting for them.</size>");
+                : "<color=#ffe060>Waiting for " + Names(stuckActors) + "'s game (" + waited.ToString("0") + " s)</color>" + (showButton ? "" : " <size=18>The host can stop waiting for them.</size>");
         }
 
         private static void Hide()
